@@ -142,7 +142,7 @@ namespace CodexAccountSwitcher
         /// first. With preserveMonitoring, automatic monitoring is neither stopped nor touched
         /// afterwards.
         /// </summary>
-        async Task RunManual(Func<Task> action, bool preserveMonitoring = false)
+        async Task RunManualCore(Func<Task> action, bool preserveMonitoring = false)
         {
             manualOperation = true;
             manualFailed = false;

@@ -90,7 +90,7 @@ public sealed partial class MainView {
   async void BudgetTimerTick(object s, EventArgs e) { await RefreshBudget(budgetWakeActivity.Poll() ? "budget-wake-rest" : "budget-status"); }
   async void BudgetResumed(object s, EventArgs e) { if (demo) return; budgetTimer.Start(); await RefreshBudget("budget-wake"); }
   async void BudgetReturned(object s, EventArgs e) { await RefreshBudget(budgetWakeActivity.ReturnFromAway() ? "budget-wake-rest" : "budget-wake"); }
-  async Task RefreshBudget(string command) {
+  async Task RefreshBudget(string command = "budget-status") {
     if (demo || budgetLifetime.IsCancellationRequested) return;
     // While busy, plain status requests are dropped; budget-wake-rest always replaces the pending
     // command, and budget-wake only fills an empty slot.

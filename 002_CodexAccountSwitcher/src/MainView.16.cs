@@ -83,30 +83,6 @@ namespace CodexAccountSwitcher
         }
 
         /// <summary>
-        /// Collects the accounts that can be chosen: the Claude, primary and secondary profiles
-        /// from the response, then the selected account, skipping nulls, profiles that fail
-        /// ValidRoutingProfile, and repeated ids. Ids compare case-insensitively, so a response
-        /// primary "A" and a selected account "a" give one entry. The selected account is
-        /// "enterprise" when RosterProfile.Enterprise is true, "claude" when Auth is empty, and
-        /// "codex" otherwise, and it is always marked available.
-        /// </summary>
-        private RoutingOption[] BuildRoutingProfiles(RoutingResponse data)
-        {
-            List<RoutingOption> profiles = new List<RoutingOption>();
-            HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (RoutingOption profile in new[] { data.ClaudeProfile, data.PrimaryProfile, data.SecondaryProfile })
-            {
-                if (profile != null && ValidRoutingProfile(profile) && seen.Add(profile.Id)) profiles.Add(profile);
-            }
-            if (selectedDetails != null && selectedDetails.Account != null && selectedDetails.Account.Valid && !string.IsNullOrEmpty(selectedDetails.Account.Id) && seen.Add(selectedDetails.Account.Id))
-            {
-                var account = selectedDetails.Account;
-                profiles.Add(new RoutingOption { Id = account.Id, Label = ProfileDisplayName(account), Provider = RosterProfile.Enterprise(account) ? "enterprise" : string.IsNullOrEmpty(account.Auth) ? "claude" : "codex", Sandbox = ProfileDisplay.Sandbox(account), Available = true, Over = false });
-            }
-            return profiles.ToArray();
-        }
-
-        /// <summary>
         /// The checks stop at the first failure and show a message: bad percentages, then a missing
         /// image model or rule source or target, then unset accounts, then availability, then
         /// matching primary and secondary; only after all of them does a non-demo session write.

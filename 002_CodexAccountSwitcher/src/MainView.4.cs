@@ -229,53 +229,6 @@ namespace CodexAccountSwitcher
             Status("已選取優先 " + recommended.Priority + "「" + recommended.Name + "」，這是目前資料中順位最高且額度可用的帳號。" + ((current != null && recommended.Account.Id == current.Id && !recommended.Account.PendingLogin) ? "目前已在使用此帳號。" : "按「切換並開啟 Codex」才會套用。"));
         }
         /// <summary>
-        /// Snapshots the selected account before awaiting, so the refresh applies to it even if the
-        /// selection changes. UsageFetchNeeded decides from the pending flag and whether its auth
-        /// is the active one. The key is read before busy is set, so early returns leave the UI
-        /// state untouched.
-        /// </summary>
-        async Task RefreshUsage() {
-            if (busy || Selected == null) return;
-            Account account = Selected;
-            if(!AccountRow.UsageFetchNeeded(account.PendingLogin,account.Auth==currentRaw))return;
-            byte[] credentialKey;try{credentialKey=Credentials.Read();}catch(FileNotFoundException){Status("尚未設定 Codex 額度安全讀取，請先按「新增帳號」完成 OpenAI 登入。");return;}catch(FormatException){Status("Windows 安全讀取設定已損壞，請使用備份還原或重新新增帳號。");return;}
-            AccountRow row = List.SelectedItem as AccountRow; if (row != null) row.IsUsageRefreshing = true;
-            busy = true; UpdateButtons(); Status("正在讀取「" + account.DisplayName + "」的 Codex 額度...");
-            try {
-                // The awaited delay lets the dispatcher render the busy state and status message
-                // before the synchronous Fetch call continues on the UI thread.
-                await Task.Delay(150);
-                AccountUsage usage = UsageProbe.Fetch(account.Auth, credentialKey);
-                // Pending logins are not written back here. Other accounts are re-upserted with
-                // their display name and saved after the fetch.
-                if (vault != null && !account.PendingLogin) {
-                    vault.Upsert(account.Auth, account.DisplayName);
-                    vault.Save();
-                }
-                // The message depends on the usage shape: no weekly window, a weekly window with
-                // an empty Windows array, or exactly one window of WeekMinutes. Anything else gets
-                // the generic success text.
-                if (usage.Weekly == null) Status("服務沒有提供週額度資訊。");
-                else {
-                    if(usage.Windows.Length==0)Status("此帳號沒有提供週額度資訊，只有 Codex 五小時額度。");
-                    else if(usage.WindowMinutes.Length==1&&usage.WindowMinutes[0]==AccountUsage.WeekMinutes)Status("此帳號只提供 Codex 週額度。");
-                    else Status("帳號額度已更新。只顯示不會切換帳號。");
-                }
-                RebuildRows(account.Id);
-            } catch (Exception ex) {
-                ShowError(ex);
-            } finally {
-                // The finally block always clears busy and the owned lease. The reinclusion
-                // animation runs under a configuration lease that is disposed even if the
-                // animation throws; Open may return null.
-                busy = false;
-                Installation.ClearOwnedLease(LeaseStore.Default(home));
-                ConfigurationLease animationLease=ConfigurationLease.Open(home);try{CodexWindow.AnimateReinclusion(()=>Installation.ActiveProfileAbsent(home,vault),null);}finally{if(animationLease!=null)animationLease.Dispose();}
-                if (row != null) row.IsUsageRefreshing = false;
-                UpdateButtons();
-            }
-        }
-        /// <summary>
         /// Refuses when the vault holds a pending login for the same id with different auth,
         /// because upserting the active file would overwrite that stored new credential. Refresh
         /// then re-syncs the rows and current labels.

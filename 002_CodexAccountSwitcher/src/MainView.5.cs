@@ -45,47 +45,6 @@ namespace CodexAccountSwitcher
         }
 
         /// <summary>
-        /// Runs the multi-account script with the given command and replaces budgetAccounts with
-        /// the parsed reply. Besides the default status query, it is called with "budget-ack
-        /// &lt;id&gt; &lt;day&gt;". Any failure lands in the catch: a missing tagged line, bad
-        /// JSON, or an error from the process helper. In that case budgetAccounts keeps its
-        /// previous value and only the panel shows the error state.
-        /// </summary>
-        private async Task RefreshBudget(string command = "budget-status")
-        {
-            try
-            {
-                string project = ProjectRoot();
-                string code = CatalogScript();
-                string script = Path.Combine(project, "scripts", "codex-auth-multi-account.ps1");
-                // -NoProfile is passed only when the current user's Windows PowerShell profile
-                // file is absent, so an existing profile is loaded before the script runs.
-                string profile = Environment.GetFolderPath(Environment.SpecialFolder.Personal)
-                    + @"\WindowsPowerShell\Microsoft.PowerShell_profile.ps1";
-                string argument = File.Exists(profile) ? "" : "-NoProfile ";
-                // The script, home and catalog paths are wrapped in double quotes so paths with
-                // spaces stay single arguments. The command is appended unquoted, so "budget-ack
-                // id day" reaches the script as three separate words.
-                argument += "-ExecutionPolicy Bypass -File \"" + script
-                    + "\" -CodexHome \"" + home + "\" -AccountCatalog \"" + code + "\" " + command;
-                string[] result = await ProcessHost.RunAsync(@"C:\Windows\System32\WindowsPowerShell\v1.0\powerShell.exe",
-                    argument, project, 30000);
-                string prefix = command + ":";
-                // The reply line is tagged with the whole command plus a colon. For the default
-                // command, "budget-status:{...}" yields "{...}"; for an acknowledgement the prefix
-                // is "budget-ack <id> <day>:". First throws when no line matches, which sends
-                // control to the catch block.
-                string json = result.First(r => r.StartsWith(prefix)).Substring(prefix.Length);
-                budgetAccounts = new JavaScriptSerializer().Deserialize<BudgetResponse>(json).Accounts;
-                PresentBudget();
-            }
-            catch
-            {
-                BudgetRefreshFailed();
-            }
-        }
-
-        /// <summary>
         /// Error state: hides the allow button and the per-account editors and shows a retry
         /// message. Stored budget data is left untouched.
         /// </summary>
@@ -496,19 +455,6 @@ namespace CodexAccountSwitcher
         }
 
         /// <summary>
-        /// Runs a queued budget command at most once. The field is cleared before dispatch so a
-        /// repeated call cannot run it twice. Nothing runs after budgetLifetime is cancelled. The
-        /// task is discarded because RefreshBudget handles its own errors.
-        /// </summary>
-        private void DrainBudgetWake()
-        {
-            if (string.IsNullOrEmpty(budgetWakeCommand) || budgetLifetime.IsCancellationRequested) return;
-            string command = budgetWakeCommand;
-            budgetWakeCommand = null;
-            Window.Dispatcher.BeginInvoke(new Action(() => _ = RefreshBudget(command)));
-        }
-
-        /// <summary>
         /// Non-modal budget warning. budgetDialog and budgetDialogAccount record what is shown, so
         /// PresentBudget can close the dialog once the entry stops warning. The threshold line only
         /// formats the entry's own Days and Threshold values.
@@ -644,155 +590,6 @@ namespace CodexAccountSwitcher
         }
 
         /// <summary>
-        /// Builds one account's quota card from up to three concurrent sources: the local service
-        /// on the home port, the Anthropic reader, and bridge data. It then fills Claude gaps from
-        /// a local dispatch scan or stored tokens, and assembles Codex, Claude, bridge-pool and
-        /// bridge lines. It may also replace fields on row.Account.
-        /// </summary>
-        private async Task<QuotaCard> ReadRosterCard(AccountRow row, bool force, CancellationToken token)
-        {
-            var account = row.Account;
-            string baseUrl = "http://127.0.0.1:" + Files.GetPort(home);
-            // Unless forced, a cached bridge body limited to this account is used. A non-empty
-            // body suppresses both network reads below.
-            byte[] xbody = force ? new byte[0] : Files.LimitProtonBody(
-                Cache.Read(BridgeQuotaCacheKey, false), account.Id); DateTime now = ConnectionState.NowUtc();
-            // A Claude window counts as crossed when it is trackable and its reset is missing,
-            // already past, or its remaining percentage is exactly 0. For example, 0% left with a
-            // reset still ahead counts as crossed.
-            bool crossedFive = account.Claude.Trackable() && (!account.Claude.ResetAt.HasValue || (account.Claude.ResetAt.Value.ToUniversalTime() <= now)
-                    || (account.Claude.RemainingPercentage.HasValue && account.Claude.RemainingPercentage.Value == 0));
-            bool crossedWeek = account.ClaudeWeekly.Trackable() && (!account.ClaudeWeekly.ResetAt.HasValue || (account.ClaudeWeekly.ResetAt.Value.ToUniversalTime() <= now)
-                    || (account.ClaudeWeekly.RemainingPercentage.HasValue && account.ClaudeWeekly.RemainingPercentage.Value == 0));
-            bool crossedReset = crossedFive || crossedWeek;
-            Account current = Files.TryReadAuth(Path.Combine(home, "auth.json"));
-            bool activeAccount = current != null && current.Id == account.Id;
-            // credentialMatches means auth.json holds a non-ChatGPT credential of this account's
-            // type, Current() reports this account, and the account is not waiting for login.
-            bool credentialMatches = !account.PendingLogin && current != null && current.Type != AuthMode.Chatgpt
-                && (AuthModeParser.TryParse(current.RawAuthModeValue) ?? current.Type) == account.Type
-                && Current() == account.Id;
-            Task<RosterQuotaData> proton = xbody.Length == 0 && !account.PendingLogin ? quota.ReadAsync(baseUrl, account.Id, token)
-                : Task.FromResult<RosterQuotaData>(new RosterQuotaData());
-            Task<RosterClaudeData> anthropic = xbody.Length == 0 ? quota.ReadAnthropicAsync(account.Id, crossedReset, true, token)
-                : Task.FromResult<RosterClaudeData>(new RosterClaudeData());
-            // Bridge data comes from the cached body when present. The active account gets none
-            // here. Every other account is read in the background.
-            Task<BridgeQuotaData[]> read = xbody.Length > 0 ?
-                Task.FromResult(Files.ParseBridgeQuota(xbody)) : xbody.Length == 0 && activeAccount ? Task.FromResult(new BridgeQuotaData[0])
-                : Task.Run(() => Files.ReadBridgeQuota(ProjectRoot(), home, account.Id), token);
-            await Task.WhenAll(proton, read, anthropic); RosterQuotaData ok = proton.Result; RosterClaudeData claude = anthropic.Result;
-            // When the Anthropic reader returned neither window, cached Claude values are reused,
-            // but only for a matching credential.
-            Account fiveCached = claude.Five == null && claude.Week == null && credentialMatches ? account.Claude : null;
-            Account weekCached = claude.Five == null && claude.Week == null && credentialMatches ? account.ClaudeWeekly : null;
-            bool fiveUnknown = account.Type == AuthMode.Claude && credentialMatches && fiveCached == null && !account.Claude.Trackable() && !account.Claude.ResetAt.HasValue;
-            bool weekUnknown = account.Type == AuthMode.Claude && credentialMatches && weekCached == null && !account.ClaudeWeekly.Trackable() && !account.ClaudeWeekly.ResetAt.HasValue;
-            bool weekFromLocal = false;
-            // During the boot window the email is blanked on the card.
-            bool boot = ConnectionState.IsBootDateTime(now, nowLoc: DateTimeOffset.Now);
-            // With no bridge data, a fresh local dispatch scan that reports Claude marks this as a
-            // Claude subscription bridge. A weekly reset still unknown is then taken as seven days
-            // after the scan result.
-            if (read.Result.Length == 0 && account.Type == AuthMode.Claude && credentialMatches)
-            {
-                string dispatch = ConnectionState.ReadFreshLocalDispatchScan(home, now);
-                ConnectionState.LocalDispatchResult localScan = ConnectionState.ParseLocalDispatch(dispatch != null ? dispatch.Split('\n') : new string[0]);
-                if (localScan.Result != null && localScan.Agent == "Claude")
-                { read = Task.FromResult(new[] { new BridgeQuotaData { Pool = "claude_subscription" } });
-                    if (weekCached == null && !account.ClaudeWeekly.Trackable() && !account.ClaudeWeekly.ResetAt.HasValue)
-                    { weekCached = account.Claude; weekCached.ResetAt = localScan.Result.Value.AddDays(7);
-                        weekFromLocal = true; }
-                }
-            }
-            // With bridge data, the cache time resets. The Claude record is kept only for a
-            // matching Claude credential; otherwise it becomes an empty record with the same hash
-            // and type.
-            if (read.Result.Length > 0) { account.ClaudeCachedAt = DateTime.MinValue;
-                account.Claude = account.Type == AuthMode.Claude && credentialMatches ? account.Claude :
-                    new Account { LocalHash = account.LocalHash, Type = account.Type };
-                account.Claude.IsValid = account.Type == AuthMode.Claude && credentialMatches; }
-            else if (account.Type == AuthMode.Claude && credentialMatches && !activeAccount && (fiveUnknown || weekUnknown))
-            { try { TokenCredentials.Tokens tokens = await SnapshotAsync(account.Id, ProjectRoot(), token);
-                // For an inactive Claude account with an unknown window, stored tokens and the
-                // slot quota fill in new five-hour and weekly records. Cancellation propagates;
-                // any other failure leaves the account unchanged.
-                ProtonQuotaReader.ClaudeQuota slot = await new ProtonQuotaReader().ReadClaudeSlotQuotaAsync(home, account.Id, DateTimeOffset.UtcNow, null, false, true);
-                if (tokens.Claude.Valid) { account.ClaudeCachedAt = DateTime.MinValue;
-                    if (fiveUnknown) { account.Claude = new Account { Type = AuthMode.Claude, LocalHash = account.LocalHash, IsValid = true,
-                        Uuid = tokens.Claude.Uuid, EmailHint = tokens.Claude.EmailHint, OrgName = tokens.Claude.OrgName,
-                        PlanDisplayName = tokens.Claude.PlanDisplayName, OrganizationUuid = tokens.Claude.OrganizationUuid, FiveHourKnown = true };
-                        if (slot.Quota != null && weekCached == null) { account.Claude.RemainingPercentage = slot.Quota.Five.Remaining;
-                            account.Claude.ResetAt = ConnectionState.ParseResetAtNullable(slot.Quota.Five.ResetAt); } }
-                    if (weekUnknown && weekCached == null) { account.ClaudeWeekly = new Account { Type = AuthMode.Claude, LocalHash = account.LocalHash, IsValid = true,
-                        Uuid = tokens.Claude.Uuid, EmailHint = tokens.Claude.EmailHint, OrgName = tokens.Claude.OrgName,
-                        PlanDisplayName = tokens.Claude.PlanDisplayName, OrganizationUuid = tokens.Claude.OrganizationUuid, WeeklyKnown = true };
-                        if (slot.Quota != null) { account.ClaudeWeekly.RemainingPercentage = slot.Quota.Weekly.Remaining;
-                            account.ClaudeWeekly.ResetAt = ConnectionState.ParseResetAtNullable(slot.Quota.Weekly.ResetAt); } }
-                } }
-                catch (OperationCanceledException) { throw; } catch { }
-            }
-            Account five = account.Type == AuthMode.Claude && credentialMatches ? account.Claude : null;
-            Account week = account.Type == AuthMode.Claude && credentialMatches ? account.ClaudeWeekly : null;
-            // Precedence per window: live Anthropic data, then cached data, then the account's own
-            // record.
-            if (claude.Five != null && account.Type == AuthMode.Claude && credentialMatches) account.Claude = claude.Five;
-            if (claude.Week != null && account.Type == AuthMode.Claude && credentialMatches) account.ClaudeWeekly = claude.Week;
-            if (claude.Five == null && fiveCached != null) five = fiveCached;
-            if (claude.Week == null && weekCached != null) week = weekCached;
-            // The Codex five-hour line appears only with service data. The weekly line is always
-            // added, with null values when nothing came back.
-            List<QuotaLine> lines = ok.Line == null ? new List<QuotaLine>() : new List<QuotaLine> { LineFor(account, "codex", "five_hour", ok.Line.Value.FiveHourLimit, ok.Line.Value.FiveHourResetAt) };
-            lines.Add(LineFor(account, "codex", "weekly", ok.Line == null ? null : ok.Line.Value.WeeklyLimit, ok.Line == null ? null : ok.Line.Value.WeeklyResetAt));
-            // The Claude subscription lines appear only when the window's usage is known, and only
-            // for non-Claude accounts, the active account, or when live or cached Claude data
-            // exists.
-            if ((account.Type != AuthMode.Claude || activeAccount || claude.Five != null || fiveCached != null)
-                && (five != null && five.ShownKnown || account.Claude.FiveHourKnown))
-            lines.Add(LineFor(account, "claude_subscription", "five_hour", five != null && five.ShownKnown ? five.GetUsage() : null,
-                five != null && five.ShownKnown ? five.ResetAt : null));
-            if ((account.Type != AuthMode.Claude || activeAccount || claude.Week != null || weekCached != null)
-                && (week != null && week.ShownKnown || account.ClaudeWeekly.WeeklyKnown))
-                lines.Add(LineFor(account, "claude_subscription", "weekly", week != null && week.ShownKnown ? week.GetUsage() : null,
-                    week != null && week.ShownKnown ? week.ResetAt : null));
-            // api-key and api-proxy providers use a stored restore record when one exists, keeping
-            // Git and display order. Otherwise they get two empty Codex lines. An account waiting
-            // for login shows no lines.
-            bool customized = account.Provider == "api-key" || account.Provider == "api-proxy";
-            bool activeAccountKnown = account.Type != AuthMode.Claude || (activeAccount && lines.Any(l => l.Pool == "claude_subscription"));
-            bool loginWait = account.PendingLogin && (account.Type == AuthMode.Claude ? activeAccountKnown : credentialMatches);
-            if (customized && Files.TryGetRestoreAccount(home, account.Id, out Account restore))
-            { restore.Git = account.Git; restore.DisplayOrder = account.DisplayOrder; account = restore; }
-            else if (customized) lines = new List<QuotaLine> { LineFor(account, "codex", "five_hour", null, null), LineFor(account, "codex", "weekly", null, null) };
-            else if (loginWait) lines.Clear();
-            foreach (string pool in new[] { "gemini", "claude_gpt" })
-            {
-                // The shared five-hour and weekly lines of each bridge pool are added for
-                // non-Claude or active accounts. Because && binds tighter than ||, other Claude
-                // accounts need both live windows.
-                if (account.Type != AuthMode.Claude || activeAccount || claude.Five != null && claude.Week != null) lines.Add(bridgeLines[pool][0]);
-                if (account.Type != AuthMode.Claude || activeAccount || claude.Five != null && claude.Week != null) lines.Add(bridgeLines[pool][1]);
-            }
-            foreach (BridgeQuotaData q in read.Result) { QuotaLine l = LineFor(account, q.Pool, q.Window, q.Remaining, q.ReportedResetAt, q.BucketResetTime);
-                // A Codex weekly bridge line without a reset borrows the live Claude weekly
-                // remaining value and reset.
-                if (q.Pool == "codex" && q.Window == "weekly" && l.ResetAt == null && claude.Week != null) { l.RemainingPercentage = claude.Week.RemainingPercentage; l.ResetAt = claude.Week.ResetAt; }
-                lines.Add(l); }
-            // The source caption is chosen in order: plan name (plus " · 橋接" when bridge or scan
-            // data was used), provider or name with bridge, the customized cache bucket or
-            // updating text, the service error notice, crossed reset, and finally the plain cache
-            // caption.
-            return new QuotaCard { Name = customized ? account.Provider : account.DisplayName,
-                Source = ok.PlanName != null ? ok.PlanName + (read.Result.Length > 0 || weekFromLocal ? " · 橋接" : "")
-                    : read.Result.Length > 0 && customized ? account.Provider + " · 橋接"
-                    : read.Result.Length > 0 ? account.DisplayName + " · 橋接"
-                    : customized ? TimeBucket(xbody, account.Id) ?? (crossedReset ? "正在更新安全緩存" : account.Provider + " · 安全緩存")
-                        : ok.Error != null ? "服務維護中 · 請稍後重試" : (crossedReset && account.Type != AuthMode.Claude) ? "重置已過 · 正在更新安全緩存" : account.Provider + " · 安全緩存",
-                Email = customized || boot || loginWait ? "" : account.EmailHint, Lines = lines.ToArray(),
-                IsCurrent = activeAccount };
-        }
-
-        /// <summary>
         /// Refreshes the quota page. While a request is running, a normal call returns at once and
         /// a forced call cancels it and takes over. The reset snapshot load starts alongside if
         /// none exists and is not awaited.
@@ -877,31 +674,6 @@ namespace CodexAccountSwitcher
             // latest reset overrides.
             if (budgetAccounts != null) PresentBudget();
             quotaRequest.Dispose(); quotaRequest = null;
-        }
-
-        /// <summary>
-        /// Appends the bridge cards. On any exception it appends two placeholder cards (gemini and
-        /// claude_gpt, values unknown) captioned with the read-failure text, the cache bucket or
-        /// the cache age. A cancelled read adds nothing.
-        /// </summary>
-        private async Task AppendBridgeCards(Task<QuotaCard[]> read, List<QuotaCard> items, CancellationToken token)
-        {
-            DateTimeOffset now = DateTimeOffset.Now;
-            try
-            {
-                QuotaCard[] data = await read;
-                if (token.IsCancellationRequested) return;
-                items.AddRange(data);
-            }
-            catch {
-                string retryBridgeFetch = demo ? "倫敦八分" : ConnectionState.CacheAge(now - Files.ReadTimestampAt(home, "account-quota-cache-day-timestamp"));
-                string retryBridgeBucket = TimeBucket(Cache.Read(BridgeQuotaCacheKey, false), ConnectionState.CurrentAccountId(home).Id),
-                    retryBucketSource = retryBridgeBucket ?? retryBridgeFetch;
-                items.Add(new QuotaCard { Name = "橋接額度", Source = retryBridgeFetch == "讀取失敗" ? "讀取失敗" : retryBucketSource,
-                    Lines = new[] { LineFor("gemini", "five_hour", null, null, null, now), LineFor("gemini", "weekly", null, null, null, now) } });
-                items.Add(new QuotaCard { Name = "橋接額度", Source = retryBridgeFetch == "讀取失敗" ? "讀取失敗" : retryBucketSource,
-                    Lines = new[] { LineFor("claude_gpt", "five_hour", null, null, null, now), LineFor("claude_gpt", "weekly", null, null, null, now) } });
-            }
         }
 
         /// <summary>

@@ -339,24 +339,6 @@ public sealed partial class MainView {
             try { await Api.BrowsePost<object>("clear-session-routing", new { all = true }); }
             finally { expandedRules.Clear(); routingRules.Clear(); RenderRoutingRules(null); }
         }
-        private async void WindowClosing(object sender, CancelEventArgs args) {
-            // Timers stop and desktop startup work is cancelled before the power settings are
-            // restored.
-            freshnessTimer.Stop();
-            monitorTimer.Stop();
-            desktopStartupTimer.Stop();
-            desktopStartupLifetime.Cancel();
-            try {
-                bool decisionNeeded; string status;
-                await ComputerPowerGuard.Restore(out status, out decisionNeeded);
-                // When the restore reports that a decision is needed, or throws, the reason is
-                // shown and the close is cancelled.
-                if (decisionNeeded) {
-                    Status(status);
-                    args.Cancel = true;
-                }
-            } catch (Exception error) { Status(CodeAssist("close_restore_failed", error.Message)); args.Cancel = true; }
-        }
         private void ApplicationExit(object sender, EventArgs args) {
             // Background jobs stop first, then the server is stopped and waited on, then sign-in
             // leftovers are cleaned up.
@@ -380,9 +362,6 @@ public sealed partial class MainView {
                     }
                 }));
             });
-        }
-        private void WindowLoaded(object sender, RoutedEventArgs args) {
-            freshnessTimer.Start();
         }
         private void WindowClosed(object sender, EventArgs args) {
             // Repeats the shutdown steps from WindowClosing so timers and startup work are stopped

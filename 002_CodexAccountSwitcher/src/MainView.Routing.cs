@@ -161,12 +161,6 @@ namespace CodexAccountSwitcher {
         /// </summary>
         void RoutingProfileChanged(bool primary){var changed=primary?routingPrimary.SelectedItem as RoutingOption:routingSecondary.SelectedItem as RoutingOption;var other=primary?routingSecondary.SelectedItem as RoutingOption:routingPrimary.SelectedItem as RoutingOption;if(routingProfileChanging||changed==null||other==null)return;MarkRoutingChanged();var selected=changed.Id;var effective=other.Id;if(string.IsNullOrEmpty(effective))effective=primary?routingData.EffectiveSecondary:routingData.EffectivePrimary;if(!string.IsNullOrEmpty(selected)&&string.Equals(selected,effective,StringComparison.OrdinalIgnoreCase)){var restored=primary?previousPrimary:previousSecondary;if(string.IsNullOrEmpty(restored))restored=primary?routingData.EffectivePrimary:routingData.EffectiveSecondary;routingProfileChanging=true;if(primary)routingSecondary.SelectedValue=restored??"";else routingPrimary.SelectedValue=restored??"";routingProfileChanging=false;}previousPrimary=((RoutingOption)routingPrimary.SelectedItem).Id;previousSecondary=((RoutingOption)routingSecondary.SelectedItem).Id;}
         /// <summary>
-        /// Snapshots the text fields, rules, image and account selections before BindRouting
-        /// overwrites them. The status command runs off the UI thread. The snapshot is written back
-        /// only when preserveEdits is set.
-        /// </summary>
-        async Task LoadRouting(bool preserveEdits=false){if(demo){BindRouting(DemoRouting());return;}var savedText=TaskScopedText();var savedRules=routingRules.ToArray();var savedImage=routingImage.SelectedValue;var savedPrimary=routingPrimary.SelectedValue;var savedSecondary=routingSecondary.SelectedValue;var data=Deserialize<RoutingResponse>(await Task.Run(()=>FullStdout(new[]{"routing-status"},packageLock:false)));BindRouting(data);if(preserveEdits){foreach(var item in savedText)item.Key.Text=item.Value;routingRules.Clear();routingRules.AddRange(savedRules);routingImage.SelectedValue=savedImage;routingPrimary.SelectedValue=savedPrimary;routingSecondary.SelectedValue=savedSecondary;}}
-        /// <summary>
         /// The initial value is set before the handler is attached, so the callback fires only for
         /// later changes. A null selection is ignored.
         /// </summary>

@@ -421,6 +421,19 @@ namespace CodexAccountSwitcher
             }
             if (args.Length == 2 && args[0] == "--self-test")
                 return SelfTests.Run(args[1]);
+            if (args.Length == 1 && args[0] == "--primary-budget-quota")
+                return BridgeQuotaReader.PrintPrimary(true);
+            if (args.Length == 1 && args[0] == "--primary-quota")
+                return BridgeQuotaReader.PrintPrimary(false);
+            return RunWindow(args);
+        }
+
+        /// <summary>
+        /// The preview modes and the window launch: the only paths that name WPF types, kept out
+        /// of Main so that the command-line modes above run where WPF is missing.
+        /// </summary>
+        private static int RunWindow(string[] args)
+        {
             // Preview modes create an Application but never run it; the view is built and only
             // rendered to the path in args[1].
             if (args.Length == 2 && args[0] == "--preview")
@@ -429,10 +442,6 @@ namespace CodexAccountSwitcher
                 new MainView(true, false).Render(args[1], false);
                 return 0;
             }
-            if (args.Length == 1 && args[0] == "--primary-budget-quota")
-                return BridgeQuotaReader.PrintPrimary(true);
-            if (args.Length == 1 && args[0] == "--primary-quota")
-                return BridgeQuotaReader.PrintPrimary(false);
             if (args.Length == 2 && args[0] == "--preview-routing")
             {
                 new Application();
