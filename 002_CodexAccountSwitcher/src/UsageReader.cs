@@ -112,9 +112,9 @@ namespace CodexAccountSwitcher
                         DateTimeOffset.UtcNow, TimeSpan.FromMinutes(1));
                     // In plain mode, unavailable usage ends with exit 1. In budget mode output
                     // still goes out, with an empty windows map.
-                    if (!includeBudget && availability == UsageAvailability.Unavailable) return 1;
+                    if (!includeBudget && availability == UsageAvailability.Unknown) return 1;
                     var remaining = new Dictionary<string, double?>();
-                    if (availability != UsageAvailability.Unavailable)
+                    if (availability != UsageAvailability.Unknown)
                     {
                         if (usage.FiveHour != null) remaining["five_hour"] = usage.FiveHour.RemainingPercent;
                         if (usage.Weekly != null) remaining["weekly"] = usage.Weekly.RemainingPercent;
