@@ -208,10 +208,10 @@ namespace CodexAccountSwitcher {
                         source.Dispose();
                     }
                 }
-                // Faulted wins; otherwise an enabled controller shows QuotaWaiting while the host
+                // Faulted wins; otherwise an enabled controller shows WaitingForQuota while the host
                 // reports a wait source, else Monitoring. The account shown is the candidate after
                 // a commit, otherwise the source.
-                SetState(fault ? AutoSwitchState.Faulted : Enabled ? QuotaWaitSource() == null ? AutoSwitchState.Monitoring : AutoSwitchState.QuotaWaiting : AutoSwitchState.Disabled,
+                SetState(fault ? AutoSwitchState.Faulted : Enabled ? QuotaWaitSource() == null ? AutoSwitchState.Monitoring : AutoSwitchState.WaitingForQuota : AutoSwitchState.Disabled,
                     message, attempt.Committed ? attempt.CandidateId : attempt.SourceId, null);
             }
         }

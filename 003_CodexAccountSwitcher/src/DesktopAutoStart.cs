@@ -249,8 +249,8 @@ namespace CodexAccountSwitcher {
 
         /// <summary>
         /// Returns Disabled when not requested. Bad input, an exception, or a live but not fully
-        /// running state all give WaitingForExit. Nothing live and no blockers gives Start. Every
-        /// blocker owned by ready live states gives KeepHost. Anything else is Rejected.
+        /// running state all give WaitingForExit. Nothing live and no blockers gives Launch. Every
+        /// blocker owned by ready live states gives Connected. Anything else is WaitingForExit.
         /// </summary>
         internal static DesktopAutoStartDecision Decide(bool requested, IList<DesktopSessionState> states, IList<ProcessBlocker> processes, Func<DesktopProcessIdentity, bool> live) {
             if (!requested) { return DesktopAutoStartDecision.Disabled; }
@@ -273,7 +273,7 @@ namespace CodexAccountSwitcher {
                     .Where(state => alive(state.Host) || alive(state.App) || state.OwnedActors.Any(alive)).ToArray();
                 // With no live state, an empty blocker list means starting is allowed. Any blocker
                 // means an unmanaged process is running.
-                if (liveStates.Length == 0) { return processSnapshot.Length == 0 ? DesktopAutoStartDecision.Start : DesktopAutoStartDecision.Rejected; }
+                if (liveStates.Length == 0) { return processSnapshot.Length == 0 ? DesktopAutoStartDecision.Launch : DesktopAutoStartDecision.WaitingForExit; }
                 bool ready = liveStates.All(state => alive(state.Host) && alive(state.App) && state.ControlEnabled
                     && state.TransportReady && state.State == "running" && !state.BackendExitCode.HasValue);
                 if (!ready) { return DesktopAutoStartDecision.WaitingForExit; }
@@ -281,7 +281,7 @@ namespace CodexAccountSwitcher {
                 // alone.
                 DesktopProcessIdentity[] owned = liveStates.SelectMany(state => new[] { state.Host, state.App }.Concat(state.OwnedActors)).Where(alive).ToArray();
                 return processSnapshot.All(process => owned.Any(actor => actor.Pid == process.Pid))
-                    ? DesktopAutoStartDecision.KeepHost : DesktopAutoStartDecision.Rejected;
+                    ? DesktopAutoStartDecision.Connected : DesktopAutoStartDecision.WaitingForExit;
             } catch { return DesktopAutoStartDecision.WaitingForExit; }
         }
     }

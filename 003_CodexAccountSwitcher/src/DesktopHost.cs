@@ -149,6 +149,15 @@ internal sealed class DesktopStatusQuery<T> {
         // instead of an AggregateException.
         return GetStatus(delegate() { return control("status"); }).GetAwaiter().GetResult();
     }
+
+    /// <summary>
+    /// Runs a control change on the caller's thread under the given gate; a change is never
+    /// shared with, or answered from, a status query in flight.
+    /// </summary>
+    internal T Mutate(object gate, Func<T> change) {
+        if (change == null) throw new ArgumentNullException("change");
+        lock (gate) return change();
+    }
 }
 
 /// <summary>

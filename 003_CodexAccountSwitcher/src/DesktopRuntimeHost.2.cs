@@ -65,10 +65,19 @@ namespace CodexAccountSwitcher
                 }
                 // A non-empty list is reported on every poll, so the user keeps seeing which
                 // processes still block.
-                if (status != null) { status("首次啟用已排隊等待。請現在從 Codex 選單選「結束 ChatGPT / Quit」。\n請保持切換器開啟；程序退出後會自動開啟受管桌面，不必先手動重開 App。可按「取消」。\n" + ProcessInspector.Describe(blockers)); }
+                if (status != null) { status(Message(blockers)); }
                 ensureWithinLimit();
                 await Task.Delay(pollDelay, cancellation).ConfigureAwait(false);
             }
+        }
+
+        /// <summary>
+        /// The guidance shown while blockers remain: the quit request followed by one line for
+        /// each kind of process actually listed.
+        /// </summary>
+        internal static string Message(System.Collections.Generic.List<ProcessBlocker> blockers)
+        {
+            return "首次啟用已排隊等待。請現在從 Codex 選單選「結束 ChatGPT / Quit」。\n請保持切換器開啟；程序退出後會自動開啟受管桌面，不必先手動重開 App。可按「取消」。\n" + ProcessInspector.Describe(blockers);
         }
     }
 
@@ -84,11 +93,12 @@ namespace CodexAccountSwitcher
         }
 
         /// <summary>
-        /// On success it removes sessionId from touched and returns. Otherwise it throws a
-        /// UserError when control is disabled or the limit passes, and rethrows cancellation from
-        /// the caller's token.
+        /// Returns true once ready and false once control is revoked, either by enabled() or by a
+        /// fresh status of this session reporting control disabled; both remove sessionId from
+        /// touched. Passing the limit throws a UserError and keeps the marker, and cancellation
+        /// from the caller's token is rethrown.
         /// </summary>
-        internal static async Task WaitAsync(System.Collections.Generic.HashSet<string> touched, string sessionId, int minimumGeneration, Func<bool> enabled, Func<CancellationToken, Task<DesktopSessionState>> readFreshStatus, TimeSpan limit, TimeSpan pollDelay, CancellationToken cancellation)
+        internal static async Task<bool> WaitAsync(System.Collections.Generic.HashSet<string> touched, string sessionId, int minimumGeneration, Func<bool> enabled, Func<CancellationToken, Task<DesktopSessionState>> readFreshStatus, TimeSpan limit, TimeSpan pollDelay, CancellationToken cancellation)
         {
             Stopwatch clock = Stopwatch.StartNew();
             // The linked token also fires after limit, so a hung status read is cut off at the
@@ -99,7 +109,6 @@ namespace CodexAccountSwitcher
                 while (clock.Elapsed < limit)
                 {
                     cancellation.ThrowIfCancellationRequested();
-                    if (!enabled()) { throw new UserError("桌面自動控制已停用，已停止恢復等待並保留工作階段。"); }
                     DesktopSessionState state = null;
                     // Read errors, including a cancel caused only by the deadline, leave state
                     // null so the loop keeps polling. Only the caller's own cancellation escapes.
@@ -107,14 +116,18 @@ namespace CodexAccountSwitcher
                     catch (OperationCanceledException) { cancellation.ThrowIfCancellationRequested(); }
                     catch (Exception) { }
                     cancellation.ThrowIfCancellationRequested();
-                    // A fresh status that reports control disabled also stops the wait, even when
-                    // the local enabled flag is still true.
-                    if (!enabled() || (state != null && !state.ControlEnabled)) { throw new UserError("桌面自動控制已停用，已停止恢復等待並保留工作階段。"); }
+                    // A fresh status of this session that reports control disabled also stops the
+                    // wait, even when the local enabled flag is still true.
+                    if (!enabled() || (state != null && state.SessionId == sessionId && !state.ControlEnabled))
+                    {
+                        touched.Remove(sessionId);
+                        return false;
+                    }
                     if (clock.Elapsed >= limit || deadline.IsCancellationRequested) { break; }
                     if (Ready(state, sessionId, minimumGeneration))
                     {
                         touched.Remove(sessionId);
-                        return;
+                        return true;
                     }
                     if (clock.Elapsed >= limit || deadline.IsCancellationRequested) { break; }
                     // The delay uses the deadline token, so a limit reached during the sleep ends

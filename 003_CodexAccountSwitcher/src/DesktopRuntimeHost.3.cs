@@ -43,6 +43,10 @@ namespace CodexAccountSwitcher {
   /// </summary>
   [DllImport("kernel32.dll",SetLastError=true)] static extern bool GetNamedPipeClientProcessId(IntPtr pipe,out uint pid);
   /// <summary>
+  /// The whole budget for the normal close of every owned runtime in one shutdown.
+  /// </summary>
+  internal static readonly TimeSpan NormalRuntimeShutdownBudget=TimeSpan.FromMilliseconds(DesktopSessionTransaction.GracefulShutdownBudgetMs);
+  /// <summary>
   /// Returns a new array on each call, so a caller can change its copy without affecting later
   /// callers.
   /// </summary>
@@ -913,9 +917,9 @@ namespace CodexAccountSwitcher {
   object HandleContinuation(string method,int generation,Dictionary<string,object> request){
    if(method=="continuationRelease"){
     lock(transaction.Admission){
-     var checkpoint=ReadContinuationValue(request);string operation=DesktopSessionFiles.Text(request,"operationId");
+     var released=ReadContinuationValue(request);string operation=DesktopSessionFiles.Text(request,"operationId");
      // False means this pair was released before, so the current binding is left as it is.
-     if(!ReleaseContinuationBinding(checkpoint,operation,continuationCheckpoint,continuationOperationId,members.Select(item=>item.Bridge.ContinuationAdmission),retiredContinuations))return new{released=true,alreadyReleased=true};
+     if(!ReleaseContinuationBinding(released,operation,continuationCheckpoint,continuationOperationId,members.Select(item=>item.Bridge.ContinuationAdmission),retiredContinuations))return new{released=true,alreadyReleased=true};
      continuationCheckpoint=null;continuationOperationId=null;continuationSourceMember=null;return new{released=true,alreadyReleased=false};
     }
    }

@@ -214,7 +214,7 @@ public sealed class DesktopSessionClient {
  }
  public Task LaunchIfEnabledAsync(string appExe,CancellationToken cancellation){return LaunchIfEnabledAsync(appExe,null,cancellation);}
  public Task LaunchIfEnabledAsync(string appExe,Action<string> status,CancellationToken cancellation){return LaunchIfEnabledAsync(appExe,status,cancellation,false);}
- public async Task OpenManagedAsync(string appExe,Action<string> status,CancellationToken cancellation,Func<CancellationToken,Task<bool>> recoverClosedBackend=null){
+ public async Task OpenManagedAsync(string appExe,Action<string> status=null,CancellationToken cancellation=default(CancellationToken),Func<CancellationToken,Task<bool>> recoverClosedBackend=null){
   cancellation.ThrowIfCancellationRequested();
   if(!ControlRequested)throw new UserError("桌面控制已關閉，已停止受管啟動；登入資料未變更。");
   // An already enabled integration goes through the checks for existing sessions, with waiting for
