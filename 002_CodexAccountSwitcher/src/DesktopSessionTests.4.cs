@@ -1647,6 +1647,7 @@ namespace CodexAccountSwitcher
                 {
                     OwnerRetirementDoesNotInferExitFromUnavailableHandle(app, backend);
                 });
+                test("Desktop native WebSocket App handshake stays ready through prepare and release", () => Scenario(app, backend).DesktopHandshakeStaysReady());
             }
         }
     }

@@ -908,7 +908,7 @@ namespace CodexAccountSwitcher
             }
         }
 
-        private class Member : IDesktopSessionMember
+        private partial class Member : IDesktopSessionMember
         {
             /// <summary>
             /// Gone backs Retired and turns Status to quiesced; Orphan backs Disconnected.

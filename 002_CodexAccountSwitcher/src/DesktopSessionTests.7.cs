@@ -688,7 +688,7 @@ namespace CodexAccountSwitcher
                     // must still fail, stay out of the "quiesced" stage and never call the
                     // shutdown hook. This shows that retiring a backend with a nonzero exit grants
                     // no permission to change accounts.
-                    var shutdowns = new OwnerExitShutdown { scenario = this, closes = 0 };
+                    var shutdowns = new ShutdownCounter { Scenario = this, closes = 0 };
                     var session = new DesktopSessionTransaction {
                         Enabled = delegate { return true; },
                         AppGone = delegate { return true; },
