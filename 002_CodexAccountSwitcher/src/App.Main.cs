@@ -105,7 +105,7 @@ namespace CodexAccountSwitcher
                 else
                 {
                     monitorTimer.Stop();
-                    await automatic.StopAsync(restore: false);
+                    await automatic.StopAsync(false);
                 }
             }
             catch (Exception ex)
@@ -119,7 +119,7 @@ namespace CodexAccountSwitcher
                 // A failing save is ignored so the original exception is the one reported.
                 try { vault.Save(); } catch { }
                 if (automatic != null)
-                    await automatic.StopAsync(restore: false);
+                    await automatic.StopAsync(false);
                 ShowError(ex, "SetMonitoring");
             }
             UpdateButtons();
@@ -151,7 +151,7 @@ namespace CodexAccountSwitcher
             try
             {
                 if (!preserveMonitoring && automatic != null)
-                    await automatic.StopAsync(restore: false);
+                    await automatic.StopAsync(false);
                 if (!preserveMonitoring)
                     Element<TextBlock>("AutoStatus").Text = monitorRequested
                     ? "手動操作中，自動切換暫停。" : string.Empty;

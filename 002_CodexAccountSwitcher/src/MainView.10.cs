@@ -97,12 +97,12 @@ namespace CodexAccountSwitcher
                     List<DesktopSessionState> sessions = await runtimes.Desktop.InspectAsync(deadline.Token);
                     // The token only keeps the scan from starting; it does not interrupt Find once
                     // it runs.
-                    List<ProcessBlocker> blockers = await Task.Run(() => ProcessBlocker.Find(), deadline.Token);
+                    List<ProcessBlocker> blockers = await Task.Run(() => ProcessInspector.Inspect(), deadline.Token);
                     DesktopAutoStartDecision decision = DesktopAutoStart.Decide(runtimes.Desktop.ControlRequested, sessions, blockers, DesktopNative.Same);
                     // The connection flag comes from the sessions themselves, whatever the
                     // decision is.
                     desktopConnected = HasDesktopConnection(sessions);
-                    if (decision == DesktopAutoStartDecision.ControlDisabled || decision == DesktopAutoStartDecision.Connected)
+                    if (decision == DesktopAutoStartDecision.Disabled || decision == DesktopAutoStartDecision.Connected)
                     {
                         desktopStartupTimer.Stop();
                         // Known and Idle are checked here across all inspected sessions, not only
@@ -127,8 +127,8 @@ namespace CodexAccountSwitcher
                             if (recovered) return;
                         }
                         // Quitting is asked at most once while startupQuitRequested stays set, and
-                        // only for a previous installation or when every blocker is a launcher.
-                        if (!desktopConnected && !startupQuitRequested && blockers.Count > 0 && (previousInstallation || blockers.All(b => b.Kind == ProcessBlockerKind.Launcher)))
+                        // only for a previous installation or when every blocker is a desktop process.
+                        if (!desktopConnected && !startupQuitRequested && blockers.Count > 0 && (previousInstallation || blockers.All(b => b.Kind == "Desktop")))
                             await RunManual(() => TryQuitUnmanagedDesktop(deadline.Token, previousInstallation), true);
                     }
                     else await RunManual(() => StartDesktopControlCore(true), true);
@@ -187,9 +187,9 @@ namespace CodexAccountSwitcher
         Task<T> WithDesktopAuthorityAsync<T>(Func<DesktopProcessIdentity, T> action, CancellationToken token, bool rememberStartupOwner = false) =>
             Task.Run(() =>
             {
-                List<ProcessBlocker> blockers = ProcessBlocker.Find();
+                List<ProcessBlocker> blockers = ProcessInspector.Inspect();
                 DesktopPackageTarget target = runtimes.Desktop.ResolveStartTarget();
-                DesktopProcessIdentity self = DesktopNative.Identify(System.Diagnostics.Process.GetCurrentProcess());
+                DesktopProcessIdentity self = DesktopNative.Identity(System.Diagnostics.Process.GetCurrentProcess().Id);
                 Func<DesktopProcessIdentity, bool> authorized = actor => string.Equals(actor.ExecutablePath, target.CliExecutable, StringComparison.OrdinalIgnoreCase)
                     && blockers.Any(b => b.Pid == actor.Pid);
                 return Desktop.DesktopAuthority.Use(Installation.DesktopExe(), Desktop.DesktopAuthority.DefaultPath, TimeSpan.FromSeconds(15), delegate(Desktop.DesktopMutationLease lease)
@@ -197,17 +197,17 @@ namespace CodexAccountSwitcher
                     lease.EnsureAlive();
                     // The lease kernel must be this very process, matched by pid and identity, or
                     // the action is refused.
-                    if (self == null || lease.Kernel.Pid != self.Pid || !DesktopNative.Same(self, lease.Kernel)) throw new InvalidOperationException(N(CN.switchSaveAndLoginBelongToDifferentCodexRosterInstances));
+                    if (self == null || lease.Kernel.Pid != self.Pid || !DesktopNative.Equal(self, lease.Kernel)) throw new InvalidOperationException(CN.switchSaveAndLoginBelongToDifferentCodexRosterInstances);
                     token.ThrowIfCancellationRequested();
                     // The target is resolved again under the lease, and the action is cancelled
-                    // only when both the CLI path and the version differ from the earlier
-                    // resolution.
+                    // only when both the CLI path and the package version (its full name) differ
+                    // from the earlier resolution.
                     DesktopPackageTarget current = runtimes.Desktop.ResolveStartTarget();
-                    if (!string.Equals(target.CliExecutable, current.CliExecutable, StringComparison.OrdinalIgnoreCase) && !string.Equals(target.Version, current.Version, StringComparison.OrdinalIgnoreCase))
-                        throw new InvalidOperationException(N(CN.codexDesktopChangedDuringTransitionForceSwitchCanceled));
+                    if (!string.Equals(target.CliExecutable, current.CliExecutable, StringComparison.OrdinalIgnoreCase) && !string.Equals(target.PackageFullName, current.PackageFullName, StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidOperationException(CN.codexDesktopChangedDuringTransitionForceSwitchCanceled);
                     // The action's result is returned through the lease and the outer task.
                     return action(lease.Kernel);
-                }, Installation.DesktopExe(), authorized, id => DesktopNative.Same(id, self), "ROSTER", self.Executable, self.ProcessStart, null, null, true, rememberStartupOwner ? (owner => DesktopNative.RememberStartupOwnerLaunch(owner)) : (Action<CodexShutdownOwnership>)null);
+                }, Installation.DesktopExe(), authorized, id => DesktopNative.Equal(id, self), "ROSTER", self.ExecutablePath, self.StartedUtc, null, null, true, rememberStartupOwner ? (owner => Desktop.RememberStartupOwnerLaunch(owner)) : (Action<CodexShutdownOwnership>)null);
             }, token);
     }
 }

@@ -58,7 +58,7 @@ namespace CodexAccountSwitcher
             {
                 // Only processes whose identity matches this exact executable count, so copies of
                 // the app from other install locations are treated as not running.
-                List<DesktopProcessIdentity> running = snapshot.Where(identity => identity.Matches(executable)).ToList();
+                List<DesktopProcessIdentity> running = snapshot.Where(identity => string.Equals(identity.ExecutablePath, executable, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (running.Count > 0)
                 {
                     // Any stops at the first process that TryShowApp can show. If none can be

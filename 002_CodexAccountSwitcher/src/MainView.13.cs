@@ -31,7 +31,7 @@ public sealed partial class MainView {
       using (session = new LoginSession()) {
       // The URL callback goes through the dispatcher before it touches controls, storing the URL
       // and revealing the browser button.
-      id = await session.Login(Installation.CliExe(), storage, u => Dispatcher.BeginInvoke(new Action(() => { loginUrl = u; Element<Button>("BrowserButton").Visibility = Visibility.Visible; Status("正在等待官方登入回呼。請在瀏覽器完成要新增的帳號登入。");})), cancellation.Token);
+      id = await session.Login(Installation.CliExe(), storage, u => Window.Dispatcher.BeginInvoke(new Action(() => { loginUrl = u; Element<Button>("BrowserButton").Visibility = Visibility.Visible; Status("正在等待官方登入回呼。請在瀏覽器完成要新增的帳號登入。");})), cancellation.Token);
       // The token is checked again after login returns, so a late cancel does not still save the
       // account, which is stored with PendingLogin set and then selected.
       cancellation.Token.ThrowIfCancellationRequested(); var a = vault.Upsert(id, null); a.PendingLogin = true; vault.Save(); Refresh(); ok = true; List.SelectedItem = List.Items.Cast<AccountRow>().FirstOrDefault(r => r.Account.Id == a.Id); Status("已儲存「" + a.DisplayName + "」。選取後按「切換並開啟 Codex」。");
@@ -58,7 +58,7 @@ public sealed partial class MainView {
       // Records whether an unmanaged desktop app was asked to quit and did, so the abort path
       // knows whether to bring it back.
       restoreDesktop = desktopRequest != null && desktopRequest.Success;
-      await runtimes.WaitForManualExitAsync(u => Dispatcher.BeginInvoke(new Action(() => Status(u))), cancellation.Token, TryRecoverStartupBackend);
+      await runtimes.WaitForManualExitAsync(u => Window.Dispatcher.BeginInvoke(new Action(() => Status(u))), cancellation.Token, TryRecoverStartupBackend);
       CancellationToken token = cancellation.Token; Status("正在備份本機對話與記憶，可按取消。");
       // Reports are dropped after a cancel or once the commit starts, so they cannot overwrite
       // later status text.
@@ -87,9 +87,9 @@ public sealed partial class MainView {
     // budget timer.
     if (budgetAccounts.Any(a => a.ResetSource == "manual" && ResetInstant(a.EffectiveReset) <= DateTimeOffset.UtcNow)) await RefreshBudget("budget-status");
   }
-  async void BudgetTimerTick(object s, EventArgs e) { await RefreshBudget(budgetWakeActivity.Poll() ? "budget-wake-rest" : "budget-status"); }
+  async Task BudgetTickAsync() { await RefreshBudget(budgetWakeActivity.Poll() ? "budget-wake-rest" : "budget-status"); }
   async void BudgetResumed(object s, EventArgs e) { if (demo) return; budgetTimer.Start(); await RefreshBudget("budget-wake"); }
-  async void BudgetReturned(object s, EventArgs e) { await RefreshBudget(budgetWakeActivity.ReturnFromAway() ? "budget-wake-rest" : "budget-wake"); }
+  async Task BudgetReturned() { await RefreshBudget(budgetWakeActivity.ReturnFromAway() ? "budget-wake-rest" : "budget-wake"); }
   async Task RefreshBudget(string command = "budget-status") {
     if (demo || budgetLifetime.IsCancellationRequested) return;
     // While busy, plain status requests are dropped; budget-wake-rest always replaces the pending

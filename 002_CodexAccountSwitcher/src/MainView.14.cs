@@ -79,21 +79,21 @@ namespace CodexAccountSwitcher
             {
                 Title = Text("手動調整", "Manual reset"),
                 Width = 420, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize,
-                WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = window,
-                Background = Panel(), Foreground = new SolidColorBrush(Color.FromRgb(238, 243, 247)),
-                Style = (Style)window.FindResource(typeof(Window))
+                WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = Window,
+                Background = RosterTheme.Ink, Foreground = new SolidColorBrush(Color.FromRgb(238, 243, 247)),
+                Style = (Style)Window.FindResource(typeof(Window))
             };
-            Border b = new Border { Background = Panel(), BorderBrush = Border(), BorderThickness = new Thickness(1), Padding = new Thickness(16) };
+            Border b = new Border { Background = RosterTheme.Ink, BorderBrush = RosterTheme.Lavender, BorderThickness = new Thickness(1), Padding = new Thickness(16) };
             StackPanel panel = new StackPanel();
             panel.Children.Add(new TextBlock { Text = Text("手動調整額度", "Adjust reset"), Foreground = Brushes.White, FontSize = 15.5, FontWeight = FontWeights.Bold });
             // With Pool "codex", WindowLabel null and Window "weekly" this gives "codex（weekly）",
             // and an Agent of "a1" adds " · a1".
             string label = line.Pool + "（" + (line.WindowLabel ?? line.Window) + "）";
             if (!String.IsNullOrEmpty(line.Agent)) label += " · " + line.Agent;
-            panel.Children.Add(new TextBlock { Text = Targeting() + " " + (line.Owner ?? "?") + " — " + label, Style = (Style)window.FindResource("Muted"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 10) });
+            panel.Children.Add(new TextBlock { Text = Targeting() + " " + (line.Owner ?? "?") + " — " + label, Style = (Style)Window.FindResource("Muted"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 10) });
             StackPanel row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-            TextBox date = new TextBox { Width = 122, Height = 30, Style = (Style)window.FindResource("Field") };
-            TextBox time = new TextBox { Width = 76, Height = 30, Margin = new Thickness(8, 0, 8, 0), Style = (Style)window.FindResource("Field") };
+            TextBox date = new TextBox { Width = 122, Height = 30, Style = (Style)Window.FindResource("Field") };
+            TextBox time = new TextBox { Width = 76, Height = 30, Margin = new Thickness(8, 0, 8, 0), Style = (Style)Window.FindResource("Field") };
             DateTimeOffset init;
             // A stored reset time is read as a round-trip timestamp and shown in local time. If it
             // is missing or unparsable, both fields stay empty for the user to fill in.
@@ -104,12 +104,12 @@ namespace CodexAccountSwitcher
             }
             row.Children.Add(date); row.Children.Add(time);
             panel.Children.Add(row);
-            TextBlock feedback = new TextBlock { Text = Text("週期可沿用前次規律；指定未來時間會取消週期。", "Weekly cycles repeat at this clock time; a future time is one-shot."), Style = (Style)window.FindResource("Muted"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 8) };
+            TextBlock feedback = new TextBlock { Text = Text("週期可沿用前次規律；指定未來時間會取消週期。", "Weekly cycles repeat at this clock time; a future time is one-shot."), Style = (Style)Window.FindResource("Muted"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 8) };
             panel.Children.Add(feedback);
-            Button clear = new Button { Content = Text("清除時間", "Clear"), Style = (Style)window.FindResource("SecondaryButton"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 8),
+            Button clear = new Button { Content = Text("清除時間", "Clear"), Style = (Style)Window.FindResource("SecondaryButton"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 8),
                 Visibility = !String.IsNullOrEmpty(line.ResetAt) ? Visibility.Visible : Visibility.Collapsed };
             panel.Children.Add(clear);
-            Button confirm = new Button { Content = Text("儲存", "Save"), Style = (Style)window.FindResource("PrimaryButton"), HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 0, 0, 8) };
+            Button confirm = new Button { Content = Text("儲存", "Save"), Style = (Style)Window.FindResource("PrimaryButton"), HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 0, 0, 8) };
             panel.Children.Add(confirm);
             // Both buttons share this handler, and sender tells them apart. Clear skips time
             // parsing and sends a null reset time.
@@ -202,10 +202,10 @@ namespace CodexAccountSwitcher
             }
             clear.Click += Save;
             confirm.Click += Save;
-            panel.Children.Add(new TextBlock { Text = Text("手動調整只改顯示和卡片額度池。", "Manual reset changes only this display and card pool."), Style = (Style)window.FindResource("Muted") });
+            panel.Children.Add(new TextBlock { Text = Text("手動調整只改顯示和卡片額度池。", "Manual reset changes only this display and card pool."), Style = (Style)Window.FindResource("Muted") });
             // ShowDialog makes the dialog modal, so the Save handlers run inside its message loop
             // while this method waits.
-            b.Child = panel; dialog.Content = b; dialog.Owner = window; dialog.ShowDialog();
+            b.Child = panel; dialog.Content = b; dialog.Owner = Window; dialog.ShowDialog();
         }
 
         // Budget alert for one account; acknowledging it is stored through the bridge.
@@ -214,34 +214,34 @@ namespace CodexAccountSwitcher
             ResumeTransparent();
             Window dialog = new Window
             {
-                Title = Localize("多帳號額度提示", "Multi-account budget alert"),
+                Title = Text("多帳號額度提示", "Multi-account budget alert"),
                 Width = 390, SizeToContent = SizeToContent.Height, MaxHeight = 290,
                 ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                Owner = window, Background = Panel(), Foreground = new SolidColorBrush(Color.FromRgb(238, 243, 247)),
-                Style = (Style)window.FindResource(typeof(Window))
+                Owner = Window, Background = RosterTheme.Ink, Foreground = new SolidColorBrush(Color.FromRgb(238, 243, 247)),
+                Style = (Style)Window.FindResource(typeof(Window))
             };
             // The dialog and its account are recorded so other code can tell an alert is on screen
             // and which account it is for.
             budgetDialog = dialog;
-            budgetDialogAccount = account.Account;
+            budgetDialogAccount = account;
             // Clears the record only if it still points at this dialog, so closing an older alert
             // does not erase the record of a newer one.
             dialog.Closed += (sender, args) => { if (ReferenceEquals(budgetDialog, dialog)) { budgetDialog = null; budgetDialogAccount = null; } };
-            Border b = new Border { Background = Panel(), BorderBrush = Border(), BorderThickness = new Thickness(1), Padding = new Thickness(16) };
+            Border b = new Border { Background = RosterTheme.Ink, BorderBrush = RosterTheme.Lavender, BorderThickness = new Thickness(1), Padding = new Thickness(16) };
             StackPanel stack = new StackPanel();
             stack.Children.Add(new TextBlock { Text = Text("多帳號額度提示", "Multi-account budget alert"), Foreground = Brushes.White, FontSize = 15.5, FontWeight = FontWeights.Bold });
-            // With no CodexBudget the message depends on the reason code, with the equal-share
+            // With no effective reset the message depends on the reason code, with the equal-share
             // text as the fallback; otherwise it shows the budget's expiry in local time.
-            string budget = account.CodexBudget == null
+            string budget = account.EffectiveReset == null
                 ? (reason == "mode_outside_two_zone" ? Text("錯帳號不要切換。", "Inactive account. Do not switch.")
                     : reason == "mode_sample_fail" ? Text("重新整理此額度。", "Refresh this quota.")
                     : Text("平分額度已用完。", "Equal share exhausted."))
-                : Text("到期時間 " + LocalClock(account.CodexBudget.ExpiresAt) + "。",
-                    "Resets at " + LocalClock(account.CodexBudget.ExpiresAt) + ".");
-            stack.Children.Add(new TextBlock { Text = account.AccountLabel + " · " + budget, Style = (Style)window.FindResource("Muted"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 14) });
+                : Text("到期時間 " + LocalClock(ResetInstant(account.EffectiveReset)) + "。",
+                    "Resets at " + LocalClock(ResetInstant(account.EffectiveReset)) + ".");
+            stack.Children.Add(new TextBlock { Text = BudgetName(account) + " · " + budget, Style = (Style)Window.FindResource("Muted"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 14) });
             StackPanel buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
-            Button confirm = new Button { Content = Text("我知道了", "I understand"), Style = (Style)window.FindResource("PrimaryButton"), Margin = new Thickness(0, 0, 8, 0) };
-            TextBlock detail = new TextBlock { Foreground = new SolidColorBrush(Color.FromRgb(255, 170, 127)), Style = (Style)window.FindResource("Muted"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) };
+            Button confirm = new Button { Content = Text("我知道了", "I understand"), Style = (Style)Window.FindResource("PrimaryButton"), Margin = new Thickness(0, 0, 8, 0) };
+            TextBlock detail = new TextBlock { Foreground = new SolidColorBrush(Color.FromRgb(255, 170, 127)), Style = (Style)Window.FindResource("Muted"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) };
             async void Acknowledge(object sender, RoutedEventArgs args)
             {
                 // An alert for a past budget day, or one opened after budget work was cancelled,
@@ -293,9 +293,9 @@ namespace CodexAccountSwitcher
             // has been cancelled.
             if (demo || budgetBusy || budgetLifetime.IsCancellationRequested)
                 return;
-            // Only the first account that BudgetHasRisk reports on is allowed; when none is at
-            // risk nothing is sent.
-            BudgetAccount account = budgetAccounts.FirstOrDefault(BudgetHasRisk);
+            // Only the first paused secondary account (IsPausedSecondary) is allowed; when none
+            // is paused nothing is sent.
+            BudgetAccount account = budgetAccounts.FirstOrDefault(IsPausedSecondary);
             if (account == null) return;
             // Setting budgetBusy makes any budget refresh requested meanwhile wait in
             // budgetWakeCommand instead of overlapping.
@@ -334,7 +334,7 @@ namespace CodexAccountSwitcher
             // Nothing runs while an alert dialog is active, nothing is queued, demo mode is on, a
             // command is running, or budget work is cancelled; the parked command stays for a
             // later call.
-            if (budgetDialogActive || budgetWakeCommand == null || demo || budgetBusy
+            if (budgetDialog != null || budgetWakeCommand == null || demo || budgetBusy
                 || budgetLifetime.IsCancellationRequested)
                 return;
             // Taking the command and clearing the slot before starting it means each parked
@@ -343,7 +343,7 @@ namespace CodexAccountSwitcher
             budgetWakeCommand = null;
             // BeginInvoke queues the refresh on the window's dispatcher instead of running it
             // inside the caller, for example inside BudgetAllow's finally block.
-            window.Dispatcher.BeginInvoke((Action)(async () => await RefreshBudget(command)));
+            Window.Dispatcher.BeginInvoke((Action)(async () => await RefreshBudget(command)));
         }
 
         async void RefreshQuotaAndBudget()

@@ -24,7 +24,7 @@ namespace CodexAccountSwitcher
     {
         /// <summary>
         /// Skips the read in demo mode, or when not forced and the cached usage is not reported
-        /// Failed at the current time with a ten-second window. Otherwise it reads through a new
+        /// Unknown (stale or unreadable) at the current time with a ten-second window. Otherwise it reads through a new
         /// UsageSession on the thread pool. A failure gives a card with no usage: a UserError shows
         /// its own message and anything else shows a generic note. Cancellation is rethrown.
         /// </summary>
@@ -32,7 +32,7 @@ namespace CodexAccountSwitcher
         {
             var account = row.Account;
             var cached = row.Usage;
-            if (demo || !force && cached != null && cached.GetAvailability(DateTimeOffset.UtcNow, TimeSpan.FromSeconds(10)) != AccountUsageAvailability.Failed)
+            if (demo || !force && cached != null && cached.GetAvailability(DateTimeOffset.UtcNow, TimeSpan.FromSeconds(10)) != UsageAvailability.Unknown)
                 return QuotaCard.FromAccount(account, row.Status, cached, row.UsageNote);
             try
             {
@@ -67,7 +67,7 @@ namespace CodexAccountSwitcher
             status.Text = "正在查詢各帳號剩餘額度…";
             try
             {
-                await LoadResetSnapshot(token);
+                await PollResetsSafe(token);
                 token.ThrowIfCancellationRequested();
                 var rows = List.Items.Cast<AccountRow>().ToList();
                 var active = current; Account observedActive = active;
@@ -117,7 +117,7 @@ namespace CodexAccountSwitcher
         private async void OnLoadRouting(object sender, RoutedEventArgs e)
         { if (!routingBusy) await LoadRouting(true); }
 
-        private async void OnAddClaudeProxy(object sender, RoutedEventArgs e)
+        private async Task AddClaudeAsync()
         {
             if (demo || routingBusy) return;
             // Disabled during the call and re-enabled in finally, even when the add fails.

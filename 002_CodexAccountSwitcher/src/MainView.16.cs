@@ -23,7 +23,7 @@ namespace CodexAccountSwitcher
     public sealed partial class MainView
     {
         // Claude uses an interactive device-login terminal, so it must not block the UI thread.
-        private async void LoginClaudeClicked(object sender, RoutedEventArgs e)
+        private async Task LoginClaudeAsync()
         {
             // Returns before the button changes whenever a load or save is running, so sign-in
             // never overlaps them; demo mode never signs in.

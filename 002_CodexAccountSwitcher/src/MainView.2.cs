@@ -1,10 +1,11 @@
 /*
  * Builds the main window from an embedded XAML resource, sets its artwork, prepares the quota,
  * budget and routing pages, and attaches every named button and checkbox to handlers in the rest
- * of the partial class. Most handlers either change the vault's account data and pass a status
- * message to Action, or run a command through Run and then call Load to reload. Three dispatcher
- * timers poll on 1, 60 and 3 second intervals, and closing the window stops them. In demo mode,
- * sample data is loaded at once instead of running Startup when the window loads.
+ * of the partial class. Most handlers hand the click to an account body there (save, rename,
+ * remove, reorder, add, switch, restore), or run a command through Run and then call Load to
+ * reload. Three dispatcher timers poll on 1, 60 and 3 second intervals, and closing the window
+ * stops them. In demo mode, sample data is loaded at once instead of running Init when the window
+ * loads.
  */
 using System;
 using System.IO;
@@ -19,6 +20,7 @@ namespace CodexAccountSwitcher {
     public sealed partial class MainView {
         public MainView(bool demoMode, bool afterUpdate = false) {
             demo = demoMode;
+            this.afterUpdate = afterUpdate;
             home = Installation.CodexHome;
             storage = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CodexAccountSwitcher");
             // The window must be loaded before any Element or Click lookup below, because those
@@ -34,7 +36,7 @@ namespace CodexAccountSwitcher {
             InitializeBudgetAlerts();
             InitializeRoutingPage();
             Element<TextBlock>("RosterVersion").Text = "v" + RosterUpdate.Current;
-            Click("CheckUpdateButton", CheckUpdate);
+            Click("CheckUpdateButton", (s,r) => CheckUpdate());
             Click("CaptionMinimizeButton", (s,r) => SystemCommands.MinimizeWindow(Window));
             Click("CaptionMaximizeButton", (s,r) => { if (Window.WindowState == WindowState.Maximized) SystemCommands.RestoreWindow(Window); else SystemCommands.MaximizeWindow(Window); });
             Click("CaptionCloseButton", (s,r) => SystemCommands.CloseWindow(Window));
@@ -43,24 +45,23 @@ namespace CodexAccountSwitcher {
             // a work area of 500, the result is 600.
             Window.Height = Math.Min(Window.Height, Math.Max(Window.MinHeight, SystemParameters.WorkArea.Height - 24));
             List.SelectionChanged += (s,r) => UpdateButtons();
-            Click("UsageButton", async (s,r) => { try { UpdateQuotaDisplay(await LoadQuotaCardsAsync()); } catch (Exception ex) { Element<TextBlock>("UsageText").Text = "刷新失敗：" + ex.Message; } });
-            Click("SaveButton", async (s,r) => await Action("已保存"));
-            // The new name goes to the vault account whose Key matches the selected row, and First
-            // throws if no account matches.
-            Click("RenameButton", async (s,r) => { if (vault != null && List.SelectedItem is AccountRow row) { vault.Data.Accounts.First(a => a.Key == row.Key).Name = Element<TextBox>("NameText").Text.Trim(); await Action("已重命名"); } });
-            // The account is removed by SelectedIndex, so this assumes the list rows are in the
-            // same order as vault.Data.Accounts.
-            Click("RemoveButton", async (s,r) => { if (vault != null && List.SelectedItem is AccountRow row && Confirm("刪除這個帳號？本機檔案會移到回收目錄。")) { vault.Data.Accounts.RemoveAt(List.SelectedIndex); await Action("已刪除"); } });
-            Click("MoveUpButton", async (s,r) => await Move(-1)); Click("MoveDownButton", async (s,r) => await Move(1));
+            Click("UsageButton", async (s,r) => { try { await RefreshUsage(); UpdateQuotaDisplay(await LoadQuotaCardsAsync()); } catch (Exception ex) { Element<TextBlock>("UsageText").Text = "刷新失敗：" + ex.Message; } });
+            Click("SaveButton", async (s,r) => await RunManual(Save));
+            Click("RenameButton", (s,r) => Guard(Rename));
+            // The selected account is removed by its id only after an explicit Yes.
+            Click("RemoveButton", (s,r) => { if (vault != null && List.SelectedItem is AccountRow row && Confirm("刪除這個帳號？本機檔案會移到回收目錄。")) Guard(Remove); });
+            Click("MoveUpButton", (s,r) => Guard(() => MoveSelected(-1))); Click("MoveDownButton", (s,r) => Guard(() => MoveSelected(1)));
             Click("SelectPriorityButton", (s,r) => Guard(SelectPriority));
-            Click("AddButton", async (s,r) => await Action("已重新捕獲"));
-            Click("SwitchButton", async (s,r) => await Menu("正在切換並重啟 Desktop…"));
-            Click("RestoreButton", async (s,r) => await Menu("正在復原…"));
-            Click("OpenAppButton", async (s,r) => await Menu("正在重啟 Desktop…"));
-            // If the current account is found, its key is escaped by Ps and passed in single
+            Click("AddButton", AddAccountClick);
+            Click("SwitchButton", (s,r) => ManualSwitch(Selected.Auth));
+            Click("RestoreButton", (s,r) => RestoreFailure());
+            Click("OpenAppButton", OpenCodexAppClick);
+            // Cancels the running operation, or turns monitoring off when nothing is pending.
+            Click("CancelButton", StopMonitoringClick);
+            // If the current account is saved, its id is escaped by Ps and passed in single
             // quotes to set-current. Otherwise stop-desktop runs. The view reloads only when Run
             // returns non-null.
-            Click("CancelButton", async (s,r) => { var g = vault == null ? null : vault.Data.Accounts.FirstOrDefault(a => a.Key == vault.Data.CurrentKey); if (await Run(home, g == null ? "stop-desktop" : "set-current '" + Ps(g.Key) + "'", true) != null) await Load("已取消進行中的切換"); });
+            Click("CancelButton", async (s,r) => { var g = vault == null || current == null ? null : vault.Data.Accounts.FirstOrDefault(a => a.Id == current.Id); if (await Run(home, g == null ? "stop-desktop" : "set-current '" + Ps(g.Id) + "'", true) != null) await Load("已取消進行中的切換"); });
             Click("BrowserButton", (s,r) => Guard(OpenBrowser));
             // The repair script runs with the repairs temp folder as its first argument, and Load
             // runs whatever Run returns.
@@ -69,14 +70,14 @@ namespace CodexAccountSwitcher {
             Click("DesktopControlButton", (s,r) => Guard(ShowDesktopControl));
             // A null IsChecked counts as false, and the setting is saved as soon as the box is
             // clicked.
-            Click("IntegrationButton", (s,r) => Guard(ShowIntegration)); Element<CheckBox>("MonitorCheck").Checked += async (s,r) => await MonitorToggled(); Element<CheckBox>("MonitorCheck").Unchecked += async (s,r) => await MonitorToggled(); Element<CheckBox>("InterruptCheck").Click += (s,r) => Guard(() => { if (vault != null) { vault.Data.AllowInterrupt = Element<CheckBox>("InterruptCheck").IsChecked == true; vault.Save(); } });
+            Click("IntegrationButton", (s,r) => Guard(ShowIntegration)); Element<CheckBox>("MonitorCheck").Checked += MonitorChecked; Element<CheckBox>("MonitorCheck").Unchecked += MonitorUnchecked; Element<CheckBox>("InterruptCheck").Click += (s,r) => Guard(() => { if (vault != null) { vault.Data.AllowInterrupt = Element<CheckBox>("InterruptCheck").IsChecked == true; vault.Save(); } });
             Click("ContinueDesktopButton", async (s,r) => await FinishDesktopHandoff());
             // Closing is cancelled before the await, because setting Cancel after an await would
             // no longer block the close. The window stays open only while a handoff exists and
-            // monitoring is off.
-            Window.Closing += async (s, args) => { if (vault != null && !vault.Data.Monitor.Enabled && RosterHandoff.Exists(vault.Data.Monitor)) { args.Cancel = true; await StopDesktopHandoff(); } };
+            // monitoring is off; any other close goes through WindowClosing.
+            Window.Closing += async (s, args) => { if (vault != null && !vault.Data.AutoMonitorEnabled && RosterHandoff.Exists(continuation)) { args.Cancel = true; await StopDesktopHandoff(); } else WindowClosing(s, args); };
             freshnessTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-            freshnessTimer.Tick += (s,r) => Guard(UpdateRefreshLabel);
+            freshnessTimer.Tick += (s,r) => Guard(() => RowRefreshTimerTick(s, r));
             monitorTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
             monitorTimer.Tick += async (s,r) => await MonitorTick();
             desktopStartupTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
@@ -85,9 +86,8 @@ namespace CodexAccountSwitcher {
             // elsewhere.
             Window.Loaded += (s,r) => { freshnessTimer.Start(); };
             Window.Closed += (s,r) => { freshnessTimer.Stop(); monitorTimer.Stop(); desktopStartupTimer.Stop(); desktopStartupLifetime.Cancel(); };
-            // Startup is attached to Loaded only outside demo mode, so demo data never triggers
-            // it.
-            if (demo) LoadDemo(); else Window.Loaded += Startup;
+            // Init is attached to Loaded only outside demo mode, so demo data never triggers it.
+            if (demo) LoadDemo(); else Window.Loaded += Init;
         }
         /// <summary>
         /// Decodes an embedded image with OnLoad caching, so the frames remain usable after the

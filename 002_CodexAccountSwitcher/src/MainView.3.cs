@@ -93,11 +93,12 @@ namespace CodexAccountSwitcher
                         System.Threading.CancellationToken token)
                     {
                         // Waits for the runtimes to get ready for an auth change, bounded by 30
-                        // seconds. It then rechecks cancellation and returns a no-op delegate, so
-                        // there is nothing extra for the controller to run on this path.
+                        // seconds. It then rechecks cancellation and prepares the switch to the
+                        // target; the controller runs the returned commit, which writes the login.
                         await runtimes.PrepareAuthMutationAsync(TimeSpan.FromSeconds(30), token);
                         token.ThrowIfCancellationRequested();
-                        return delegate { };
+                        return await new SwitchService(vault, home, runtimes.CredentialProcessesRunning)
+                            .PrepareAsync(target.Auth, false, expectedId, token, null);
                     },
                     Launch = async delegate
                     {
@@ -188,41 +189,42 @@ namespace CodexAccountSwitcher
                 if (!demo)
                 {
                     vault.Data.AutoContinueDesktop = desired;
-                    vault.Save(); LoadVault();
+                    vault.Save(); vault = new Vault(storage);
                 }
                 else demoContinueRequested = desired;
                 UpdateContinuationButton();
-                SetStatus(desired ? "已開啟：切換後於原對話模式驗證自動續跑" : "已關閉自動續跑");
+                Status(desired ? "已開啟：切換後於原對話模式驗證自動續跑" : "已關閉自動續跑");
                 await RefreshDesktopControlState();
             }, true);
         }
 
         /// <summary>
-        /// Probes at most once. Any non-null result, including Unavailable, blocks later probes.
+        /// Probes at most once. Any non-null result, including Unverified, blocks later probes.
         /// When the official app is absent, the field stays null and the probe is retried on the
         /// next call.
         /// </summary>
         async Task RefreshContinuationCompatibility()
         {
-            if (continuationSupport != null || !DesktopNative.OfficialExists()) return;
+            string app = Installation.DesktopExe();
+            if (continuationSupport != null || string.IsNullOrEmpty(app)) return;
             try
             {
                 // The compatibility probe runs on the thread pool to keep the UI thread free. Any
-                // exception it throws is recorded as Unavailable.
+                // exception it throws is recorded as Unverified.
                 var result = await Task.Run(delegate {
-                    return OfficialAppServerClient.ProbeCompatibility(Installation.Codex().FullName); });
-                continuationSupport = result.ResumeTurn;
+                    return DesktopContinuationCompatibility.CheckTarget(DesktopPackageTarget.Resolve(app)); });
+                continuationSupport = result;
             }
             catch
             {
-                continuationSupport = DesktopContinuationSupport.Unavailable;
+                continuationSupport = DesktopContinuationSupport.Unverified;
             }
             UpdateContinuationButton();
         }
 
         /// <summary>
         /// The mode text is chosen in a fixed priority order: switched off, LocalWorkOnly,
-        /// Unavailable, not yet probed, monitoring off, desktop not connected, and finally ready.
+        /// Unverified, not yet probed, monitoring off, desktop not connected, and finally ready.
         /// The first matching case wins.
         /// </summary>
         void UpdateContinuationButton()
@@ -238,7 +240,7 @@ namespace CodexAccountSwitcher
             text.Text = !requested ? "自動續跑：已關閉"
                 : continuationSupport == DesktopContinuationSupport.LocalWorkOnly
                     ? "自動續跑：設定已開啟 · 此版 Codex 暫不支援桌面續跑"
-                    : continuationSupport == DesktopContinuationSupport.Unavailable
+                    : continuationSupport == DesktopContinuationSupport.Unverified
                     ? "自動續跑：設定已開啟 · Codex 版本未通過驗證，暫不執行"
                     : continuationSupport == null ? "自動續跑：設定已開啟 · 版本尚未確認"
                     : !monitorRequested ? "自動續跑：已開啟 · 等待開啟自動監看"
@@ -271,9 +273,10 @@ namespace CodexAccountSwitcher
 
         DesktopContinuationWorkflow CreateContinuationWorkflow()
         {
-            // Shared by the delegates of this single workflow instance. Capture overwrites it with
-            // the latest checkpoint from the managed desktop.
-            AppServerTurnStart capturedCheckpoint = null;
+            // Shared by the delegates of this single workflow instance. Capture overwrites its
+            // checkpoint with the latest one from the managed desktop, and Start looks up a turn
+            // that was sent with it.
+            var turn = new ContinuationTurn { owner = this };
             return new DesktopContinuationWorkflow(
                 new ContinuationTicketStore(storage, home),
                 new DesktopContinuationOperations
@@ -286,17 +289,8 @@ namespace CodexAccountSwitcher
                         // id.
                         return raw == null ? null : Account.Parse(raw).Id;
                     },
-                    Capture = async delegate (System.Threading.CancellationToken token)
-                    {
-                        // Checkpoint capture is blocking, so it runs on the thread pool with the
-                        // token, which can stop it before it starts.
-                        capturedCheckpoint = await Task.Run(delegate {
-                            return OfficialAppServerClient.CaptureCheckpointFromManagedDesktop(
-                                DesktopNative.OfficialApp().FullName, token); }, token);
-                        return new DesktopContinuationCheckpoint(
-                            capturedCheckpoint.SourceId, capturedCheckpoint.ThreadId, capturedCheckpoint.CapturedAtUtc);
-                    },
-                    BeforeInterrupt = WaitForContinuationPrerequisites,
+                    Capture = turn.CaptureAsync,
+                    BeforeInterrupt = WaitForContinuationInterruptAsync,
                     BindRestore = delegate (DesktopContinuationCheckpoint checkpoint, string operation,
                         System.Threading.CancellationToken token)
                     {
@@ -311,9 +305,9 @@ namespace CodexAccountSwitcher
                     {
                         // Enablement is checked again at interrupt time, because settings can
                         // change after the checkpoint was captured. When disabled, the interrupt
-                        // step ends without preparing the desktop.
+                        // step ends without asking the desktop to stop the turn.
                         if (!DesktopContinuationEnabled) return;
-                        await runtimes.Desktop.PrepareForDesktopContinuationAsync(token);
+                        await InterruptContinuationAsync(checkpoint, token);
                     },
                     WaitStopped = delegate (DesktopContinuationCheckpoint checkpoint,
                         System.Threading.CancellationToken token)
@@ -321,40 +315,10 @@ namespace CodexAccountSwitcher
                     PrepareAfterRestore = delegate (DesktopContinuationCheckpoint checkpoint, Account target,
                         System.Threading.CancellationToken token)
                     { return runtimes.Desktop.PrepareContinuationAsync(checkpoint, target.Id, target.Email, token); },
-                    Open = async delegate (DesktopContinuationCheckpoint checkpoint,
-                        System.Threading.CancellationToken token)
-                    {
-                        // Reserves the continuation launch first. If opening the thread fails or
-                        // is cancelled, the catch releases that reservation before rethrowing, so
-                        // a failed open does not leave the launch held.
-                        var desktop = await runtimes.Desktop.BeginContinuationLaunchAsync(
-                            checkpoint, token);
-                        try
-                        {
-                            await Task.Run(delegate
-                            {
-                                OfficialAppServerClient.OpenThreadInDesktop(
-                                    DesktopNative.OfficialApp().FullName, checkpoint.ThreadId, token);
-                            }, token);
-                            token.ThrowIfCancellationRequested();
-                            if (!desktop.ControlRequested) return;
-                        }
-                        catch
-                        {
-                            runtimes.Desktop.ReleaseContinuationLaunch(checkpoint.Id);
-                            throw;
-                        }
-                    },
-                    Start = delegate(DesktopContinuationCheckpoint checkpoint, string operation,
-                        System.Threading.CancellationToken token)
-                    {
-                        // Each milestone the client reports during the continued turn is passed to
-                        // the desktop runtime for recording against this checkpoint and operation.
-                        return OfficialAppServerClient.ContinueStaleThreadAsync(checkpoint.ThreadId,
-                            delegate(string milestone) {
-                                runtimes.Desktop.TryRecordCommittedContinuationMilestone(
-                                    checkpoint, operation, milestone); });
-                    },
+                    // Open has the desktop load the original conversation; Start opens it again
+                    // on its own connection and sends the single continue turn.
+                    Open = OpenContinuationAsync,
+                    Start = turn.StartTurnAsync,
                     Release = delegate(DesktopContinuationCheckpoint checkpoint, string operation,
                         System.Threading.CancellationToken token)
                     {
@@ -441,7 +405,7 @@ namespace CodexAccountSwitcher
             // Demo is checked first, so the throwing DesktopControlRequested getter is reached
             // only outside demo mode. Any running desktop process makes this a no-op.
             if (demo || busy || closing || !DesktopControlRequested
-                || DesktopNative.Running().Count > 0)
+                || ProcessInspector.Inspect().Any(p => p.Kind == "Desktop"))
                  return;
             await RunAutomaticResumeAsync();
         }
@@ -479,7 +443,7 @@ namespace CodexAccountSwitcher
                 {
                     unmanaged = LocalClientActivation.AllowForegroundActivation()
                         ? DesktopNative.ConnectRunning()
-                        : DesktopNative.ConnectRunning(runtimes.Desktop.ManagedPackages.PackageFullName);
+                        : DesktopNative.ConnectRunning(runtimes.Desktop.ResolveStartTarget().PackageFullName);
                 
                     if (unmanaged == null)
                     {
@@ -514,7 +478,7 @@ namespace CodexAccountSwitcher
                         TimeSpan.FromSeconds(12), token);
                     if (confirmed == null)
                     {
-                        DesktopNative.PrepareForceShutdown(desktop, TimeSpan.FromSeconds(12), token);
+                        desktop.PrepareForceShutdown(TimeSpan.FromSeconds(12), token);
                         await ProcessInspector.StopAsync(desktop.Process, token)
                             .ConfigureAwait(false);
                     }
@@ -545,9 +509,10 @@ namespace CodexAccountSwitcher
             SetBusy(true);
             try
             {
-                await runtimes.Desktop.OpenAsync();
+                await runtimes.Desktop.OpenManagedAsync(Installation.DesktopExe(),
+                    message => Ui(() => Status(message)), CancellationToken.None, TryRecoverStartupBackend);
             }
-            catch (Exception error) { ShowError(error.Message);
+            catch (Exception error) { ShowError(error);
             }
             finally
             {
@@ -643,8 +608,8 @@ namespace CodexAccountSwitcher
                 {
                     if (demo || runtimes == null) throw new UserError("正式環境設定尚未讀取完成。");
                     bool value = blockLocalWork.IsChecked == true;
-                    await runtimes.Desktop.UpdateLocalWorkBlockRequestAsync(value);
-                    bool active = DesktopNative.Running().Count > 0;
+                    runtimes.Desktop.SetBlockLocalWork(value);
+                    bool active = ProcessInspector.Inspect().Any(p => p.Kind == "Desktop");
                     localWorkStatus.Text = savedBlockLocalWork && !value && active
                         ? "已開啟；官方程式仍在執行時，Local Work 可能仍顯示無法使用。Quit 後重新開啟即會恢復。"
                         : value ? "已開啟；下次啟動受管桌面時生效。Local Work 可能會自動停用且無法手動開啟。"
@@ -652,7 +617,7 @@ namespace CodexAccountSwitcher
                         : "已關閉；下次啟動受管桌面時生效。建議先正常 Quit，再重新開啟。";
                 }
                 catch (Exception error)
-                { blockLocalWork.IsChecked = savedBlockLocalWork; ShowError(error.Message); }
+                { blockLocalWork.IsChecked = savedBlockLocalWork; ShowError(error); }
             };
             panel.Children.Add(blockLocalWork);
             panel.Children.Add(localWorkStatus);

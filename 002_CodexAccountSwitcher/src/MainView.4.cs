@@ -61,8 +61,12 @@ namespace CodexAccountSwitcher
             // backend running and return early; AlreadyGone and every other result reach the final
             // status message.
             RuntimeTerminationResult result=await VSCodeIntegration.TerminateRetiringHostAsync(storage, runtimes!=null?runtimes.leaseOwner:0, RecoveryKey.Load(key), RecoveryKey.SaveSecret);if(result==RuntimeTerminationResult.Cancelled){Status("正在等待 VS Code 關閉後續接後端；為避免中斷，暫未結束。");return;}if(result==RuntimeTerminationResult.Busy){Status("VS Code 後端仍忙碌或狀態不明，為避免中斷已保留續接。");return;}Status(result==RuntimeTerminationResult.AlreadyGone?"沒有找到已暫停的 VS Code 後端。":"已結束 VS Code 續接後端；下次啟動 VS Code 會重新建立。");}
-        void Status(string text) {
+        /// <summary>
+        /// Returns the text it shows, so a caller can reuse it, e.g. in a message box.
+        /// </summary>
+        string Status(string text) {
             Element<TextBlock>("StatusText").Text = text;
+            return text;
         }
         /// <summary>
         /// Runs a synchronous action and turns any exception into a status message. Because
@@ -295,14 +299,15 @@ namespace CodexAccountSwitcher
         void OpenBrowser() { if (loginUrl != null) Process.Start(new ProcessStartInfo(loginUrl) { UseShellExecute = true }); }
         /// <summary>
         /// An account counts as paused only for a secondary entry on the active budget day that is
-        /// paused and not overridden. Null entries are skipped.
+        /// paused and not overridden. Null entries are skipped, and before the first budget read
+        /// no account is paused.
         /// </summary>
-        bool IsBudgetSecondaryPaused(string accountId){return budgetAccounts.Any(a=>a!=null&&a.Account==accountId&&a.Role=="secondary"&&a.Day==budgetActiveDay&&a.Paused&&!a.Override);}
+        bool IsBudgetSecondaryPaused(string accountId){return budgetAccounts!=null&&budgetAccounts.Any(a=>a!=null&&a.Account==accountId&&a.Role=="secondary"&&a.Day==budgetActiveDay&&a.Paused&&!a.Override);}
         /// <summary>
         /// An account is preferred only when some secondary is currently paused and this account
         /// holds a primary entry for the active day.
         /// </summary>
-        bool BudgetPrimaryPreferred(string accountId){return budgetAccounts.Any(a=>a.Role=="secondary"&&IsBudgetSecondaryPaused(a.Account))&&budgetAccounts.Any(a=>a.Account==accountId&&a.Role=="primary"&&a.Day==budgetActiveDay);}
+        bool BudgetPrimaryPreferred(string accountId){return budgetAccounts!=null&&budgetAccounts.Any(a=>a.Role=="secondary"&&IsBudgetSecondaryPaused(a.Account))&&budgetAccounts.Any(a=>a.Account==accountId&&a.Role=="primary"&&a.Day==budgetActiveDay);}
         
         /// <summary>
         /// Fills the UI with two sample accounts. The current one has 80% five-hour quota resetting
@@ -369,8 +374,8 @@ namespace CodexAccountSwitcher
             // other non-applied results. The result is applied to the UI in every case.
             Click("BudgetAllow",async delegate{budgetAccounts[1].Override=true;
                 BudgetResult r=BudgetCoordinator.Apply(home,budgetAccounts,DateTime.Now,BudgetCoordinator.TryOpen);
-                if(r.Status==BudgetStatus.Conflict||r.Status==BudgetStatus.Unsafe)Dialog(Window,r.Status==BudgetStatus.Conflict?"帳號狀態已變更":"目前無法安全切換","請按「檢查現況」後再設定規則。","等待自動恢復",null,true);
-                else if(r.Status!=BudgetStatus.Applied)Dialog(Window,"自動切換暫時無法完成","正在保留原本的「用到為止」計劃；請關閉 Codex 桌面與 VS Code，確認沒有安全操作且 Codex 已開啟後再試一次。","已了解",null,true);
+                if(r.Status==BudgetStatus.Conflict||r.Status==BudgetStatus.Unsafe)ShowMessageDialog(Window,r.Status==BudgetStatus.Conflict?"帳號狀態已變更":"目前無法安全切換","請按「檢查現況」後再設定規則。","等待自動恢復",null,true);
+                else if(r.Status!=BudgetStatus.Applied)ShowMessageDialog(Window,"自動切換暫時無法完成","正在保留原本的「用到為止」計劃；請關閉 Codex 桌面與 VS Code，確認沒有安全操作且 Codex 已開啟後再試一次。","已了解",null,true);
                 ApplyBudgetResult(r,null,null);
                 // A failed fence check is reported but does not stop the expiry timer from being
                 // stopped or the budget tick from running.
@@ -392,14 +397,15 @@ namespace CodexAccountSwitcher
 
         /// <summary>
         /// SystemEvents may be raised off the UI thread, so all work is posted to the dispatcher.
-        /// Lock marks the user away. Unlock marks away, resumes, then ticks. Other reasons are
-        /// ignored. Synchronization is skipped if the window closed during the tick.
+        /// Lock marks the user away. Unlock marks away, resumes, then ticks as a return from away
+        /// (BudgetReturned), which also clears the away mark the timer's Poll waits on. Other
+        /// reasons are ignored. Synchronization is skipped if the window closed during the tick.
         /// </summary>
         void OnBudgetSessionSwitch(object sender,Microsoft.Win32.SessionSwitchEventArgs args){
             if(demo||budgetLifetime.IsCancellationRequested)return;
             if(args.Reason==Microsoft.Win32.SessionSwitchReason.SessionLock){Window.Dispatcher.BeginInvoke(new Action(delegate{budgetWakeActivity.MarkAway();}));return;}
             if(args.Reason!=Microsoft.Win32.SessionSwitchReason.SessionUnlock)return;
-            Window.Dispatcher.BeginInvoke(new Action(async delegate{budgetWakeActivity.MarkAway();budgetWakeActivity.Resume();await BudgetTickAsync();if(!budgetLifetime.IsCancellationRequested)SynchronizeBudgetRuntime();}));
+            Window.Dispatcher.BeginInvoke(new Action(async delegate{budgetWakeActivity.MarkAway();budgetWakeActivity.Resume();await BudgetReturned();if(!budgetLifetime.IsCancellationRequested)SynchronizeBudgetRuntime();}));
         }
         /// <summary>
         /// Suspend and resume only update the wake-activity state and run no budget tick, unlike

@@ -289,7 +289,7 @@ namespace CodexAccountSwitcher
                 ApplyReset(line);
                 Button reset = new Button { Content = line.ResetText, Foreground = RosterTheme.Primary, Padding = new Thickness(10, 6, 10, 6),
                     Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-                reset.Click += (sender, e) => OpenResetEditor(line, true);
+                reset.Click += (sender, e) => ManualResetDialog(line, true, resetSnapshot);
                 StackPanel text = new StackPanel();
                 text.Children.Add(new TextBlock { Text = line.Title, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
                 // Summary text. The prefix says whether the percentage is fresh from the API or
@@ -482,12 +482,15 @@ namespace CodexAccountSwitcher
             // Clears budgetDialog only while it still points at this dialog, so closing an older
             // dialog cannot forget a newer one.
             dialog.Closed += (sender, e) => { if (budgetDialog == dialog) budgetDialog = null; };
-            // Acknowledging closes the dialog, then sends "budget-ack <account> <day>". Its reply
-            // updates budgetAccounts, so the same warning is not shown again.
+            // Acknowledging closes the dialog, then sends "budget-ack" with the account and day to
+            // the bridge and rereads the status. That reply updates budgetAccounts, so the same
+            // warning is not shown again.
             confirm.Click += async (sender, e) =>
             {
                 dialog.Close();
-                await RefreshBudget("budget-ack " + account.Account + " " + account.Day);
+                try { await BridgeQuotaReader.RoutingAsync("budget-ack", Json.Encode(new { account.Account, account.Day }), budgetLifetime.Token); }
+                catch (OperationCanceledException) { return; }
+                await RefreshBudget();
             };
             dialog.Show();
         }
@@ -520,7 +523,7 @@ namespace CodexAccountSwitcher
             {
                 Button button = e.OriginalSource as Button;
                 QuotaLine line = button == null ? null : button.DataContext as QuotaLine;
-                if (line != null && line.Editable) OpenResetEditor(line, false);
+                if (line != null && line.Editable) ManualResetDialog(line, false, resetSnapshot);
             }));
             Click("AccountsNav", (sender, e) => SetQuotaPage(false));
             Click("QuotaNav", (sender, e) => ShowQuotaPage());
@@ -599,7 +602,7 @@ namespace CodexAccountSwitcher
             if (quotaRequest != null) { if (!force) return; quotaRequest.Cancel(); }
             CancellationTokenSource token = new CancellationTokenSource();
             quotaRequest = token; Element<ProgressBar>("QuotaProgress").Visibility = Visibility.Visible;
-            if (resetSnapshot == null) _ = LoadResetSnapshot(token.Token);
+            if (resetSnapshot == null) _ = PollResetsSafe(token.Token);
             AccountRow[] rows = List.Items.Cast<AccountRow>().ToArray();
             DateTimeOffset now = DateTimeOffset.Now;
             QuotaCard[] cards;
@@ -607,7 +610,7 @@ namespace CodexAccountSwitcher
             // example bridge card is appended.
             if (demo) cards = rows.Select(row => new QuotaCard {
                 Name = row.Account.Provider == "auto" ? row.Account.DisplayName : row.Account.Provider,
-                Email = row.Account.EmailHint, IsCurrent = row.Account.Id == Current(),
+                Email = row.Account.EmailHint, IsCurrent = row.Account.Id == this.current?.Id,
                 Lines = row.Account.Type == AuthMode.Chatgpt ? new[] { ExampleLine("Codex · 5 小時", "codex", "five_hour", 91, 4),
                     ExampleLine("Codex · 每週", "codex", "weekly", 72, 73) } : new QuotaLine[0]
                           }).Concat(ExampleBridgeCards()).ToArray();
@@ -645,7 +648,7 @@ namespace CodexAccountSwitcher
             Task<QuotaCard> current = null;
             // Without a cached body, the account currently in auth.json is read as an extra card
             // in parallel. A parse failure just skips that card.
-            if (xbody.Length == 0 && rows.Any(row => !row.Account.PendingLogin && row.Account.Id == Current()))
+            if (xbody.Length == 0 && rows.Any(row => !row.Account.PendingLogin && row.Account.Id == this.current?.Id))
                 try { Account expected = Account.Parse(Files.ReadAuth(Path.Combine(home, "auth.json")));
                     current = Task.Run(async () => await ReadRosterCard(new AccountRow { Account = expected }, force, token.Token), token.Token); }
                 catch { }

@@ -49,6 +49,13 @@ public sealed partial class MainView {
             public string Window { get; set; }
             public string ResetAt { get; set; }
             /// <summary>
+            /// The roster script's "list" output also names the reset's quota scope and when it
+            /// was last changed; ManagedUntil is filled from the bridge's slot state on load.
+            /// </summary>
+            public string Scope { get; set; }
+            public string UpdatedAt { get; set; }
+            public DateTimeOffset? ManagedUntil { get; set; }
+            /// <summary>
             /// All three keys must be equal as strings; a null key matches only a null key.
             /// </summary>
             internal bool Matches(QuotaLine line) {
@@ -63,6 +70,12 @@ public sealed partial class MainView {
             public string Secondary { get; set; }
             public ManualReset[] Resets { get; set; }
             public BudgetAccount AccountState { get; set; }
+            /// <summary>
+            /// From the roster script: the fingerprint of the roster the snapshot was made for,
+            /// and the login that was active in auth.json at that time.
+            /// </summary>
+            public string Fingerprint { get; set; }
+            public ActiveLogin Active { get; set; }
             /// <summary>
             /// Primary is checked first, so an owner equal to both slots reports "primary"; an
             /// owner matching neither slot is "unassigned".
@@ -284,7 +297,7 @@ public sealed partial class MainView {
         /// </summary>
         private void PriorityClick(object sender, RoutedEventArgs args) { Guard(new Action(SelectPriority)); }
         private async void AddClick(object sender, RoutedEventArgs args) {
-            await Guard(new Func<Task>(AddManually));
+            await Guard(new Func<Task>(AddFlow));
         }
         private async void RenameClick(object sender, RoutedEventArgs args) {
             // The synchronous operation is wrapped in an already completed task so it goes through

@@ -72,9 +72,9 @@ namespace CodexAccountSwitcher {
         await RunManual(async () => {
           status.Text = "正在下載、驗證及安裝…";
           try {
-            // An Apply failure is shown here and leaves RestartForUpdate false, so the window
-            // stays open.
-            await Task.Run(() => update.Apply(storage));
+            // A download or install failure is shown here and leaves RestartForUpdate false, so
+            // the window stays open.
+            await Task.Run(() => update.Download());
             RestartForUpdate = true;
           } catch (Exception error) { status.Text = UpdateError(error); }
         }, true);
@@ -84,24 +84,24 @@ namespace CodexAccountSwitcher {
     }
 
     async void ManualSync() => await RunManual(() => runtimes.Sync(false), false);
-    async void ManualSwitch(string raw) => await RunManual(() => Switch(raw, false), false);
-    async void ForcedSwitch(string raw) => await RunManual(() => Switch(raw, true), false);
+    async void ManualSwitch(string raw) => await RunManual(() => SwitchFlow(raw, false), false);
+    async void ForcedSwitch(string raw) => await RunManual(() => SwitchFlow(raw, true), false);
 
     async Task Save() {
       SaveCurrent();
       await RefreshUsage();
     }
 
+    // Switches back to the login that was active before the last switch.
     async void RestoreFailure() =>
-      await RunManual(async () => await backup.RollbackAsync(), false);
+      await RunManual(() => SwitchFlow(vault.Data.PreviousAuth, true), false);
 
     async void DeleteSelected() =>
-      await RunManual(async () => { FindVault().RemoveSelected(); await RefreshUsage(); }, false);
+      await RunManual(async () => { Remove(); await RefreshUsage(); }, false);
 
     async void SaveFromDesktop() =>
       await RunManual(async () => {
-        vault.PreferGeneratedListName(listName.Text);
-        vault.SaveCurrent(Identity(ReadDesktop()), accountName.Text);
+        SaveCurrent();
         await RefreshUsage();
       }, false);
 

@@ -12,7 +12,7 @@ using System.Windows;
 namespace CodexAccountSwitcher {
     public sealed partial class MainView {
         async void AddAccountClick(object sender, RoutedEventArgs e) {
-            await RunManual(AddAccount, false);
+            await RunManual(AddFlow, false);
         }
 
         async void OpenCodexAppClick(object sender, RoutedEventArgs e) {
@@ -32,7 +32,7 @@ namespace CodexAccountSwitcher {
         }
 
         async void RuntimeTimerTick(object sender, EventArgs e) {
-            await InspectRuntimes();
+            await CheckRuntimesAsync();
         }
 
         async void TerminateRetiringBackendClick(object sender, RoutedEventArgs e) {

@@ -69,7 +69,7 @@ namespace CodexAccountSwitcher
             {
                 return;
             }
-            await RunManual(ContinueDesktopConversationAsync, false);
+            await RunManual(ToggleAutoContinue, false);
         }
 
         // 無法證實 Desktop 支援續跑時，按鈕鎖住並取消這次續跑的額度等待。
@@ -170,6 +170,36 @@ namespace CodexAccountSwitcher
                     }
                 }
                 throw failure;
+            }
+        }
+
+        /// <summary>
+        /// What PrepareSwitchAsync keeps between preparing a switch and applying it: the target,
+        /// the token, the view that shows progress and the prepared commit.
+        /// </summary>
+        private sealed class SwitchPreparation
+        {
+            public Account target;
+            public CancellationToken token;
+            public MainView view;
+            public Action commit;
+
+            /// <summary>
+            /// The preparation reports how far the backup of the local Codex history has come, in
+            /// percent.
+            /// </summary>
+            public void ReportProgress(int percent)
+            {
+                view.Status("正在備份本機 Codex 記錄（" + percent + "%），完成後切換帳號…");
+            }
+
+            /// <summary>
+            /// Writes the prepared login, unless the switch was cancelled in the meantime.
+            /// </summary>
+            public void Apply()
+            {
+                token.ThrowIfCancellationRequested();
+                commit();
             }
         }
 

@@ -1,7 +1,7 @@
 /*
  * Builds and runs the routing page, where the user picks the primary and secondary Codex accounts,
  * the default image model and an ordered list of text routing rules. InitializeRoutingPage builds
- * the controls once. LoadRouting then fetches a RoutingResponse from the "routing-status" command,
+ * the controls once. LoadRouting then fetches a RoutingResponse from the bridge's "routing" command,
  * and BindRouting pushes it into the account combos, the image combo, the model list and the rule
  * list, which RenderRoutingRules redraws. The flag routingProfileChanging stops programmatic
  * selection changes from counting as user edits. The account, image and rule selections held in
@@ -52,7 +52,7 @@ namespace CodexAccountSwitcher {
             // Routing is saved only after the menu save reports success. Refresh keeps unsaved
             // edits only when Edited() says there are some, and it shows any failure in the status
             // line instead of throwing.
-            routingSave=Element<Button>("RoutingSave");routingSave.Click+=async(s,e)=>{ if(await SaveMenuAsync())await SaveRoutingAsync(); };refreshRouting=Element<Button>("RoutingRefresh");refreshRouting.Click+=async(s,e)=>{try{SetError(routingStatus,"正在重新探測…");await LoadRouting(Edited());await LoadMenuAsync(true);SetError(routingStatus,"模型狀態已更新");}catch(Exception ex){SetError(routingStatus,ex.Message);}};
+            routingSave=Element<Button>("RoutingSave");routingSave.Click+=async(s,e)=>{ if(SaveMenu())await SaveRoutingAsync(); };refreshRouting=Element<Button>("RoutingRefresh");refreshRouting.Click+=async(s,e)=>{try{routingStatus.Text="正在重新探測…";await LoadRouting(Edited());routingStatus.Text="模型狀態已更新";}catch(Exception ex){routingStatus.Text=ex.Message;}};
             var content=Element<StackPanel>("RoutingContent");
             var accounts=new StackPanel();content.Children.Add(RoutingCard(accounts));accounts.Children.Add(Caption("Codex 帳號",17,true));var note=Caption("只影響新分派的工作，不會切換桌面登入。",13);note.Margin=new Thickness(0,4,0,13);accounts.Children.Add(note);
             routingPrimary=new ComboBox{SelectedValuePath="Id"};routingSecondary=new ComboBox{SelectedValuePath="Id"};accounts.Children.Add(Pair(Field("主 Codex",routingPrimary),Field("副 Codex",routingSecondary)));
@@ -117,7 +117,7 @@ namespace CodexAccountSwitcher {
         /// cancels the navigation. Because the method is async void, load failures are caught here
         /// and shown in the status line.
         /// </summary>
-        internal async void ShowRoutingPage(){FlushSelectedText(); if(Edited()){ if(!SaveMenu())return; if(!await SaveRoutingAsync())return;}ShowPage("Routing");try{SetError(routingStatus,"檢查 Codex 與模型狀態…");if(demo)BindRouting(DemoRouting());else {await LoadMenuAsync();await LoadRouting();}}catch(Exception ex){SetError(routingStatus,ex.Message);}}
+        internal async void ShowRoutingPage(){FlushSelectedText(); if(Edited()){ if(!SaveMenu())return; if(!await SaveRoutingAsync())return;}ShowPage("Routing");try{routingStatus.Text="檢查 Codex 與模型狀態…";if(demo)BindRouting(DemoRouting());else await LoadRouting();}catch(Exception ex){routingStatus.Text=ex.Message;}}
         static RoutingResponse DemoRouting(){return new RoutingResponse{ImageOptions=new[]{new RoutingOption{Id="primary:image",Name="Codex 內建生圖",Available=true},new RoutingOption{Id="antigravity:image",Name="Antigravity Nano Banana 2",Available=true}},Sources=new[]{new RoutingOption{Id="antigravity:gpt",Name="Antigravity GPT",Available=false,Note="共用額度剩餘 100%，目前模型清單沒有可指定的 GPT。"},new RoutingOption{Id="primary:gpt",Name="主 Codex",Available=true}},Settings=new RoutingSettings{Image="primary:image",Rules=new[]{new RoutingRule{Enabled=true,Source="antigravity:gpt",Window="minimum",Operator=">",Percent=0,Target="antigravity:gpt"}}},Decision="第 1 條目標不可用，由主 Codex 處理（示範資料）"};}
 
         /// <summary>

@@ -27,9 +27,6 @@ using System.Windows.Threading;
 using System.Web.Script.Serialization;
 namespace CodexAccountSwitcher {
     public sealed partial class MainView {
-        /// <summary>
-        /// Its Directory is handed to the updater as the location to check and install against.
-        /// </summary>
         private Vault vault;
         private readonly string home;
         private readonly string storage;
@@ -43,11 +40,16 @@ namespace CodexAccountSwitcher {
         /// </summary>
         private bool busy;
         private bool demo;
+        /// <summary>
+        /// Set when the window was started again after an update; Init then skips the desktop
+        /// auto-start.
+        /// </summary>
+        private readonly bool afterUpdate;
         private CancellationTokenSource cancellation;
         private readonly DispatcherTimer freshnessTimer;
         private readonly DispatcherTimer monitorTimer;
         private readonly DispatcherTimer desktopStartupTimer;
-        private readonly CancellationTokenSource desktopStartupLifetime;
+        private readonly CancellationTokenSource desktopStartupLifetime = new CancellationTokenSource();
         private DesktopProcessIdentity startupPreviousApp;
         private DesktopProcessIdentity[] startupPreviousBackends;
         private AutoSwitchController automatic;
@@ -69,23 +71,29 @@ namespace CodexAccountSwitcher {
         private string continuationDetail;
         private int desktopConnectionRefreshTicks;
         private string desktopConnectionText;
-        private readonly DispatcherTimer budgetTimer;
-        private readonly CancellationTokenSource budgetLifetime;
+        private readonly DispatcherTimer budgetTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        private readonly CancellationTokenSource budgetLifetime = new CancellationTokenSource();
         private BudgetAccount[] budgetAccounts;
         private bool budgetBusy;
         private string budgetWakeCommand;
         private string budgetActiveDay;
-        private readonly WakeActivity budgetWakeActivity;
+        private readonly WakeActivity budgetWakeActivity = new WakeActivity();
         private Window budgetDialog;
         private BudgetAccount budgetDialogAccount;
         private int weeklyEditRevision;
         private ResetSnapshot resetSnapshot;
-        private readonly DispatcherTimer resetExpiry;
+        /// <summary>
+        /// One-shot: its interval is set to the next manual reset each time it is armed.
+        /// </summary>
+        private readonly DispatcherTimer resetExpiry = new DispatcherTimer();
         private QuotaCard[] quotaCards;
-        private readonly DispatcherTimer quotaTimer;
+        /// <summary>
+        /// The quota page says it refreshes every minute.
+        /// </summary>
+        private readonly DispatcherTimer quotaTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
         private CancellationTokenSource quotaRequest;
         private RoutingResponse routingData;
-        private readonly List<RoutingRule> routingRules;
+        private readonly List<RoutingRule> routingRules = new List<RoutingRule>();
         private StackPanel routingRows;
         private ComboBox routingImage;
         private ComboBox routingPrimary;
@@ -103,9 +111,9 @@ namespace CodexAccountSwitcher {
         /// These three collections are keyed by routing rule and track which rows are expanded,
         /// which rows hold a rejected percent text, and which box edits each row's percent.
         /// </summary>
-        private readonly HashSet<RoutingRule> expandedRules;
-        private readonly Dictionary<RoutingRule,string> invalidPercent;
-        private readonly Dictionary<RoutingRule,TextBox> percentBoxes;
+        private readonly HashSet<RoutingRule> expandedRules = new HashSet<RoutingRule>();
+        private readonly Dictionary<RoutingRule,string> invalidPercent = new Dictionary<RoutingRule,string>();
+        private readonly Dictionary<RoutingRule,TextBox> percentBoxes = new Dictionary<RoutingRule,TextBox>();
         private System.Windows.Controls.Button routingSave;
         private System.Windows.Controls.Button routingAdd;
         private System.Windows.Controls.Button addClaude;
@@ -129,15 +137,15 @@ namespace CodexAccountSwitcher {
             try {
                 // A null result means no newer build, and the handler stops with an up-to-date
                 // message.
-                RosterUpdate update = await Task.Run(() => RosterUpdater.Start(desktop, vault.Directory));
+                RosterUpdate update = await Task.Run(() => RosterUpdate.Check());
                 if (update == null) {
                     MessageBox.Show("目前已是最新版", "Codex 名冊"); return; }
                 // Only an explicit OK continues; OK is also the default button.
-                if (MessageBox.Show("更新到 Codex 名冊 "+update.Displayed+"?\r\n\r\n名冊會替換為核可版本，并保留原本啟動方式。現有帳戶和設定不變。", "更新 Codex 名冊", MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.OK) != MessageBoxResult.OK) {
+                if (MessageBox.Show("更新到 Codex 名冊 "+update.Target+"?\r\n\r\n名冊會替換為核可版本，并保留原本啟動方式。現有帳戶和設定不變。", "更新 Codex 名冊", MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.OK) != MessageBoxResult.OK) {
                     return; }
-                Status("更新 Codex 名冊 "+update.Displayed+"...");
-                // Passes the running version along with the chosen update and the desktop path.
-                await Task.Run(() => RosterUpdater.Install(update, RosterUpdater.Version, desktop));
+                Status("更新 Codex 名冊 "+update.Target+"...");
+                // Downloads the chosen build and installs it beside the running one.
+                await Task.Run(() => update.Download());
                 RestartForUpdate = true;
                 // The finally block still runs after Close, restoring the button and the arrow
                 // cursor.

@@ -364,5 +364,16 @@ namespace CodexAccountSwitcher
             // the same running GUI must remain untouched and no second desktop is launched.
             if (previousDesktopClosed || reopenUnmanagedDesktop) await LaunchDesktopAsync(executable).ConfigureAwait(false);
         }
+        /// <summary>
+        /// The process that owns these runtimes and their pauses: this Roster.
+        /// </summary>
+        internal readonly int leaseOwner = Process.GetCurrentProcess().Id;
+        /// <summary>
+        /// With capture, reads the desktop sessions into the snapshot the editor client filters
+        /// with; without, brings back every session and editor runtime found paused.
+        /// </summary>
+        public Task Sync(bool capture) {
+            return capture ? ReadDesktop(CancellationToken.None) : RestoreDetectedAsync(CancellationToken.None);
+        }
     }
 }

@@ -50,6 +50,13 @@ namespace CodexAccountSwitcher
         public static readonly Brush Ink = BrandBrush(0x312644);
         public static readonly Brush Muted = BrandBrush(0x5E536C);
         public static readonly Brush Warning = BrandBrush(0x79472F);
+        /// <summary>
+        /// Names used by the dialogs built in code: the window background, the frame border and
+        /// the window font of MainWindow.xaml.
+        /// </summary>
+        public static readonly Brush Canvas = Cream;
+        public static readonly Brush Recessed = SoftGold;
+        public static readonly FontFamily Font = new FontFamily("Microsoft JhengHei UI");
     }
 
     /// <summary>
@@ -764,6 +771,29 @@ namespace CodexAccountSwitcher
         public string Agent { get; set; }
         public string ReportedReset { get; set; }
         /// <summary>
+        /// A caption for the window that the bridge may send; the reset dialog falls back to
+        /// Window without it.
+        /// </summary>
+        public string WindowLabel { get; set; }
+        /// <summary>
+        /// The manual reset time in round-trip form, or null when none is set.
+        /// </summary>
+        public string ResetAt { get { return Manual == null ? null : Manual.Value.ToString("o"); } }
+        /// <summary>
+        /// The reset in effect as local month/day text: the manual time while one is set,
+        /// otherwise the reported one, and empty when neither is known.
+        /// </summary>
+        public string DisplayReset
+        {
+            get
+            {
+                DateTimeOffset reported;
+                if (Manual != null) return Manual.Value.LocalDateTime.ToString("MM/dd HH:mm");
+                return DateTimeOffset.TryParse(ReportedReset, System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.None, out reported) ? reported.LocalDateTime.ToString("MM/dd HH:mm") : "";
+            }
+        }
+        /// <summary>
         /// A line can be edited only when owner, pool and window are all set.
         /// </summary>
         public bool Editable
@@ -804,6 +834,11 @@ namespace CodexAccountSwitcher
         public string Source { get; set; }
         public string Note { get; set; }
         public QuotaLine[] Lines { get; set; }
+        /// <summary>
+        /// The account's e-mail hint and whether it is the login in auth.json.
+        /// </summary>
+        public string Email { get; set; }
+        public bool IsCurrent { get; set; }
         public bool HasNote { get { return !string.IsNullOrWhiteSpace(Note); } }
         /// <summary>
         /// Adds a line for each window present. ReportedReset keeps the round-trip "o" timestamp,

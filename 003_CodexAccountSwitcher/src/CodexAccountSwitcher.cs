@@ -126,6 +126,14 @@ namespace CodexAccountSwitcher {
         /// </summary>
         internal static void DisposeIdentity(DesktopProcessIdentity identity) { if (identity.Lifetime != null) identity.Lifetime.Dispose(); }
         /// <summary>
+        /// Ends the process directly and waits until it has exited; a process that is already gone
+        /// is left as it is.
+        /// </summary>
+        internal static async System.Threading.Tasks.Task StopAsync(System.Diagnostics.Process process, System.Threading.CancellationToken cancellation) {
+            try { if (!process.HasExited) process.Kill(); } catch (InvalidOperationException) { }
+            while (!process.HasExited) await System.Threading.Tasks.Task.Delay(100, cancellation).ConfigureAwait(false);
+        }
+        /// <summary>
         /// Returns a ready message when the list is empty; otherwise it returns one bullet per
         /// kind.
         /// </summary>

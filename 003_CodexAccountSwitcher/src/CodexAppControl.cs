@@ -40,6 +40,16 @@ namespace CodexAccountSwitcher {
         public string AppExecutable { get; set; }
         public string CliExecutable { get; set; }
 
+        /// <summary>
+        /// True when the process runs an executable from the target's package folder, the folder
+        /// that holds the App executable's package manifest.
+        /// </summary>
+        internal static bool IsOwnedPackageProcess(DesktopProcessIdentity actor, DesktopPackageTarget target) {
+            if (actor == null || target == null || string.IsNullOrEmpty(actor.ExecutablePath)) return false;
+            string root = DesktopNative.PackagePath(target.PackageFullName).TrimEnd('\\') + "\\";
+            return Path.GetFullPath(actor.ExecutablePath).StartsWith(root, StringComparison.OrdinalIgnoreCase);
+        }
+
         public static DesktopPackageTarget Resolve(string executable) {
             DesktopLaunchTarget launch = DesktopLauncher.Resolve(executable);
             if (string.IsNullOrEmpty(launch.AppUserModelId)) throw new UserError("桌面控制目前僅支援已安裝的 Windows Codex 套件。");

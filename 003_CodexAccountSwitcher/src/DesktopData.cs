@@ -41,6 +41,12 @@ namespace CodexAccountSwitcher {
     public string Reason{get;set;}
     public int? BackendExitCode{get;set;}
     /// <summary>
+    /// What a look at the App's window found (PowerShellDesktopControlClient); never part of a
+    /// session record or a pipe reply.
+    /// </summary>
+    [System.Web.Script.Serialization.ScriptIgnore] public bool HasCodexWindow{get;set;}
+    [System.Web.Script.Serialization.ScriptIgnore] public string WindowTitle{get;set;}
+    /// <summary>
     /// Defaults the protocol version to 1 and starts with an empty actor list, so OwnedActors is
     /// non-null on a fresh instance.
     /// </summary>

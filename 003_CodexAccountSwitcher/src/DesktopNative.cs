@@ -23,7 +23,7 @@ using System.Threading.Tasks;
 using Microsoft.Win32.SafeHandles;
 
 namespace CodexAccountSwitcher {
-    internal static class DesktopNative {
+    internal static partial class DesktopNative {
         const int ProcessQueryLimitedInformation = 0x1000, Synchronize = 0x00100000, WaitTimeout = 0x102, WmClose = 0x0010;
         const int MaxFrameBytes = 1024 * 1024;
         const string PipePrefix = @"\\.\pipe\";

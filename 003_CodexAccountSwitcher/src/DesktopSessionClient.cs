@@ -738,5 +738,66 @@ public sealed class DesktopSessionClient {
   foreach(DesktopSessionState state in await InspectAsync(cancellation).ConfigureAwait(false))if(state.State=="quiesced"||state.State=="prepared"||state.State=="recoveryRequired")touched.Add(state.SessionId);
   await RestoreAsync().ConfigureAwait(false);
  }
+ /// <summary>
+ /// The installed Codex App package, the one a managed start launches.
+ /// </summary>
+ public DesktopPackageTarget ResolveStartTarget(){return DesktopPackageTarget.Resolve(DesktopLauncher.InstalledExecutable());}
+ DesktopLifecycle lifecycle;
+ /// <summary>
+ /// What the desktop-control dialog shows, read from the session records of this installation.
+ /// </summary>
+ public DesktopLifecycle Lifecycle{get{return lifecycle??(lifecycle=new DesktopLifecycle(()=>Records().Where(CurrentInstallation).ToList()));}}
+ /// <summary>
+ /// The App found running outside management when the window started and asked to quit; a
+ /// copy without the caller's handle, which the caller disposes.
+ /// </summary>
+ DesktopProcessIdentity startupUnmanaged;
+ public void RememberStartupUnmanaged(DesktopProcessIdentity unmanaged){
+  startupUnmanaged=new DesktopProcessIdentity{Pid=unmanaged.Pid,StartedUtc=unmanaged.StartedUtc,ExecutablePath=unmanaged.ExecutablePath,ParentPid=unmanaged.ParentPid,SessionId=unmanaged.SessionId};
+ }
+ /// <summary>
+ /// The one session of this installation whose host still runs while its App window has exited,
+ /// or null.
+ /// </summary>
+ DesktopSessionState RetiringSession(){
+  List<DesktopSessionState> retiring=Records().Where(r=>CurrentInstallation(r)&&r.IsRetiringOwner&&DesktopNative.Same(r.Host)).ToList();
+  return retiring.Count==1?retiring[0]:null;
+ }
+ /// <summary>
+ /// UnmanagedApp while the App remembered at startup still runs; otherwise ManagedBackendUnknown
+ /// when a session lost its App window while its backend runs on, and None when neither holds.
+ /// </summary>
+ public DesktopStartupOwnership StartupOwnership{get{
+  if(startupUnmanaged!=null&&DesktopNative.Same(startupUnmanaged))return DesktopStartupOwnership.UnmanagedApp;
+  return RetiringSession()!=null?DesktopStartupOwnership.ManagedBackendUnknown:DesktopStartupOwnership.None;}}
+ /// <summary>
+ /// A held handle on the single backend still running for the retiring session (an owned actor
+ /// that is neither its host nor its App), or null when there is no such single backend.
+ /// </summary>
+ public ManagedDesktopHandle ConnectManagedIdentity(){
+  DesktopSessionState record=RetiringSession();if(record==null)return null;
+  List<DesktopProcessIdentity> backends=record.OwnedActors.Where(a=>!DesktopSessionFiles.IdentityEquals(a,record.Host)&&!DesktopSessionFiles.IdentityEquals(a,record.App)&&DesktopNative.Same(a)).ToList();
+  if(backends.Count!=1)return null;
+  DesktopProcessIdentity held=DesktopNative.Identity(backends[0].Pid);
+  if(held==null)return null;
+  if(!DesktopNative.Equal(held,backends[0])){ProcessInspector.DisposeIdentity(held);return null;}
+  try{return new ManagedDesktopHandle(held,Process.GetProcessById(held.Pid));}
+  catch(ArgumentException){ProcessInspector.DisposeIdentity(held);return null;}
+ }
+ /// <summary>
+ /// Asks the host of the retiring session to end its backends, bounded by timeout. Null when that
+ /// was refused or not confirmed in time; a caller cancellation still throws.
+ /// </summary>
+ public async Task<DesktopShutdownResult> StopAsync(TimeSpan timeout,CancellationToken cancellation){
+  List<DesktopSessionState> retiring=(await InspectAsync(cancellation).ConfigureAwait(false)).Where(s=>s.CanRecoverOwnerExit).ToList();
+  if(retiring.Count!=1)return null;
+  DesktopSessionState record=retiring[0];
+  using(CancellationTokenSource bounded=CancellationTokenSource.CreateLinkedTokenSource(cancellation)){
+   bounded.CancelAfter(timeout);
+   try{await TerminateRetiringBackendsAsync(record,bounded.Token).ConfigureAwait(false);}
+   catch(Exception failure) when(failure is UserError||failure is OperationCanceledException){cancellation.ThrowIfCancellationRequested();return null;}
+  }
+  return new DesktopShutdownResult{Success=true};
+ }
 }
 }
