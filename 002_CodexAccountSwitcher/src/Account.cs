@@ -14,6 +14,11 @@ using System.Web.Script.Serialization;
 
 namespace CodexAccountSwitcher
 {
+    /// <summary>
+    /// The kind of login a roster account holds.
+    /// </summary>
+    public enum AuthMode { Chatgpt }
+
     public sealed class Account
     {
         /// <summary>
@@ -57,6 +62,21 @@ namespace CodexAccountSwitcher
         public string Detail { get { return string.Join(" · ", new[] { string.IsNullOrEmpty(Plan) ? null : Plan.ToUpperInvariant(), Email }.Where(part => !string.IsNullOrEmpty(part))); } }
         [ScriptIgnore]
         public string WorkspaceDisplay { get { return string.IsNullOrEmpty(Workspace) ? "" : "工作區 " + Workspace; } }
+        /// <summary>
+        /// Always a ChatGPT login, the only kind Parse accepts.
+        /// </summary>
+        [ScriptIgnore]
+        public AuthMode Type { get { return AuthMode.Chatgpt; } }
+
+        /// <summary>
+        /// A copy of this login for the demo reset editor to put back in its row. The five-hour
+        /// window, its reset source and time are not kept on an account here (usage lives on the
+        /// row), so the copy carries none of them.
+        /// </summary>
+        public Account WithFiveHour(bool known, string source, string resetAt)
+        {
+            return (Account)MemberwiseClone();
+        }
 
         /// <summary>
         /// Throws for text that is not JSON, an auth_mode other than "chatgpt" (an API key), or a

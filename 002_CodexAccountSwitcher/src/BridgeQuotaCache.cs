@@ -3,15 +3,12 @@
  * pool's remaining share and reset times; Cache holds bridge bodies saved under a key in the
  * program's private cache folder, and the secret file the roster's reset script is given;
  * ConnectionState turns the age of a saved body into a caption and reads the account of auth.json.
- * AuthMode is the kind of login a roster account holds.
  */
 using System;
 using System.IO;
 
 namespace CodexAccountSwitcher
 {
-    public enum AuthMode { Chatgpt }
-
     public sealed class BridgeQuotaData
     {
         public string Pool { get; set; }
@@ -22,7 +19,7 @@ namespace CodexAccountSwitcher
 
     internal static class Cache
     {
-        private static readonly string Folder = System.IO.Path.Combine(
+        internal static readonly string Folder = System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CodexAccountSwitcher", "cache");
 
         /// <summary>
@@ -45,6 +42,15 @@ namespace CodexAccountSwitcher
             string file = System.IO.Path.Combine(Folder, key);
             if (!File.Exists(file) || today && File.GetLastWriteTimeUtc(file).Date != DateTime.UtcNow.Date) return new byte[0];
             return File.ReadAllBytes(file);
+        }
+
+        /// <summary>
+        /// Saves body under key, replacing the body saved before.
+        /// </summary>
+        internal static void Write(string key, byte[] body)
+        {
+            Directory.CreateDirectory(Folder);
+            File.WriteAllBytes(System.IO.Path.Combine(Folder, key), body);
         }
     }
 

@@ -11,7 +11,7 @@ using System.Security.Principal;
 
 namespace CodexAccountSwitcher
 {
-    public static class Files
+    public static partial class Files
     {
         /// <summary>
         /// Returns the text of an auth.json file, or null when the file or its folder does not

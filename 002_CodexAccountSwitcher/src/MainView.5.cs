@@ -609,8 +609,8 @@ namespace CodexAccountSwitcher
             // Demo cards: only ChatGPT-type accounts get the two example Codex lines, and the
             // example bridge card is appended.
             if (demo) cards = rows.Select(row => new QuotaCard {
-                Name = row.Account.Provider == "auto" ? row.Account.DisplayName : row.Account.Provider,
-                Email = row.Account.EmailHint, IsCurrent = row.Account.Id == this.current?.Id,
+                Name = row.Account.DisplayName,
+                Email = row.Account.Email, IsCurrent = row.Account.Id == this.current?.Id,
                 Lines = row.Account.Type == AuthMode.Chatgpt ? new[] { ExampleLine("Codex · 5 小時", "codex", "five_hour", 91, 4),
                     ExampleLine("Codex · 每週", "codex", "weekly", 72, 73) } : new QuotaLine[0]
                           }).Concat(ExampleBridgeCards()).ToArray();

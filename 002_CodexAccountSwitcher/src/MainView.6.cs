@@ -274,11 +274,11 @@ public sealed partial class MainView {
             await RunAccountAction(delegate { return Api.Launch(); }, "正在啟動啟用的後端...");
         }
         private async void StopClick(object sender, RoutedEventArgs args) {
-            await StopServer();
+            await Task.Run(new Action(Api.StopServerAndWait));
         }
         private async void LogoutClick(object sender, RoutedEventArgs args) {
             // Declining the confirmation returns before any API call is made.
-            if (!await ConfirmTask()) return;
+            if (!await Dialog.Confirm(Window, "登出", "要結束受管後端任務並登出嗎？")) return;
             await RunAccountAction(delegate { return Api.Browse<LogoutResponse>("codex_logout", new { }); }, "正在結束受管後端任務...");
         }
         private async void OpenCodexClick(object sender, RoutedEventArgs args) {
@@ -368,10 +368,10 @@ public sealed partial class MainView {
                 // the app runs from source, the update flag is cleared and the update is presented
                 // again.
                 Window.Dispatcher.Invoke(new Action(delegate {
-                    Status(text); Redraw();
+                    Status(text); Refresh();
                     if (ProtectionHost.Pending == null && Api.RunningFromSource) {
-                        Window.SoftwareUpdateAvailable = false;
-                        Guard(delegate { return PresentUpdate(false); });
+                        softwareUpdateAvailable = false;
+                        Guard(new Action(CheckUpdate));
                     }
                 }));
             });

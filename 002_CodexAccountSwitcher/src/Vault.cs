@@ -36,6 +36,19 @@ namespace CodexAccountSwitcher
         /// Null until the user chooses; readers treat null as on.
         /// </summary>
         public bool? AutoContinueDesktop { get; set; }
+        /// <summary>
+        /// The conversation the resume button asks to reopen; null when none is stored.
+        /// </summary>
+        public string CurrentSessionId { get; set; }
+        /// <summary>
+        /// Desktop-control settings, null until set: the reader falls back to its defaults, keeps
+        /// each number within its range and treats a null retry switch as on.
+        /// </summary>
+        public double? DesktopResponseTimeoutSeconds { get; set; }
+        public double? DesktopRetryIntervalSeconds { get; set; }
+        public int? DesktopMaximumRetryAttempts { get; set; }
+        public bool? DesktopAutomaticRetryEnabled { get; set; }
+        public double? DesktopWindowAnimationMilliseconds { get; set; }
     }
 
     public sealed class Vault

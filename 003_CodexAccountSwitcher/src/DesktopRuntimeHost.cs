@@ -447,5 +447,10 @@ namespace CodexAccountSwitcher
         public string Name{get;set;}
         public string Description{get;set;}
         public string CreationTime{get;set;}
+        /// <summary>
+        /// Whether the process guards the Codex sign-in, and whether it can be asked to quit.
+        /// </summary>
+        public bool IsProtected{get;set;}
+        public bool ProcessCanQuit{get;set;}
     }
 }
