@@ -5,4 +5,4 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build CodexRoster.sln -nologo -v q -clp:ErrorsOnly
-MONO_IOMAP=all mono bin/CodexRoster.exe --self-test bin/self-test.json
+MONO_IOMAP=all mono -O=-inline bin/CodexRoster.exe --self-test bin/self-test.json
