@@ -237,9 +237,9 @@ namespace CodexAccountSwitcher {
             SetState(AutoSwitchState.CheckingCurrent, "正在檢查目前帳號額度…", current.Id, null);
             AccountUsage currentUsage = await QueryAsync(current, token).ConfigureAwait(false);
             if (!StillCurrent(current.Id)) return "目前登入已變更，等待下次重新檢查。";
-            // In quota recovery, a still-exhausted current account means keep waiting. Any other
-            // reading continues to the candidate scan.
-            if (attempt.QuotaRecovery && Availability(currentUsage) == UsageAvailability.Exhausted) return "等待額度重置：目前帳號額度尚未確認，稍後重新查詢。";
+            // In quota recovery, an unconfirmed (Unknown) current reading means keep waiting. Any
+            // other reading continues to the candidate scan.
+            if (attempt.QuotaRecovery && Availability(currentUsage) == UsageAvailability.Unknown) return "等待額度重置：目前帳號額度尚未確認，稍後重新查詢。";
             // Normal mode switches only when the current account is paused or confirmed Exhausted.
             // An Unknown reading (for example a failed query) keeps the current login.
             if (!attempt.QuotaRecovery && !Paused(current.Id) && Availability(currentUsage) != UsageAvailability.Exhausted) {
