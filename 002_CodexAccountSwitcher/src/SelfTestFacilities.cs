@@ -16,6 +16,12 @@ namespace CodexAccountSwitcher {
     /// </summary>
     static readonly Dictionary<string, string[]> Known = new Dictionary<string, string[]> {
       { "WindowsIdentity.User", new[] {
+        "Usage lookup reads both allowances with an isolated process and no refresh token",
+        "Rejected usage login requests a new login without exposing server messages",
+        "Usage refresh requests require a new login without sending a refresh token",
+        "Unknown server requests are answered without blocking usage lookup",
+        "Cancelling usage lookup terminates its process and removes temporary files",
+        "Operation diagnostics save one bounded content-free private record and replace it safely",
         "Managed desktop backend starts outside the private control directory",
         "Desktop continuation records only acknowledged frontend instruction hashes and exact capability semantics",
         "Desktop continuation preserves nonpersistent local environments and binds only its exact reserved start",
@@ -51,6 +57,7 @@ namespace CodexAccountSwitcher {
         "Managed bridge revocation immediately blocks control while allowing ordinary editor requests",
       } },
       { "Windows paths (drive letters, backslashes)", new[] {
+        "Unrecognized WindowsApps executables fail safely",
         "Desktop continuation carries broker environment only in memory and strictly classifies legacy auth reads",
         "Desktop continuation frontend proof excludes private metadata and two owned bridges share one send receipt",
         "Desktop continuation drops method-only mutations before the backend without consuming its reserved send",
@@ -82,9 +89,24 @@ namespace CodexAccountSwitcher {
         "Desktop conversation IPC rejects oversized truncated invalid UTF8 and non-object frames",
       } },
       { "Windows native API PackageFamilyNameFromFullName", new[] {
+        "Registered app discovery works without a running process or a WindowsApps directory scan",
+        "Registered app discovery supports Codex executable branding",
+        "Registered app discovery follows the manifest to an alternate desktop location",
+        "Registered app discovery selects the newest numeric package version",
+        "One missing or unreadable registered package does not hide another installed app",
         "Desktop relay accepts an upgraded package without bypassing Local Work version or recursive target checks",
       } },
       { "Windows native API iphlpapi.dll", new[] {
+        "Desktop WebSocket rejects missing authentication browser origins and unauthorized process ownership",
+        "Desktop WebSocket bounds and validates HTTP upgrade headers",
+        "Desktop WebSocket native parser preserves fragmented UTF8 messages",
+        "Desktop WebSocket native ping handling returns pong without losing the text reader",
+        "Desktop WebSocket an idle reader survives a handled ping beyond the partial-message deadline",
+        "Desktop WebSocket native parser rejects unmasked reserved binary and invalid UTF8 traffic",
+        "Desktop WebSocket truncated frames are failures rather than a normal protocol EOF",
+        "Desktop WebSocket valid close frames return normal EOF and a close response",
+        "Desktop WebSocket send backpressure is cancellable with bounded memory",
+        "Desktop WebSocket inbound fragmented messages cannot exceed the aggregate byte limit",
         "Desktop App relay delivers a large history record followed by a short reply over loopback",
         "Desktop App relay actual loopback WebSocket preserves Unicode records and normal server close",
         "Desktop WebSocket authenticates a native TCP peer and exchanges UTF8 through ClientWebSocket",
