@@ -219,10 +219,10 @@ namespace CodexAccountSwitcher {
                     Func<string, int> control = delegate {
                         entered.Set();
                         Check(release.Wait(3000), "The first control mutation was not released.");
-                        return Interlocked.Increment(ref mutations);
+                        Interlocked.Increment(ref mutations); return 45;
                     };
                     // A read-only status query that returns 44 is started before any mutation.
-                    Task<int> status = query.GetStatus(delegate { Interlocked.Increment(ref reads); return 44; });
+                    Task<int> status = query.GetStatus(delegate { Interlocked.Increment(ref reads); entered.Set(); return 44; });
                     try {
                         Check(entered.Wait(1000), "The overlapping status query did not begin.");
                         string[] operations = new[] { "prepare", "commit", "unprepare" };

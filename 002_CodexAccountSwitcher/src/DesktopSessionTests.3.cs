@@ -559,11 +559,11 @@ namespace CodexAccountSwitcher
             test("Desktop first enable restarts its quiet check if a process reappears", delegate
             {
                 int reads = 0, launched = 0;
-                // The inspector never reports a process, and every call increases the read count.
+                // The inspector reports a process only on read 2, and every call increases the read count.
                 Func<System.Threading.Tasks.Task<System.Collections.Generic.List<ProcessBlocker>>> inspector = delegate
                 {
                     reads++;
-                    return System.Threading.Tasks.Task.FromResult(new System.Collections.Generic.List<ProcessBlocker>());
+                    return System.Threading.Tasks.Task.FromResult(new System.Collections.Generic.List<ProcessBlocker>(reads == 2 ? new[] { FirstEnableDesktop(48301) } : new ProcessBlocker[0]));
                 };
                 // The quiet interval is 3 ms and the deadline one second, so the waiter has ample
                 // time to finish.

@@ -1352,6 +1352,7 @@ namespace CodexAccountSwitcher
                             State = "running",
                             Known = true,
                             Idle = false,
+                            RecoveryAccepted = true,
                             ControlEnabled = true
                         });
                     },
@@ -1375,14 +1376,16 @@ namespace CodexAccountSwitcher
                     delegate() { return true; },
                     delegate(CancellationToken cancellation)
                     {
-                        // The first read reports generation 1 against an expected 2, and every
+                        // The first two reads report generation 1 against an expected 2, and every
                         // later read reports 2.
                         reads++;
                         return Task.FromResult(new DesktopSessionState
                         {
                             SessionId = id,
-                            Generation = reads == 1 ? 1 : 2,
+                            Generation = reads < 3 ? 1 : 2,
                             State = "running",
+                            Known = true,
+                            RecoveryAccepted = true,
                             ControlEnabled = true
                         });
                     },

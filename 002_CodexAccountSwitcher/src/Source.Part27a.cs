@@ -39,6 +39,7 @@ namespace CodexAccountSwitcher {
                         object gate = transaction.Admission;
                         try {
                             System.Threading.Monitor.Enter(gate, ref lockTaken);
+                            transaction.Frozen = true;
                             held.Set();
                             release.Wait();
                         } finally {
@@ -669,7 +670,7 @@ namespace CodexAccountSwitcher {
             });
 
             test("Desktop member group shares one bounded normal runtime shutdown budget", delegate() {
-                // The first member spends 6000 ms of the shared clock. The second member's budget
+                // The first member spends 86000 ms of the shared clock. The second member's budget
                 // must then be at most 4000 ms, so it gets what remains of one group deadline
                 // rather than a fresh one.
                 long now = 1000;
@@ -679,7 +680,7 @@ namespace CodexAccountSwitcher {
                 first.OnBoundedCommit = delegate(Func<bool> allowed, int budget) {
                     Check(allowed() && budget <= (int)DesktopRuntimeHost.NormalRuntimeShutdownBudget.TotalMilliseconds,
                           "The first backend received the whole cleanup budget.");
-                    now += 4000;
+                    now += 84000;
                     first.Commit();
                     Check(allowed(), "The group deadline was not observed before the next backend.");
                     now += 2000;
@@ -690,6 +691,7 @@ namespace CodexAccountSwitcher {
                     // close must fail, leave the session frozen in recoveryRequired, and never
                     // shut down the App.
                     Check(allowed() && budget <= 4000, "The second backend received an unbounded or regrown deadline.");
+                    second.CommitCalls++;
                     now += 5000;
                     return new Dictionary<string, object> {
                         {"known", true}, {"runtimeGone", false}, {"activeTurns", 0},

@@ -254,6 +254,8 @@ namespace CodexAccountSwitcher
                 // members are still retired and the app is still gone.
                 if (Stage == "quiesced") return Members.All(m => m.Retired) && AppGone();
                 if (Stage != "running" && Stage != "orphaned" && Stage != "prepared") return false;
+                // Busy or unknown work stops Close before anything is frozen or prepared.
+                if (Members.Any(m => !m.Retired && !DesktopSessionFiles.Quiet(m.Status()))) return false;
                 bool previous = Frozen; string previousStage = Stage;
                 Frozen = true; Freeze();
                 int generation = Generation;
