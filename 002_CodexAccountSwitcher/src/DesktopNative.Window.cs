@@ -22,15 +22,7 @@ namespace CodexAccountSwitcher {
         /// Visible top-level windows of the process the identity names; empty when it is stale.
         /// </summary>
         static List<IntPtr> AppWindows(DesktopProcessIdentity app) {
-            List<IntPtr> windows = new List<IntPtr>();
-            if (!Same(app)) return windows;
-            EnumWindows(delegate(IntPtr window, IntPtr parameter) {
-                int owner;
-                GetWindowThreadProcessId(window, out owner);
-                if (owner == app.Pid && IsWindowVisible(window)) windows.Add(window);
-                return true;
-            }, IntPtr.Zero);
-            return windows;
+            return Same(app) ? VisibleWindows(app.Pid) : new List<IntPtr>();
         }
 
         internal static bool HasAppWindow(DesktopProcessIdentity app) { return AppWindows(app).Count > 0; }

@@ -157,6 +157,20 @@ namespace CodexAccountSwitcher {
         }
 
         /// <summary>
+        /// The visible top-level windows of a process.
+        /// </summary>
+        static List<IntPtr> VisibleWindows(int pid) {
+            List<IntPtr> windows = new List<IntPtr>();
+            EnumWindows(delegate(IntPtr window, IntPtr parameter) {
+                int owner;
+                GetWindowThreadProcessId(window, out owner);
+                if (owner == pid && IsWindowVisible(window)) windows.Add(window);
+                return true;
+            }, IntPtr.Zero);
+            return windows;
+        }
+
+        /// <summary>
         /// Asks a verified App to close by posting WM_CLOSE to each of its visible top-level
         /// windows, then waits up to 15 seconds for the process to exit. A stale identity or an App
         /// without a window is refused without touching any process.
@@ -168,13 +182,7 @@ namespace CodexAccountSwitcher {
                 // between the check and the close request.
                 IntPtr handle = process.Handle;
                 if (!Same(app)) return new DesktopShutdownResult { Refused = true, Reason = "AppIdentityChanged" };
-                List<IntPtr> windows = new List<IntPtr>();
-                EnumWindows(delegate(IntPtr window, IntPtr parameter) {
-                    int owner;
-                    GetWindowThreadProcessId(window, out owner);
-                    if (owner == app.Pid && IsWindowVisible(window)) windows.Add(window);
-                    return true;
-                }, IntPtr.Zero);
+                List<IntPtr> windows = VisibleWindows(app.Pid);
                 if (windows.Count == 0) return new DesktopShutdownResult { Refused = true, Reason = "AppWindowUnavailable" };
                 foreach (IntPtr window in windows) PostMessage(window, WmClose, IntPtr.Zero, IntPtr.Zero);
                 if (!process.WaitForExit(15000)) return new DesktopShutdownResult { Reason = "AppExitTimeout" };
