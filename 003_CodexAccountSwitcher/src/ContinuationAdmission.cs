@@ -142,21 +142,6 @@ internal sealed class ContinuationAdmission {
                cwd, modelProvider, runtimeWorkspaceRoots, rolloutPath,
                EmptyFrontendContextJson, null) {}
 
-    internal ContinuationAdmission(
-        string threadId,
-        string operationId,
-        string model,
-        string effort,
-        string permissionsJson,
-        string cwd,
-        string modelProvider,
-        string[] runtimeWorkspaceRoots,
-        string rolloutPath,
-        string frontendContextJson)
-        : this(threadId, operationId, model, effort, permissionsJson,
-               cwd, modelProvider, runtimeWorkspaceRoots, rolloutPath,
-               frontendContextJson, null) {}
-
     /// <summary>
     /// Validates every captured value before storing it, and throws IOException so that a partly
     /// valid continuation is never constructed. The effort may be null and is only compared later,
@@ -173,7 +158,7 @@ internal sealed class ContinuationAdmission {
         string[] runtimeWorkspaceRoots,
         string rolloutPath,
         string frontendContextJson,
-        Func<string, bool> verifyAppCommand) {
+        Func<string, bool> verifyAppCommand = null) {
         RequireText(threadId);
         RequireText(operationId);
         RequireText(model);
