@@ -490,7 +490,7 @@ namespace CodexAccountSwitcher
             /// corrupted. It returns the still-open socket for raw framing, and the caller disposes
             /// it.
             /// </summary>
-            public TcpClient Raw(out int status, bool auth = true, string extra = "", string request = "GET /rpc HTTP/1.1", string password = Credential, string key = "c3kykZtvsEdmUBUml2QwDZ==")
+            public TcpClient Raw(out int status, bool auth = true, string extra = "", string request = "GET /rpc HTTP/1.1", string password = Credential, string key = "c3kykZtvsEdmUBUml2QwDQ==")
             {
                 // The 5 s socket timeouts stop blocking reads and writes in raw tests from hanging
                 // without end.

@@ -2,6 +2,10 @@
  * The one rule that tells a self-test which failed only because the machine lacks a Windows
  * facility (a run under Mono, off Windows) from a real failure. Such a test is reported as
  * skipped with the facility named; on Windows, and for any other cause, a failure stays a failure.
+ * A missing facility counts only when its exception was raised during that test, on any thread:
+ * Mono raises no first-chance event, so its runtime exception trace (MONO_ENV_OPTIONS=
+ * "--trace=E:System.NotImplementedException,E:System.PlatformNotSupportedException", as
+ * build/test.sh runs the self-tests) is read instead.
  */
 namespace CodexAccountSwitcher {
   using System;
@@ -11,51 +15,10 @@ namespace CodexAccountSwitcher {
 
   static class MissingFacility {
     /// <summary>
-    /// Tests in which a missing facility surfaces as another exception (an assertion, a timeout,
-    /// or a check of the Windows path form), by facility.
+    /// Tests in which no exception marks the missing facility: they meet a rule of this machine
+    /// that Windows does not have, by that rule.
     /// </summary>
     static readonly Dictionary<string, string[]> Known = new Dictionary<string, string[]> {
-      { "WindowsIdentity.User", new[] {
-        "Usage lookup reads both allowances with an isolated process and no refresh token",
-        "Rejected usage login requests a new login without exposing server messages",
-        "Usage refresh requests require a new login without sending a refresh token",
-        "Unknown server requests are answered without blocking usage lookup",
-        "Cancelling usage lookup terminates its process and removes temporary files",
-        "Operation diagnostics save one bounded content-free private record and replace it safely",
-        "Managed desktop backend starts outside the private control directory",
-        "Desktop continuation records only acknowledged frontend instruction hashes and exact capability semantics",
-        "Desktop continuation preserves nonpersistent local environments and binds only its exact reserved start",
-        "Desktop continuation transient read-only queries remain distinguishable from pending writes",
-        "Desktop continuation captures actual latest turn and safe settings then confirms normal stop and unchanged restoration",
-        "Desktop continuation confirms late retained EOF0 without closing stdin again",
-        "Desktop continuation begins EOF once and confirms its runtime tail separately",
-        "Desktop continuation refuses EOF if protocol health changes while its close is queued",
-        "Desktop continuation never turns a nonzero exit or revoked confirmation into EOF0 proof",
-        "Desktop continuation canonicalizes real backend verbatim rollout metadata before capture and restoration",
-        "Desktop continuation does not interrupt multiple roots active goals or a mismatched source login",
-        "Desktop continuation accepts a quota-failed turn but never treats unrelated errors or completed work as resumable",
-        "Desktop continuation rejects intervening turns changed policies wrong account unavailable model and live background work",
-        "Desktop continuation refuses malformed workspace roots or saved disabled plugins before interruption",
-        "Managed desktop forwards a large history reply and rejects a large unrelated response without losing the channel",
-        "Desktop initialization succeeds after the forwarded reply without an optional initialized notification",
-        "Desktop transport readiness does not claim a failed work-status query is known or idle",
-        "Managed desktop history reads take priority over status scans and prevent switching",
-        "Desktop rejected initialization never grants transport or work-state readiness",
-        "Managed status waits for the frontend initialized notification before injecting queries",
-        "Managed bridge preserves UTF8 non-ASCII JSON through editor stdio forwarding",
-        "Managed bridge preserves UTF8 non-ASCII JSON through Desktop host forwarding",
-        "Managed bridge controller preserves non-ASCII thread identifiers through status and EOF",
-        "Desktop bridge prepare can be released without EOF and without exposing a control pipe",
-        "Desktop bridge refuses busy prepare and commits a prepared idle backend exactly once",
-        "Desktop bridge invalidates prepare when a real backend notification arrives",
-        "Desktop bridge revocation between prepare and commit preserves ordinary forwarding",
-        "Managed bridge forwards client IDs and server callbacks without exposing controller replies",
-        "Managed bridge interrupts the same active runtime then quiesces by EOF and requests a reload",
-        "Managed bridge paginates loaded threads and background terminals before permitting quiesce",
-        "Managed bridge rejects unknown runtime state, stale generations, and duplicate process handles",
-        "Managed bridge never reports a timed-out or nonzero backend exit as quiesced",
-        "Managed bridge revocation immediately blocks control while allowing ordinary editor requests",
-      } },
       { "Windows paths (drive letters, backslashes)", new[] {
         "Unrecognized WindowsApps executables fail safely",
         "Desktop continuation carries broker environment only in memory and strictly classifies legacy auth reads",
@@ -88,63 +51,90 @@ namespace CodexAccountSwitcher {
       { ".NET Framework JavaScriptSerializer (Mono's accepts a truncated object)", new[] {
         "Desktop conversation IPC rejects oversized truncated invalid UTF8 and non-object frames",
       } },
-      { "Windows native API PackageFamilyNameFromFullName", new[] {
-        "Registered app discovery works without a running process or a WindowsApps directory scan",
-        "Registered app discovery supports Codex executable branding",
-        "Registered app discovery follows the manifest to an alternate desktop location",
-        "Registered app discovery selects the newest numeric package version",
-        "One missing or unreadable registered package does not hide another installed app",
-        "Desktop relay accepts an upgraded package without bypassing Local Work version or recursive target checks",
-      } },
-      { "Windows native API iphlpapi.dll", new[] {
-        "Desktop WebSocket rejects missing authentication browser origins and unauthorized process ownership",
-        "Desktop WebSocket bounds and validates HTTP upgrade headers",
-        "Desktop WebSocket native parser preserves fragmented UTF8 messages",
-        "Desktop WebSocket native ping handling returns pong without losing the text reader",
-        "Desktop WebSocket an idle reader survives a handled ping beyond the partial-message deadline",
-        "Desktop WebSocket native parser rejects unmasked reserved binary and invalid UTF8 traffic",
-        "Desktop WebSocket truncated frames are failures rather than a normal protocol EOF",
-        "Desktop WebSocket valid close frames return normal EOF and a close response",
-        "Desktop WebSocket send backpressure is cancellable with bounded memory",
-        "Desktop WebSocket inbound fragmented messages cannot exceed the aggregate byte limit",
-        "Desktop App relay delivers a large history record followed by a short reply over loopback",
-        "Desktop App relay actual loopback WebSocket preserves Unicode records and normal server close",
-        "Desktop WebSocket authenticates a native TCP peer and exchanges UTF8 through ClientWebSocket",
-        "Desktop WebSocket freeze blocks upgrades and unfreeze restores authenticated acceptance",
-        "Desktop WebSocket permits an independent sender while the reader is blocked",
-        "Desktop WebSocket blocked receive cancellation releases the connection",
-        "Desktop WebSocket outbound UTF8 byte limits reject oversized text before poisoning the connection",
-      } },
-      { "Windows PowerShell", new[] {
-        "Desktop native ancestry binds the actual parent and stops accepting an exited child",
-      } },
     };
+    [DllImport("libc")] static extern int dup2(int descriptor, int target);
+    [DllImport("libc")] static extern int fflush(IntPtr stream);
+    static string trace;
+    static long seen;
+    static FileStream console;
+    /// <summary>
+    /// With the trace on, the runtime writes every exception any thread raises to standard output
+    /// (through the C library's buffer) as it is thrown. This sends that output to a file in folder
+    /// and keeps the trace out of child processes, whose output is often a protocol.
+    /// </summary>
+    public static void Watch(string folder) {
+      if (Type.GetType("Mono.Runtime") == null || (Environment.GetEnvironmentVariable("MONO_ENV_OPTIONS") ?? "").IndexOf("--trace=E:", StringComparison.Ordinal) < 0) return;
+      Environment.SetEnvironmentVariable("MONO_ENV_OPTIONS", null);
+      console = new FileStream("/dev/stdout", FileMode.Open, FileAccess.Write);
+      trace = Path.Combine(folder, "exceptions.log");
+      using (var file = new FileStream(trace, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)) dup2((int)file.SafeFileHandle.DangerousGetHandle(), 1);
+    }
+    /// <summary>
+    /// Points the console at the real output again once the tests have run.
+    /// </summary>
+    public static void Stop() {
+      if (console == null) return;
+      if (console.CanSeek) console.Seek(0, SeekOrigin.End);
+      Console.SetOut(new StreamWriter(console) { AutoFlush = true });
+    }
+    /// <summary>
+    /// Called as each test starts: what was raised before it is not its own.
+    /// </summary>
+    public static void Begin() { if (trace != null) { fflush(IntPtr.Zero); seen = new FileInfo(trace).Length; } }
     public static string Of(string test, Exception error) {
       if (Type.GetType("Mono.Runtime") == null) return null;
       foreach (var known in Known) if (Array.IndexOf(known.Value, test) >= 0) return known.Key;
-      return Find(error);
+      return Find(error) ?? Raised();
     }
     /// <summary>
-    /// Walks the exception and its inner ones: a missing native library or entry point, COM, a
-    /// missing WPF assembly, or a not-implemented access-control, WMI or Windows identity call,
-    /// named by the framework method that threw it.
+    /// The first missing facility among the exceptions the trace shows since Begin. Each reads
+    /// "EXCEPTION handling: Type: message"; for the traced types a stack follows, whose first
+    /// frame names the thrower.
+    /// </summary>
+    static string Raised() {
+      if (trace == null) return null;
+      fflush(IntPtr.Zero);
+      string[] lines;
+      using (var file = new FileStream(trace, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) { file.Seek(seen, SeekOrigin.Begin); lines = new StreamReader(file).ReadToEnd().Split('\n'); }
+      for (int i = 0; i < lines.Length; i++) {
+        int at = lines[i].IndexOf("EXCEPTION handling: ", StringComparison.Ordinal);
+        if (at < 0) continue;
+        string thrown = lines[i].Substring(at + 20), site = "";
+        for (int j = i + 1; j < lines.Length && lines[j].IndexOf("EXCEPTION handling: ", StringComparison.Ordinal) < 0; j++)
+          if (lines[j].TrimStart().StartsWith("at ")) { site = lines[j].TrimStart(); break; }
+        int colon = thrown.IndexOf(": ", StringComparison.Ordinal);
+        string found = colon < 0 ? null : Kind(thrown.Substring(0, colon), thrown.Substring(colon + 2), site);
+        if (found != null) return found;
+      }
+      return null;
+    }
+    /// <summary>
+    /// Walks the exception and its inner ones.
     /// </summary>
     static string Find(Exception error) {
       if (error == null) return null;
       var aggregate = error as AggregateException;
       if (aggregate != null) foreach (var inner in aggregate.InnerExceptions) { var found = Find(inner); if (found != null) return found; }
-      if (error is DllNotFoundException || error is EntryPointNotFoundException) return "Windows native API " + error.Message.Split(' ')[0];
-      if (error is COMException) return "COM";
-      if ((error is FileNotFoundException || error is TypeLoadException || error is BadImageFormatException) && error.Message.Contains("'Presentation")) return "WPF";
-      if (error is NotImplementedException || error is PlatformNotSupportedException) {
-        // The trace's first frame names the thrower even after a rethrow (await, GetResult),
-        // where TargetSite is the rethrowing method.
-        var site = (error.StackTrace ?? "").TrimStart();
+      // The trace's first frame names the thrower even after a rethrow (await, GetResult),
+      // where TargetSite is the rethrowing method.
+      return Kind(error.GetType().FullName, error.Message, (error.StackTrace ?? "").TrimStart()) ?? Find(error.InnerException);
+    }
+    /// <summary>
+    /// A missing native library or entry point, COM, a missing WPF assembly, a not-implemented
+    /// access-control, WMI or Windows identity call, named by the framework method that threw it,
+    /// or Windows PowerShell that could not be started.
+    /// </summary>
+    static string Kind(string type, string message, string site) {
+      if (type == "System.DllNotFoundException" || type == "System.EntryPointNotFoundException") return "Windows native API " + message.Split(' ')[0];
+      if (type == "System.Runtime.InteropServices.COMException") return "COM";
+      if ((type == "System.IO.FileNotFoundException" || type == "System.TypeLoadException" || type == "System.BadImageFormatException") && message.Contains("'Presentation")) return "WPF";
+      if (type == "System.ComponentModel.Win32Exception" && message.IndexOf("powershell.exe", StringComparison.OrdinalIgnoreCase) >= 0) return "Windows PowerShell";
+      if (type == "System.NotImplementedException" || type == "System.PlatformNotSupportedException") {
         if (site.StartsWith("at System.Security.AccessControl.")) return "access control lists";
         if (site.StartsWith("at System.Management.")) return "WMI";
         if (site.StartsWith("at System.Security.Principal.WindowsIdentity.")) return "WindowsIdentity.User";
       }
-      return Find(error.InnerException);
+      return null;
     }
   }
 }

@@ -37,12 +37,12 @@ namespace CodexAccountSwitcher {
       // GetFullPath resolves a relative output path against the current directory, so scratch data
       // always sits beside the summary file. The GUID "N" format (32 hex digits, no hyphens) keeps
       // concurrent or leftover runs from colliding.
-      var root = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(output)), "test-data-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(root);
+      var root = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(output)), "test-data-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(root); MissingFacility.Watch(root);
       var passed = new List<string>(); var failed = new List<string>(); var skipped = new List<string>();
       // Each test runs synchronously at the moment it is registered, so registration order is
       // execution order. Folders created under root by earlier tests are still present for later
       // ones. ex.ToString() keeps the exception type and stack trace in the failure entry.
-      Action<string, Action> test = (name, action) => { try { action(); passed.Add(name); } catch (Exception ex) { var facility = MissingFacility.Of(name, ex); if (facility != null) skipped.Add(name + ": " + facility); else failed.Add(name + ": " + ex.ToString()); } };
+      Action<string, Action> test = (name, action) => { MissingFacility.Begin(); try { action(); passed.Add(name); } catch (Exception ex) { var facility = MissingFacility.Of(name, ex); if (facility != null) skipped.Add(name + ": " + facility); else failed.Add(name + ": " + ex.ToString()); } };
       // Test classes receive the same recorder, so their results land in these two lists. Only
       // some of them are also given the scratch root.
       RosterUpdateTests.Register(test, root);
@@ -231,7 +231,7 @@ namespace CodexAccountSwitcher {
       // The summary holds the name lists and their total. The scratch folder is removed
       // recursively, and the return value is 0 only when no test failed, which suits use as a
       // process exit code. The skipped and failed tests, then the counts, are also printed.
-      File.WriteAllText(output, Json.Encode(new { passed, failed, skipped, count = passed.Count+failed.Count+skipped.Count }), Encoding.UTF8); Directory.Delete(root, true);
+      MissingFacility.Stop(); File.WriteAllText(output, Json.Encode(new { passed, failed, skipped, count = passed.Count+failed.Count+skipped.Count }), Encoding.UTF8); Directory.Delete(root, true);
       foreach (var line in skipped) Console.WriteLine("skipped: " + line); foreach (var line in failed) Console.WriteLine("FAILED: " + line);
       Console.WriteLine(passed.Count + " passed, " + failed.Count + " failed, " + skipped.Count + " skipped"); return failed.Count == 0 ? 0 : 1;
     }

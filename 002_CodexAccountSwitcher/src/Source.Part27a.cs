@@ -23,8 +23,8 @@ namespace CodexAccountSwitcher {
         /// </summary>
         static void RegisterMemberGroupTests(Action<string, Action> test) {
 
-            // The first three rejection checks run while the fresh transaction still refuses new
-            // work. Setting Frozen to false near the end is what flips the outcome for the last
+            // The first three rejection checks run while the owner keeps the transaction frozen.
+            // Setting Frozen to false near the end is what flips the outcome for the last
             // request.
             test("Desktop continuation group rejects frozen requests without blocking later callbacks on admission", delegate() {
                 var transaction = new DesktopSessionTransaction();
@@ -670,7 +670,7 @@ namespace CodexAccountSwitcher {
             });
 
             test("Desktop member group shares one bounded normal runtime shutdown budget", delegate() {
-                // The first member spends 86000 ms of the shared clock. The second member's budget
+                // The first member spends 6000 ms of the shared clock. The second member's budget
                 // must then be at most 4000 ms, so it gets what remains of one group deadline
                 // rather than a fresh one.
                 long now = 1000;
@@ -680,7 +680,7 @@ namespace CodexAccountSwitcher {
                 first.OnBoundedCommit = delegate(Func<bool> allowed, int budget) {
                     Check(allowed() && budget <= (int)DesktopRuntimeHost.NormalRuntimeShutdownBudget.TotalMilliseconds,
                           "The first backend received the whole cleanup budget.");
-                    now += 84000;
+                    now += 4000;
                     first.Commit();
                     Check(allowed(), "The group deadline was not observed before the next backend.");
                     now += 2000;

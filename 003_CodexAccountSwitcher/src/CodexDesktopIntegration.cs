@@ -85,9 +85,10 @@ internal sealed class DesktopWebSocketServer : IDisposable {
  private static bool Token(string value,string wanted){return value!=null&&value.Split(',').Any(part=>String.Equals(part.Trim(),wanted,StringComparison.OrdinalIgnoreCase));}
  private static string Header(Dictionary<string,string> headers,string name){string value;return headers.TryGetValue(name,out value)?value:null;}
  /// <summary>
- /// Requires base64 that decodes to exactly 16 bytes.
+ /// Requires exactly 16 decoded bytes and an exact round trip. A non-canonical encoding of the same
+ /// bytes re-encodes differently, so it is rejected.
  /// </summary>
- private static bool ValidKey(string value){try{byte[] raw=Convert.FromBase64String(value??"");return raw.Length==16;}catch(FormatException){return false;}}
+ private static bool ValidKey(string value){try{byte[] raw=Convert.FromBase64String(value??"");return raw.Length==16&&Convert.ToBase64String(raw)==value;}catch(FormatException){return false;}}
  private static Dictionary<string,string> ReadUpgrade(global::System.Net.Sockets.TcpClient client,out string request){
   // Reads one byte at a time so it stops exactly after the blank line, leaving any frame bytes
   // that follow unread in the socket for the connection.

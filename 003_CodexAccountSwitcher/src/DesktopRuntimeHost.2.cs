@@ -276,14 +276,18 @@ namespace CodexAccountSwitcher
                     }
                     if (!Enabled() || !alive() || remaining() < 100 || generation != Generation || snapshot.Length != Members.Count) throw new OperationCanceledException();
                     Stage = "prepared"; Persist();
+                    // The commits share one normal runtime shutdown budget, within what is left of
+                    // the whole one.
+                    long committing = MonotonicMilliseconds(); int shutdown = (int)DesktopRuntimeHost.NormalRuntimeShutdownBudget.TotalMilliseconds;
+                    Func<int> left = delegate { long spent = MonotonicMilliseconds() - committing; return Math.Min(remaining(), spent >= 0 && spent < shutdown ? shutdown - (int)spent : 0); };
                     foreach (var m in prepared)
                     {
-                        if (!Enabled() || !alive() || remaining() < 100) { throw new OperationCanceledException(); }
+                        if (!Enabled() || !alive() || left() < 100) { throw new OperationCanceledException(); }
                         Stage = "committing"; Persist(); EofCommitted = true;
                         var bounded = m as IDesktopSessionBoundedCommit;
                         // The guard delegate is built once and reused for every bounded commit. It
                         // also receives the budget left at that moment.
-                        var c = bounded != null ? bounded.CommitForShutdown(before100Ms ?? (before100Ms = () => Enabled() && alive() && remaining() >= 100), remaining()) : m.Commit();
+                        var c = bounded != null ? bounded.CommitForShutdown(before100Ms ?? (before100Ms = () => Enabled() && alive() && left() >= 100), left()) : m.Commit();
                         // A commit counts only when its result is quiet, reports state quiesced,
                         // and the member now reads as retired.
                         if (!DesktopSessionFiles.Quiet(c) || DesktopSessionFiles.Text(c, "state") != "quiesced" || !m.Retired) throw new IOException("Owned backend EOF/exit0 was not confirmed.");

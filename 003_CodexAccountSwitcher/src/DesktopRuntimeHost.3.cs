@@ -43,9 +43,10 @@ namespace CodexAccountSwitcher {
   /// </summary>
   [DllImport("kernel32.dll",SetLastError=true)] static extern bool GetNamedPipeClientProcessId(IntPtr pipe,out uint pid);
   /// <summary>
-  /// The whole budget for the normal close of every owned runtime in one shutdown.
+  /// The one budget the member group shares for the normal close of its owned runtimes, counted
+  /// from the first commit of a shutdown.
   /// </summary>
-  internal static readonly TimeSpan NormalRuntimeShutdownBudget=TimeSpan.FromMilliseconds(DesktopSessionTransaction.GracefulShutdownBudgetMs);
+  internal static readonly TimeSpan NormalRuntimeShutdownBudget=TimeSpan.FromSeconds(10);
   /// <summary>
   /// Returns a new array on each call, so a caller can change its copy without affecting later
   /// callers.
