@@ -14,14 +14,20 @@ Routing settings, agents, weekly samples, acknowledgements, allowances and manua
 in state.json in CODEX_ROSTER_BRIDGE_STATE (default: <local app data>/CodexRoster/bridge-stand-in).
 Usage samples of the active Codex account come from `CodexRoster.exe --primary-budget-quota`
 (through `mono` outside Windows); the exe is CODEX_ROSTER_EXE, default CodexRoster.exe beside this
-file. Without it the cards and budget rest on the samples already kept. Standard library only.
+file. Without it the cards and budget rest on the samples already kept. The bridge's own pools
+(gemini, claude_gpt) come from the JSON file in CODEX_ROSTER_BRIDGE_POOLS (default: pools.json in
+the state folder), written by whoever uses the stand-in:
+  {"<agent>": {"gemini": {"five_hour": {"usedPercent": 13.7, "resetsAt": <unix seconds> | "resetsInMins": 180},
+                          "weekly": {...}},
+               "claude_gpt": {...}}}
+Standard library only.
 """
 import json
 import os
 import re
 import subprocess
 import sys
-from datetime import datetime
+from datetime import datetime, timedelta
 
 DAILY_RESERVE = 12  # percent of the weekly quota kept for each day left before the weekly reset
 ROLES = ("primary", "secondary")
@@ -29,6 +35,8 @@ WINDOWS = ("minimum", "five_hour", "weekly")
 TASK_FITS = (None, "any", "opus_preferred", "large_frontend")
 OPERATORS = {">": float.__gt__, ">=": float.__ge__, "<": float.__lt__, "<=": float.__le__, "=": float.__eq__}
 HERE = os.path.dirname(os.path.abspath(__file__))
+POOLS = (("gemini", "Gemini"), ("claude_gpt", "Claude 與 GPT"))
+WINDOW_LABELS = (("five_hour", "5 小時"), ("weekly", "每週"))
 
 
 def state_dir():
@@ -328,6 +336,32 @@ def overview():
         cards.append({"Name": "Claude（" + agent["id"] + "）", "Source": "AI Bridge · 代理",
                       "Note": ("已登入" if agent.get("signed_in") else "尚未登入") + "，未提供額度資料", "Lines": []})
     save(state)
+    return cards + pool_cards()
+
+
+def pool_cards():
+    """One card per agent of the pools file: each pool window's remaining percent and reset time."""
+    try:
+        with open(os.environ.get("CODEX_ROSTER_BRIDGE_POOLS") or os.path.join(state_dir(), "pools.json"),
+                  encoding="utf-8-sig") as stream:
+            agents = json.load(stream)
+    except (OSError, ValueError):
+        return []
+    cards = []
+    for agent, pools in agents.items() if isinstance(agents, dict) else []:
+        lines = []
+        for pool, name in POOLS:
+            for window, label in WINDOW_LABELS:
+                used = ((pools.get(pool) or {}).get(window) or {}) if isinstance(pools, dict) else {}
+                if not isinstance(used.get("usedPercent"), (int, float)):
+                    continue
+                reset = datetime.fromtimestamp(used["resetsAt"]).astimezone() if isinstance(used.get("resetsAt"), (int, float)) \
+                    else now() + timedelta(minutes=used["resetsInMins"]) if isinstance(used.get("resetsInMins"), (int, float)) else None
+                lines.append({"Label": name + " · " + label, "Owner": "agent:" + agent, "Agent": agent, "Pool": pool,
+                              "Window": window, "Remaining": max(0, min(100, 100 - used["usedPercent"])),
+                              "ReportedReset": reset.isoformat() if reset else None,
+                              "Reset": reset.strftime("%m/%d %H:%M") if reset else None})
+        cards.append({"Name": agent, "Source": "AI Bridge · " + agent, "Lines": lines})
     return cards
 
 

@@ -54,9 +54,9 @@ public sealed partial class MainView {
       var activeAuth = Files.ReadAuth(Path.Combine(home, "auth.json")); var currentId = activeAuth == null ? null : Account.Parse(activeAuth).Id; Installation.CheckConfig(home, account);
       if (desktop == null || !File.Exists(desktop)) desktop = Installation.DesktopExe();
       manual = true; Status("正在檢查工作狀態。確認閒置後，會自動關閉受管 Codex 後端並套用選取帳號。");
-      var desktopRequest = await RequestUnmanagedDesktopQuit(cancellation.Token, true);
-      // Records whether an unmanaged desktop app was asked to quit and did, so the abort path
-      // knows whether to bring it back.
+      // The App is asked to quit only while one runs; records whether it was asked and did, so the
+      // abort path knows whether to bring it back.
+      var desktopRequest = ProcessInspector.Inspect().Any(p => p.Kind == "Desktop") ? await RequestUnmanagedDesktopQuit(cancellation.Token, true) : null;
       restoreDesktop = desktopRequest != null && desktopRequest.Success;
       await runtimes.WaitForManualExitAsync(u => Window.Dispatcher.BeginInvoke(new Action(() => Status(u))), cancellation.Token, TryRecoverStartupBackend);
       CancellationToken token = cancellation.Token; Status("正在備份本機對話與記憶，可按取消。");

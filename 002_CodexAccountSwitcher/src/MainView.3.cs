@@ -74,31 +74,20 @@ namespace CodexAccountSwitcher
                         return continuation.WaitingForQuotaSourceId == null
                         ? System.Threading.Tasks.Task.FromResult(false) : continuation.CancelAsync();
                     },
-                    WaitForRuntimeExit = async delegate (System.Threading.CancellationToken token)
-                    {
-                        // Polls every 200 ms until Proc.Codex reports no processes. Task.Delay
-                        // with the token throws as soon as cancellation is requested, and only
-                        // after the process list is empty does the quiet confirmation run.
-                        var codex = Proc.Codex();
-                        while (codex.Count > 0)
-                        {
-                            token.ThrowIfCancellationRequested();
-                            await System.Threading.Tasks.Task.Delay(200, token);
-                            codex = Proc.Codex();
-                        }
-                        await runtimes.ConfirmQuietAsync(token);
-                    },
+                    WaitForRuntimeExit = WaitForRuntimesToExit,
                     ConfirmRuntimeQuiet = runtimes.ConfirmQuietAsync,
                     PrepareApply = async delegate (Account target, string expectedId,
                         System.Threading.CancellationToken token)
                     {
                         // Waits for the runtimes to get ready for an auth change, bounded by 30
                         // seconds. It then rechecks cancellation and prepares the switch to the
-                        // target; the controller runs the returned commit, which writes the login.
+                        // target; the controller runs the returned commit, which writes the login
+                        // and then marks the continuation's account applied.
                         await runtimes.PrepareAuthMutationAsync(TimeSpan.FromSeconds(30), token);
                         token.ThrowIfCancellationRequested();
-                        return await new SwitchService(vault, home, runtimes.CredentialProcessesRunning)
+                        Action commit = await new SwitchService(vault, home, runtimes.CredentialProcessesRunning)
                             .PrepareAsync(target.Auth, false, expectedId, token, null);
+                        return delegate { commit(); continuation.MarkAccountApplied(target); };
                     },
                     Launch = async delegate
                     {
@@ -509,8 +498,7 @@ namespace CodexAccountSwitcher
             SetBusy(true);
             try
             {
-                await runtimes.Desktop.OpenManagedAsync(Installation.DesktopExe(),
-                    message => Ui(() => Status(message)), CancellationToken.None, TryRecoverStartupBackend);
+                await OpenDesktop();
             }
             catch (Exception error) { ShowError(error);
             }

@@ -654,13 +654,15 @@ namespace CodexAccountSwitcher
                 catch { }
             Task<QuotaCard>[] accountCards = rows.Select(row => ReadRosterCard(row, force, token.Token)).ToArray();
             // If any account card faults, WhenAll rethrows and this refresh ends before showing
-            // anything.
-            await Task.WhenAll(accountCards);
+            // anything; a refresh cancelled meanwhile returns quietly.
             List<QuotaCard> items = new List<QuotaCard>();
+            try {
+            await Task.WhenAll(accountCards);
             if (current != null)
             { try { AddLine(items, await current, "current"); } catch (OperationCanceledException) { throw; } catch { } }
             foreach (Task<QuotaCard> task in accountCards) AddLine(items, task.Result, "accounts");
             await AppendBridgeCards(bridge, items, token.Token);
+            } catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
             cards = items.ToArray(); }
             // A refresh cancelled by a forced one returns here without showing or clearing
             // quotaRequest, which now belongs to the newer call.

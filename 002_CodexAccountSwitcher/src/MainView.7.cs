@@ -6,6 +6,8 @@
  * other work is running, and closes the window after a successful apply.
  */
 using System;
+using System.IO;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -16,6 +18,9 @@ namespace CodexAccountSwitcher {
       Guard(() => {
         desktop = Installation.DesktopExe();
         vault = new Vault(storage);
+        // The recovery steps are keyed with a local secret that the main tool sets up once.
+        string secret = Path.Combine(storage, "credentials.dpapi");
+        if (!File.Exists(secret)) { byte[] key = new byte[32]; using (var random = RandomNumberGenerator.Create()) random.GetBytes(key); RecoveryKey.SaveSecret(secret, key); }
         CreateAutomatic();
         runtimes.Desktop.InitializeControlPreference();
         Refresh();

@@ -73,7 +73,7 @@ namespace CodexAccountSwitcher {
         private string desktopConnectionText;
         private readonly DispatcherTimer budgetTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
         private readonly CancellationTokenSource budgetLifetime = new CancellationTokenSource();
-        private BudgetAccount[] budgetAccounts;
+        private BudgetAccount[] budgetAccounts = new BudgetAccount[0];
         private bool budgetBusy;
         private string budgetWakeCommand;
         private string budgetActiveDay;

@@ -175,6 +175,20 @@ namespace CodexAccountSwitcher {
                 }
             });
 
+            test("A switch refused after the sidebar write puts the sidebar back", () => {
+                var fixture = new Fixture(root);
+                string before = fixture.Save(), changed = SelfTests.Auth("sidebar-other", "fixture-workspace", "other@example.com", "plus", "fixture");
+                // The first quiet check after the sidebar backup runs inside the sidebar write; it
+                // changes auth.json there, so the last check before the auth swap refuses.
+                string backup = Path.Combine(fixture.Home, ".codex-switcher-sidebar-backup", "sidebar-before-switch.json");
+                var service = new SwitchService(new Vault(Path.Combine(fixture.Home, "vault")), fixture.Home, () => {
+                    if (File.Exists(backup) && File.ReadAllText(fixture.AuthPath) == fixture.SourceAuth) File.WriteAllText(fixture.AuthPath, changed);
+                    return false;
+                });
+                Reject(() => service.Apply(fixture.TargetAuth, false, null));
+                Check(File.Exists(backup) && File.ReadAllText(fixture.AuthPath) == changed && File.ReadAllText(fixture.StatePath) == before);
+            });
+
             test("An unscoped sidebar is preserved byte for byte and does not require SQLite", () => {
                 var fixture = new Fixture(root);
                 // Without the renderer envelope the state holds no per-account sidebar.

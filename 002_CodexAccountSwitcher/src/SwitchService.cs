@@ -6,7 +6,8 @@
  * commit step, which the caller runs later. The commit checks the processes and auth.json again,
  * writes the sidebar (ProjectSidebar.Commit), stores the outgoing login in the vault as
  * PreviousAuth and as its account entry, and only then replaces auth.json, checking one last time
- * just before the swap that the file has not changed. Apply does both steps at once.
+ * just before the swap that the file has not changed; when a later step refuses, the sidebar is
+ * put back (ProjectSidebar.Restore). Apply does both steps at once.
  */
 using System;
 using System.IO;
@@ -71,27 +72,36 @@ namespace CodexAccountSwitcher
             ConfirmQuiet();
             if (Files.ReadAuth(authPath) != sourceAuth) throw Changed();
             if (sidebar != null) sidebar.Commit(ConfirmQuiet);
-            if (source != null)
+            try
             {
-                // A newer pending login saved for the outgoing account is kept; the active file is
-                // still recorded as PreviousAuth. A failed save puts the earlier data back.
-                string before = Json.Encode(vault.Data);
-                try
+                if (source != null)
                 {
-                    Account saved = vault.Data.Accounts.FirstOrDefault(account => account.Id == source.Id);
-                    if (saved == null || !saved.PendingLogin) vault.Upsert(sourceAuth, null);
-                    vault.Data.PreviousAuth = sourceAuth;
-                    vault.Save();
+                    // A newer pending login saved for the outgoing account is kept; the active file
+                    // is still recorded as PreviousAuth. A failed save puts the earlier data back.
+                    string before = Json.Encode(vault.Data);
+                    try
+                    {
+                        Account saved = vault.Data.Accounts.FirstOrDefault(account => account.Id == source.Id);
+                        if (saved == null || !saved.PendingLogin) vault.Upsert(sourceAuth, null);
+                        vault.Data.PreviousAuth = sourceAuth;
+                        vault.Save();
+                    }
+                    catch
+                    {
+                        vault.Data = Json.Decode<VaultData>(before);
+                        throw;
+                    }
                 }
-                catch
-                {
-                    vault.Data = Json.Decode<VaultData>(before);
-                    throw;
-                }
+                Files.AtomicWrite(authPath, Encoding.UTF8.GetBytes(targetAuth), delegate {
+                    if (Files.ReadAuth(authPath) != sourceAuth) throw Changed();
+                });
             }
-            Files.AtomicWrite(authPath, Encoding.UTF8.GetBytes(targetAuth), delegate {
-                if (Files.ReadAuth(authPath) != sourceAuth) throw Changed();
-            });
+            catch
+            {
+                // A refused switch leaves the sidebar as it found it.
+                if (sidebar != null) sidebar.Restore();
+                throw;
+            }
         }
 
         private void ConfirmQuiet()

@@ -148,6 +148,10 @@ internal sealed class ProjectSidebar {
         });
     }
     /// <summary>
+    /// Writes back the bytes Prepare read, when the switch this commit belonged to was refused.
+    /// </summary>
+    internal void Restore() { Files.AtomicWrite(path, original, null); }
+    /// <summary>
     /// Throws a UserError if the file has disappeared or its bytes differ in any way from what
     /// Prepare parsed.
     /// </summary>
