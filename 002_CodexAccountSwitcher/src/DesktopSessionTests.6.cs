@@ -355,12 +355,25 @@ namespace CodexAccountSwitcher
             // Arguments are the touched set, session id, expected generation, an enabled
             // predicate, a status reader, a 1 second bound and a 1 ms poll interval.
             DesktopRecoveryReadiness.WaitAsync(touched, id, 1, delegate { return true; },
-                delegate { reads++; return Task.FromResult(early); },
+                delegate
+                {
+                    reads++;
+                    return Task.FromResult(reads < 2 ? early : new DesktopSessionState
+                    {
+                        SessionId = id,
+                        Generation = 1,
+                        State = "running",
+                        Known = true,
+                        Idle = false,
+                        RecoveryAccepted = true,
+                        ControlEnabled = true
+                    });
+                },
                 TimeSpan.FromSeconds(1), TimeSpan.FromMilliseconds(1),
                 CancellationToken.None).GetAwaiter().GetResult();
-            // With a reader that always returns this same state, WaitAsync has to finish after
-            // exactly two reads and take the id out of touched, which is how completion releases
-            // recovery ownership.
+            // With a reader that returns this starting state first and a known busy running state
+            // next, WaitAsync has to finish after exactly two reads and take the id out of
+            // touched, which is how completion releases recovery ownership.
             Check(reads == 2 && !touched.Contains(id),
                 "Fresh known running readiness was not adopted, or idle was incorrectly required.");
         }
