@@ -25,6 +25,7 @@ namespace CodexAccountSwitcher {
                 var sessions = await runtimes.Desktop.InspectAsync(token).ConfigureAwait(false);
                 var blockers = ProcessInspector.Inspect();
                 var owned = DesktopNative.Snapshot();
+                bool remembered = false;
                 try {
                     using (var current = System.Diagnostics.Process.GetCurrentProcess()) {
                         var app = DesktopAutoStart.FindUnmanagedApp(sessions, blockers, owned, exe, current.SessionId,
@@ -37,11 +38,15 @@ namespace CodexAccountSwitcher {
                             startupPreviousBackends = owned.Where(actor =>
                                 DesktopPackageTarget.IsOwnedPackageProcess(actor, target)
                                 && !DesktopNative.Equal(actor, app)).ToArray();
+                            remembered = true;
                         }
                         return app != null ? action(app) : default(T);
                     }
                 }
-                finally { DisposeDesktopActors(owned); }
+                finally {
+                    if (remembered) DisposeDesktopActors(owned.Where(actor => !ReferenceEquals(actor, startupPreviousApp) && !startupPreviousBackends.Contains(actor)).ToArray());
+                    else DisposeDesktopActors(owned);
+                }
             }
 
             /// <summary>
