@@ -100,8 +100,10 @@ namespace CodexAccountSwitcher {
     }
     // A target with no entry yet gets a fresh inactive entry holding empty atoms and the merged
     // globals; an owning target was already edited in place at the root.
-    if (owner != targetKey && !inactive.ContainsKey(targetKey))
+    if (owner != targetKey && !inactive.ContainsKey(targetKey)) {
      inactive.Add(targetKey, new Dictionary<string, object> { { "atoms", new Dictionary<string, object>() }, { "globals", targetGlobals } });
+     account["inactive"] = inactive;
+    }
     var output = Encoding.UTF8.GetBytes(serializer.Serialize(state));
     if (output.Length > MaxFileBytes) throw InvalidState();
     return new ProjectSidebar(path, original, output);

@@ -105,6 +105,13 @@ namespace CodexAccountSwitcher {
                 Check(Json.Map(snapshot, "atoms").Count == 0);
                 // The seeded project keeps its source id legacy-first rather than a new one.
                 Check(Json.Map(Json.Map(snapshot, "globals"), "local-projects").ContainsKey("legacy-first"));
+                // With no inactive section at all, Apply has to add one for the target.
+                fixture = new Fixture(root);
+                Json.Map(fixture.State, "electron-account-renderer-state-v1").Remove("inactive");
+                fixture.Save();
+                fixture.Apply();
+                state = Json.Object(File.ReadAllText(fixture.StatePath));
+                Check(Json.Map(Json.Map(Json.Map(state, "electron-account-renderer-state-v1"), "inactive"), ProjectSidebar.OwnerKey(fixture.TargetAuth)) != null);
             });
 
             test("Verified local sidebar uses the explicitly configured SQLite directory", () => {

@@ -117,8 +117,10 @@ internal sealed class ProjectSidebar {
             // prepared.
             using (var db = new SidebarDatabase(databasePath))
                 if (!Merge(source, target, host, sourceProjects, db, home)) return null;
-            if (owner != newKey && !inactive.ContainsKey(newKey))
+            if (owner != newKey && !inactive.ContainsKey(newKey)) {
                 inactive.Add(newKey, new Dictionary<string, object> { { "atoms", new Dictionary<string, object>() }, { "globals", target } });
+                states["inactive"] = inactive;
+            }
             // The whole state is serialized, so the nested maps Merge changed are written out
             // through the references the state still holds.
             byte[] updated = Encoding.UTF8.GetBytes(serializer.Serialize(state));
