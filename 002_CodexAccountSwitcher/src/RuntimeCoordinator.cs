@@ -312,8 +312,8 @@ namespace CodexAccountSwitcher
             try {
                 // Blocks the caller until the desktop check and inspection finish, then stores the
                 // snapshot the same way ReadDesktop does.
-                Desktop.ConfirmQuietAsync(CancellationToken.None).ConfigureAwait(false).GetAwaiter().GetResult();
-                List<DesktopSessionState> snapshot = Desktop.InspectAsync(CancellationToken.None).ConfigureAwait(false).GetAwaiter().GetResult();
+                Task.Run(() => Desktop.ConfirmQuietAsync(CancellationToken.None)).GetAwaiter().GetResult();
+                List<DesktopSessionState> snapshot = Task.Run(() => Desktop.InspectAsync(CancellationToken.None)).GetAwaiter().GetResult();
                 lock (snapshotGate) desktopSnapshots = snapshot;
                 return Desktop.CredentialProcessesRunning() || vscode.CredentialProcessesRunning();
             } catch { return true; }
