@@ -1,8 +1,8 @@
 /*
- * What the older click handlers of MainView.6 call: Api, the account service they were written
- * for, Dialog for their yes/no questions, and ProtectionHost for the operation number and the
- * lifecycle message they show. No account service runs beside this program, so every Api request
- * fails with a message saying so; there is also no server or job of it to stop.
+ * What the older click handlers of MainView.RoutingRules.cs call: Api, the account service they
+ * were written for, Dialog for their yes/no questions, and ProtectionHost for the operation number
+ * and the lifecycle message they show. No account service runs beside this program, so every Api
+ * request fails with a message saying so; there is also no server or job of it to stop.
  */
 using System;
 using System.IO;

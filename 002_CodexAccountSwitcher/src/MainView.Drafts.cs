@@ -1,8 +1,9 @@
 /*
- * Members that only the older click handlers of MainView.6 call, written for the account service
- * behind Api: an account action with its progress text, the analysis, token, diagnostics and
- * budget-settings requests, the clean-up of a sign-in still running at exit, the update flag the
- * lifecycle tick clears, and the clamp for the desktop-control settings read from the vault.
+ * Members that only the older click handlers of MainView.RoutingRules.cs call, written for the
+ * account service behind Api: an account action with its progress text, the analysis, token,
+ * diagnostics and budget-settings requests, the clean-up of a sign-in still running at exit, the
+ * update flag the lifecycle tick clears, and the clamp for the desktop-control settings read from
+ * the vault.
  */
 using System;
 using System.Threading.Tasks;
