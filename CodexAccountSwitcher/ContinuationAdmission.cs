@@ -905,7 +905,7 @@ internal sealed class ContinuationAdmission {
             as Dictionary<string, object>;
         if (sandbox == null) return false;
         var writable = Value(sandbox, "writableRoots") as IList;
-        string workspace = StringValue(sandbox, "type");
+        string sandboxType = StringValue(sandbox, "type");
         foreach (object item in roots) {
             string raw = item as string;
             string canonical = CanonicalRoot(raw);
@@ -916,7 +916,7 @@ internal sealed class ContinuationAdmission {
             }
             // Writable roots are canonicalized before comparison, so "C:\Repo\" in the policy
             // allows a request for "c:\repo".
-            if (workspace != "workspaceWrite" || writable == null
+            if (sandboxType != "workspaceWrite" || writable == null
                 || !writable.Cast<object>().Any(allowed =>
                     allowed is string
                     && String.Equals(CanonicalRoot((string)allowed),

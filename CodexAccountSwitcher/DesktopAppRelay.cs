@@ -30,7 +30,7 @@ namespace CodexAccountSwitcher {
         /// Larger bound of 128 MiB allowed only for replies that ValidateResponse accepts as
         /// history envelopes.
         /// </summary>
-        private const int MaximumHistoryResponseBytes = 134217728;
+        private const int MaximumHistoryResponseBytes = DesktopHistoryReply.MaximumBytes;
         /// <summary>
         /// Writes no byte-order mark and throws on invalid byte sequences instead of substituting
         /// characters.
@@ -254,14 +254,14 @@ namespace CodexAccountSwitcher {
             // executable.
             var expectedRelay = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(host)), "DesktopAppRelay.exe");
             var relayIdentity = DesktopNative.Identity(Process.GetCurrentProcess().Id);
-            DesktopProcessIdentity appIdentity = relayIdentity; DesktopProcessIdentity appParent = null;
+            DesktopProcessIdentity ancestor = relayIdentity; DesktopProcessIdentity appProcess = null;
             var seen = new HashSet<int>();
             // Walks parent links up to 12 levels from the relay, and the seen set stops at any PID
-            // cycle; the first ancestor whose executable is the app becomes appParent.
-            for (int i = 0; i < 12 && appIdentity != null && seen.Add(appIdentity.Pid); appIdentity = DesktopNative.Identity(appIdentity.ParentPid), i++)
-                if (string.Equals(appIdentity.ExecutablePath, Path.GetFullPath(app), StringComparison.OrdinalIgnoreCase)) { appParent = appIdentity; break; }
+            // cycle; the first ancestor whose executable is the app becomes appProcess.
+            for (int i = 0; i < 12 && ancestor != null && seen.Add(ancestor.Pid); ancestor = DesktopNative.Identity(ancestor.ParentPid), i++)
+                if (string.Equals(ancestor.ExecutablePath, Path.GetFullPath(app), StringComparison.OrdinalIgnoreCase)) { appProcess = ancestor; break; }
             if (!string.Equals(executing, expectedRelay, StringComparison.OrdinalIgnoreCase)
-                || !ValidParentBinding(relayIdentity, appParent, hostIdentity, expectedRelay, Path.GetFullPath(app), Path.GetFullPath(host), DesktopNative.Same, DesktopNative.IsDescendant))
+                || !ValidParentBinding(relayIdentity, appProcess, hostIdentity, expectedRelay, Path.GetFullPath(app), Path.GetFullPath(host), DesktopNative.Same, DesktopNative.IsDescendant))
                 throw new IOException("Untrusted managed relay parent.");
             var directory = Environment.GetEnvironmentVariable("CAS_DESKTOP_RELAY_SESSION_DIRECTORY");
             if (string.IsNullOrWhiteSpace(directory) || !Path.IsPathRooted(directory)) throw new IOException("Missing private managed relay catalog.");
@@ -282,13 +282,13 @@ namespace CodexAccountSwitcher {
                 catch (IOException) { }
                 Thread.Sleep(40);
             }
-            // After a timeout the last snapshot still replaces appParent, and the checks below
+            // After a timeout the last snapshot still replaces appProcess, and the checks below
             // decide whether it is acceptable.
-            if (snapshot != null) appParent = snapshot.App;
+            if (snapshot != null) appProcess = snapshot.App;
             Guid sessionId;
             // The session id must be a 32-digit GUID in N format equal to the session directory's
             // name, with a trailing separator ignored.
-            if (snapshot == null || !Guid.TryParseExact(snapshot.SessionId, "N", out sessionId) || Path.GetFileName(directory.TrimEnd(Path.DirectorySeparatorChar)) != snapshot.SessionId || !DesktopNative.Equal(snapshot.Host, hostIdentity) || !ValidParentBinding(relayIdentity, appParent,
+            if (snapshot == null || !Guid.TryParseExact(snapshot.SessionId, "N", out sessionId) || Path.GetFileName(directory.TrimEnd(Path.DirectorySeparatorChar)) != snapshot.SessionId || !DesktopNative.Equal(snapshot.Host, hostIdentity) || !ValidParentBinding(relayIdentity, appProcess,
                 hostIdentity, expectedRelay, Path.GetFullPath(app), Path.GetFullPath(host), DesktopNative.Same, DesktopNative.IsDescendant))
                 throw new IOException("Managed relay private catalog identity changed.");
             var package = ResolveRelayTarget(snapshot.App.ExecutablePath, executing);
@@ -373,7 +373,7 @@ namespace CodexAccountSwitcher {
         /// end with a closing brace and have a first 4096 bytes that DesktopHistoryReply reads as a
         /// history envelope.
         /// </summary>
-        private static void ValidateResponse(byte[] bytes, int length) { if (length <= MaximumMessageBytes) { ValidateMessage(bytes, length); return; } var envelope = Encoding.ASCII.GetString(bytes, 0, 4096); object id; bool history; if (length > MaximumHistoryResponseBytes || bytes[length - 1] != 125 || !DesktopHistoryReply.TryReadEnvelope(envelope, out id, out history) || !history) throw new IOException("Invalid managed relay history response."); }
+        private static void ValidateResponse(byte[] bytes, int length) { if (length <= MaximumMessageBytes) { ValidateMessage(bytes, length); return; } var envelope = Encoding.ASCII.GetString(bytes, 0, 4096); object id; bool isResult; if (length > MaximumHistoryResponseBytes || bytes[length - 1] != 125 || !DesktopHistoryReply.TryReadEnvelope(envelope, out id, out isResult) || !isResult) throw new IOException("Invalid managed relay history response."); }
         /// <summary>
         /// Each call builds a new LineReader, so bytes read past the first line stay in that reader
         /// and are not seen by a later call.

@@ -32,29 +32,29 @@ internal static class DesktopHostProgram {
     public static int Main(string[] args) {
         // Set only after the specification validates, so the catch block writes launch-error.json
         // only into a validated session directory; earlier failures leave no error file.
-        string write = null;
+        string errorDirectory = null;
         try {
             if (args.Length != 2 || (args[0] != "--launch" && args[0] != "--inside-package")) return 2;
             string full = Path.GetFullPath(args[1]);
-            DesktopHostSpecification write2 = DesktopSessionFiles.ReadSpecification(full);
-            DesktopRuntimeHost.ValidateSpecification(write2, full);
-            write = write2.Directory;
+            DesktopHostSpecification specification = DesktopSessionFiles.ReadSpecification(full);
+            DesktopRuntimeHost.ValidateSpecification(specification, full);
+            errorDirectory = specification.Directory;
             if (args[0] == "--launch") {
                 // The identity is stored in the specification and written to disk before
                 // PowerShell starts, so the file whose path goes to the script already carries it.
-                write2.BootstrapHost = DesktopNative.Identity(Process.GetCurrentProcess().Id);
-                if (write2.BootstrapHost == null) throw new IOException("Desktop bootstrap identity unavailable.");
-                DesktopSessionFiles.Write(full, write2);
+                specification.BootstrapHost = DesktopNative.Identity(Process.GetCurrentProcess().Id);
+                if (specification.BootstrapHost == null) throw new IOException("Desktop bootstrap identity unavailable.");
+                DesktopSessionFiles.Write(full, specification);
                 // The bootstrap script is looked up in the same directory as HostExecutable, and
                 // that directory goes through EnsureNoReparsePoint before the existence check.
-                string launch = Path.Combine(Path.GetDirectoryName(write2.HostExecutable), "desktop-start.ps1");
+                string launch = Path.Combine(Path.GetDirectoryName(specification.HostExecutable), "desktop-start.ps1");
                 ManagedBridge.EnsureNoReparsePoint(Path.GetDirectoryName(launch));
                 if (!File.Exists(launch)) throw new IOException("Desktop bootstrap missing.");
                 string powerShell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe");
                 // PowerShell is taken from the System folder with profile loading turned off and
                 // no window, both paths go through QuoteArgument, and the script runs in the
                 // session directory.
-                ProcessStartInfo start = new ProcessStartInfo(powerShell, "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File " + ManagedBridge.QuoteArgument(launch) + " -Specification " + ManagedBridge.QuoteArgument(full)) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = write2.Directory };
+                ProcessStartInfo start = new ProcessStartInfo(powerShell, "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File " + ManagedBridge.QuoteArgument(launch) + " -Specification " + ManagedBridge.QuoteArgument(full)) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = specification.Directory };
                 using (Process process = Process.Start(start)) {
                     // A timeout returns 3 without throwing, so it records no launch-error file,
                     // unlike a nonzero script exit.
@@ -65,14 +65,14 @@ internal static class DesktopHostProgram {
             } else {
                 // Package mode runs the host only when the current package full name equals the
                 // one named in the specification.
-                if (DesktopNative.CurrentPackageFullName() != write2.PackageFullName) throw new IOException("Desktop package identity mismatch.");
-                using (DesktopRuntimeHost host = new DesktopRuntimeHost(write2)) { host.Run(); }
+                if (DesktopNative.CurrentPackageFullName() != specification.PackageFullName) throw new IOException("Desktop package identity mismatch.");
+                using (DesktopRuntimeHost host = new DesktopRuntimeHost(specification)) { host.Run(); }
                 return 0;
             }
         } catch (Exception ex) {
             // Only the exception's type name is recorded, and a failure while writing this file is
             // swallowed so that 1 is still returned.
-            if (write != null) try { DesktopSessionFiles.Write(Path.Combine(write, "launch-error.json"), new { failed = true, code = ex.GetType().Name }); } catch { }
+            if (errorDirectory != null) try { DesktopSessionFiles.Write(Path.Combine(errorDirectory, "launch-error.json"), new { failed = true, code = ex.GetType().Name }); } catch { }
             return 1;
         }
     }
@@ -279,7 +279,7 @@ internal sealed class DesktopBridgeMember : IDesktopSessionMember, IDesktopSessi
     /// </summary>
     public Dictionary<string, object> CommitForShutdown(Func<bool> mayContinue, int budgetMs) {
         if (mayContinue == null || budgetMs < 100 || !mayContinue()) throw new OperationCanceledException();
-        budgetMs = Math.Min(90000, budgetMs);
+        budgetMs = Math.Min(DesktopSessionTransaction.GracefulShutdownBudgetMs, budgetMs);
         Stopwatch elapsed = Stopwatch.StartNew();
         Dictionary<string, object> result = ReadControl("beginCommit", Math.Min(7000, budgetMs));
         long inventoryStarted = elapsed.ElapsedMilliseconds;

@@ -246,7 +246,7 @@ namespace CodexAccountSwitcher
                     FileAttributes.Directory) throw new IOException("The Local Work blocker must be an existing directory, never an executable.");
                 // DesktopSessionFiles checks that the directory is private before the path is
                 // used.
-                DesktopSessionFiles.VerifyPrivate(normalized, runtime: false);
+                DesktopSessionFiles.VerifyPrivate(normalized, isFile: false);
             }
             catch (Exception exception)
             {

@@ -105,8 +105,7 @@ namespace CodexAccountSwitcher {
             int session;
             using (Process self = Process.GetCurrentProcess()) session = self.SessionId;
             foreach (Process process in Process.GetProcesses()) using (process) {
-                int pid = process.Id;
-                DesktopProcessIdentity identity = Read(pid, false);
+                DesktopProcessIdentity identity = Read(process.Id, false);
                 if (identity != null && identity.SessionId == session) result.Add(identity);
             }
             return result;

@@ -377,14 +377,14 @@ namespace CodexAccountSwitcher {
    }
    // The greeting is intentionally read outside the transaction admission lock.
    DesktopProcessIdentity managedRelayApp=null;
-   string greeting;
+   string appToolsPipePath;
    try{
     using(var greetingCancellation=CancellationTokenSource.CreateLinkedTokenSource(stopping.Token)){
      // The greeting must arrive within 3000 ms, and stopping the host cancels the wait as well.
      greetingCancellation.CancelAfter(3000);
-     greeting=ParseRelayGreeting(connection.ReadText(greetingCancellation.Token));
+     appToolsPipePath=ParseRelayGreeting(connection.ReadText(greetingCancellation.Token));
     }
-    if(greeting!=null)managedRelayApp=DesktopNative.VerifyAppToolsPipe(greeting,primaryApp,target.AppExecutable,2000);
+    if(appToolsPipePath!=null)managedRelayApp=DesktopNative.VerifyAppToolsPipe(appToolsPipePath,primaryApp,target.AppExecutable,2000);
    }catch{
     try{connection.Close(1008,"Managed desktop relay greeting could not be verified.");}catch{}
     connection.Dispose();return;
@@ -396,7 +396,7 @@ namespace CodexAccountSwitcher {
     if(!transaction.CanAdmitMember()||!Authorize(connection.Peer)||!DesktopNative.Same(primaryApp)||!DesktopSessionFiles.IdentityEquals(app,primaryApp)||(managedRelayApp!=null&&!DesktopNative.Same(managedRelayApp))||(managedRelayApp!=null&&!TrackApp(managedRelayApp))){connection.Close(1008,"Managed App ownership changed during relay greeting.");connection.Dispose();return;}
     // Members are numbered as the next generation, and receive the current launch's continuation
     // admission along with a command checker bound to the primary app captured above.
-    member=new DesktopBridgeMember(spec,target,connection,transaction.Generation+1,null,continuationAdmission,software=>VerifyDisabledAppCommand(software,primaryApp,target.AppExecutable),greeting){
+    member=new DesktopBridgeMember(spec,target,connection,transaction.Generation+1,null,continuationAdmission,command=>VerifyDisabledAppCommand(command,primaryApp,target.AppExecutable),appToolsPipePath){
      HasVerifiedAppBroker=managedRelayApp!=null};
     // If the transaction refuses the member, its feed is ended and the socket dropped, and it
     // never enters members.
@@ -456,15 +456,15 @@ namespace CodexAccountSwitcher {
   void StartListenerAndAppLocked(){
    var configuration=DesktopSessionFiles.ReadConfiguration(spec.ConfigurationPath);
    if(!RuntimeControlAuthorized(configuration,spec)||(initialApp==null&&!ConfigurationAuthorizes(configuration,spec)))throw new IOException("Desktop launch authorization changed.");
-   bool captured=configuration.BlockLocalWork;
+   bool blockLocalWork=configuration.BlockLocalWork;
    continuationSourceMember=null;
    // An admission exists only when a checkpoint was captured and a restore assigned an operation
    // id, meaning this launch continues that thread.
-   continuationAdmission=continuationCheckpoint==null||continuationOperationId==null?null:new ContinuationAdmission(continuationCheckpoint.ThreadId,continuationOperationId,continuationCheckpoint.Model,continuationCheckpoint.Effort,continuationCheckpoint.PermissionsJson,continuationCheckpoint.Cwd,continuationCheckpoint.ModelProvider,continuationCheckpoint.RuntimeWorkspaceRoots,continuationCheckpoint.RolloutPath,continuationCheckpoint.FrontendContextJson,software=>VerifyDisabledAppCommand(software,app,target.AppExecutable));
+   continuationAdmission=continuationCheckpoint==null||continuationOperationId==null?null:new ContinuationAdmission(continuationCheckpoint.ThreadId,continuationOperationId,continuationCheckpoint.Model,continuationCheckpoint.Effort,continuationCheckpoint.PermissionsJson,continuationCheckpoint.Cwd,continuationCheckpoint.ModelProvider,continuationCheckpoint.RuntimeWorkspaceRoots,continuationCheckpoint.RolloutPath,continuationCheckpoint.FrontendContextJson,command=>VerifyDisabledAppCommand(command,app,target.AppExecutable));
    // 32 random bytes give 44 Base64 characters with one padding sign; trimming it and swapping +
-   // and / gives a 43-character URL-safe generation for the server.
-   byte[] random=new byte[32];using(var rng=RandomNumberGenerator.Create())rng.GetBytes(random);string generation=Convert.ToBase64String(random).TrimEnd('=').Replace('+','-').Replace('/','_');
-   server=new DesktopWebSocketServer(generation,Authorize,Connected);server.Start();
+   // and / gives a 43-character URL-safe credential for the server.
+   byte[] random=new byte[32];using(var rng=RandomNumberGenerator.Create())rng.GetBytes(random);string credential=Convert.ToBase64String(random).TrimEnd('=').Replace('+','-').Replace('/','_');
+   server=new DesktopWebSocketServer(credential,Authorize,Connected);server.Start();
    var start=new ProcessStartInfo(target.AppExecutable){UseShellExecute=false,WorkingDirectory=Path.GetDirectoryName(target.AppExecutable)};
    // Strips ephemeral variables from the child environment, and in fixture runs every CODEX_,
    // OPENAI_, OTEL_ and ELECTRON_ variable, before the session values are set.
@@ -475,8 +475,8 @@ namespace CodexAccountSwitcher {
    // Hands the relay the host's pid, start time and session directory, so it can identify its
    // host.
    start.EnvironmentVariables["CAS_DESKTOP_RELAY_HOST_PID"]=identity.Pid.ToString(CultureInfo.InvariantCulture);start.EnvironmentVariables["CAS_DESKTOP_RELAY_HOST_STARTED_UTC"]=identity.StartedUtc;start.EnvironmentVariables["CAS_DESKTOP_RELAY_SESSION_DIRECTORY"]=spec.Directory;
-   DesktopLocalWorkPolicy.Configure(start,target,spec.Directory,captured);
-   ConfigureIndependentLocalWorkCli(start,target.CliExecutable,captured);
+   DesktopLocalWorkPolicy.Configure(start,target,spec.Directory,blockLocalWork);
+   ConfigureIndependentLocalWorkCli(start,target.CliExecutable,blockLocalWork);
    // An empty profile or SQLite home removes any inherited value, so the app never falls back to
    // another session's data.
    if(!String.IsNullOrEmpty(spec.UiProfile))start.EnvironmentVariables["CODEX_ELECTRON_USER_DATA_PATH"]=spec.UiProfile;else start.EnvironmentVariables.Remove("CODEX_ELECTRON_USER_DATA_PATH");
@@ -517,7 +517,7 @@ namespace CodexAccountSwitcher {
    // running an app the host does not own.
    initialApp=Process.Start(start);app=DesktopNative.Identity(initialApp.Id);
    if(app==null||!TrackApp(app))throw new IOException("Launched desktop process identity unavailable.");
-   appliedBlockLocalWork=captured;
+   appliedBlockLocalWork=blockLocalWork;
    // A fresh launch resets freeze, EOF, cleanup and recovery flags and persists the starting
    // stage.
    transaction.Stage="starting";transaction.Frozen=false;transaction.EofCommitted=false;ownerExitCleanup=false;recoveryAccepted=false;Persist();
@@ -851,8 +851,8 @@ namespace CodexAccountSwitcher {
      if(!SameContinuation(checkpoint,continuationCheckpoint)||operation!=continuationOperationId||!DesktopSessionFiles.IdentityEquals(primaryApp,app)||!DesktopNative.Same(primaryApp)||continuationAdmission==null||!continuationAdmission.IsArmed||continuationAdmission.WasClaimed)throw new IOException("Original conversation navigation authority changed.");
      // The login in this home's auth.json must be the expected target before navigation is
      // claimed.
-     string fixtureAccount=Files.ReadAuth(Path.Combine(spec.Home,"auth.json"));
-     RequireContinuationTarget(account:fixtureAccount==null?null:Account.Parse(fixtureAccount),expectedId,expectedEmail);
+     string accountText=Files.ReadAuth(Path.Combine(spec.Home,"auth.json"));
+     RequireContinuationTarget(account:accountText==null?null:Account.Parse(accountText),expectedId,expectedEmail);
      if(!IdleContinuationPeers(group,null))return false;
      if(group.Any(member=>member.Bridge.HasFrontendResumedThread(checkpoint.ThreadId)))return false;
      navigationToken.ThrowIfCancellationRequested();

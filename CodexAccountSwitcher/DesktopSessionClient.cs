@@ -268,8 +268,8 @@ public sealed class DesktopSessionClient {
   DesktopSessionFiles.ValidateExternalStartup(target);
   DesktopSessionFiles.ValidateLocalWorkCliOverride(Environment.GetEnvironmentVariable("CODEX_TPP_LOCAL_EXECUTOR_CLI_PATH"),target.CliExecutable,BlockLocalWork);
   if(BlockLocalWork)DesktopLocalWorkPolicy.ValidateTarget(target);
-  string localApp=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"DesktopAppRelay.exe");
-  if(!File.Exists(hostExecutable)||!File.Exists(controller)||!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"desktop-start.ps1"))||!File.Exists(localApp)||(File.GetAttributes(localApp)&FileAttributes.ReparsePoint)!=0)throw new UserError("桌面整合元件不完整，請使用完整發行資料夾。");
+  string relayExecutable=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"DesktopAppRelay.exe");
+  if(!File.Exists(hostExecutable)||!File.Exists(controller)||!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"desktop-start.ps1"))||!File.Exists(relayExecutable)||(File.GetAttributes(relayExecutable)&FileAttributes.ReparsePoint)!=0)throw new UserError("桌面整合元件不完整，請使用完整發行資料夾。");
   // The returned paths are not kept here; LaunchCore captures them again for the host
   // specification.
   DesktopSessionFiles.CapturePath("CODEX_ELECTRON_USER_DATA_PATH");
@@ -307,11 +307,11 @@ public sealed class DesktopSessionClient {
   while(stopwatch.Elapsed<TimeSpan.FromSeconds(120)){ cancellation.ThrowIfCancellationRequested();
    if(!Enabled)throw new UserError("桌面自動控制已停用，已停止啟動等待；已開啟的程式可繼續正常運作。");
    DesktopSessionState state=(await InspectAsync(cancellation).ConfigureAwait(false)).SingleOrDefault(s=>s.SessionId==id);
-   string result=Path.Combine(dir,"session.json");
+   string sessionPath=Path.Combine(dir,"session.json");
    DesktopSessionState observed=state;
    // When live status has nothing for this id, the snapshot file is read directly, so a backend
    // exit code still ends the wait early.
-   if(observed==null&&File.Exists(result))observed=DesktopSessionFiles.ReadSnapshot(result);
+   if(observed==null&&File.Exists(sessionPath))observed=DesktopSessionFiles.ReadSnapshot(sessionPath);
    if(observed!=null&&observed.BackendExitCode!=null)throw new UserError("受管後端啟動後已退出（代碼 "+observed.BackendExitCode.Value+"）。請先停用桌面自動控制、正常 Quit，再重新啟用；可先從開始功能表使用一般 Codex。");
     if(IsLaunchTransportReady(state,id)){
        // Readiness must hold for 3000 ms at one generation. For example, ready at 600 ms with
@@ -612,7 +612,7 @@ public sealed class DesktopSessionClient {
    }
    // The caller's checkpoint is left unchanged; the copy carries the new generation for later
    // continuation requests.
-   if(prepared!=null&&DesktopSessionFiles.Flag(prepared,"ready")){var checkpoint2=Json.Decode<DesktopContinuationCheckpoint>(Json.Encode(checkpoint));checkpoint2.Generation=last.Generation;return checkpoint2;}
+   if(prepared!=null&&DesktopSessionFiles.Flag(prepared,"ready")){var preparedCheckpoint=Json.Decode<DesktopContinuationCheckpoint>(Json.Encode(checkpoint));preparedCheckpoint.Generation=last.Generation;return preparedCheckpoint;}
    if(prepared==null||!DesktopSessionFiles.Flag(prepared,"waitingForConversation"))throw new UserError("續聊帳號、模型或權限尚未確認，已停止送出。");
    await Task.Delay(300,cancellation).ConfigureAwait(false);
   }

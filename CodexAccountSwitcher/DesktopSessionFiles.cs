@@ -36,16 +36,16 @@ namespace CodexAccountSwitcher {
         internal static void CreatePrivate(string path) { ManagedBridge.PrivateDirectory(path); }
 
         /// <summary>
-        /// runtime is true for a file and false for a folder. The path must exist as that kind, must
+        /// isFile is true for a file and false for a folder. The path must exist as that kind, must
         /// not be or sit under a reparse point, must be owned by the current user, and no allow
         /// rule may name another identity except LocalSystem. Any failure throws IOException.
         /// </summary>
-        internal static void VerifyPrivate(string path, bool runtime) {
+        internal static void VerifyPrivate(string path, bool isFile) {
             string full = Path.GetFullPath(path);
-            ManagedBridge.EnsureNoReparsePoint(runtime ? Path.GetDirectoryName(full) : full);
+            ManagedBridge.EnsureNoReparsePoint(isFile ? Path.GetDirectoryName(full) : full);
             FileAttributes attributes = File.GetAttributes(full);
-            if ((attributes & FileAttributes.ReparsePoint) != 0 || ((attributes & FileAttributes.Directory) != 0) == runtime) throw new IOException("Desktop integration path has an unexpected type.");
-            if (runtime) VerifySecurity(File.GetAccessControl(full));
+            if ((attributes & FileAttributes.ReparsePoint) != 0 || ((attributes & FileAttributes.Directory) != 0) == isFile) throw new IOException("Desktop integration path has an unexpected type.");
+            if (isFile) VerifySecurity(File.GetAccessControl(full));
             else VerifySecurity(Directory.GetAccessControl(full));
         }
 

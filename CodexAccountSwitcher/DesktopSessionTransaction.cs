@@ -239,7 +239,7 @@ namespace CodexAccountSwitcher
         internal bool Quiesce(Func<bool> alive)
         {
             lock (Admission) {
-                Func<bool> before100Ms = null;
+                Func<bool> mayContinue = null;
                 long began = MonotonicMilliseconds();
                 // Example: 30,000 ms elapsed leaves 60,000. An elapsed time that is negative or at
                 // least 90,000 gives 0, which fails the next 100 ms check.
@@ -287,7 +287,7 @@ namespace CodexAccountSwitcher
                         var bounded = m as IDesktopSessionBoundedCommit;
                         // The guard delegate is built once and reused for every bounded commit. It
                         // also receives the budget left at that moment.
-                        var c = bounded != null ? bounded.CommitForShutdown(before100Ms ?? (before100Ms = () => Enabled() && alive() && left() >= 100), left()) : m.Commit();
+                        var c = bounded != null ? bounded.CommitForShutdown(mayContinue ?? (mayContinue = () => Enabled() && alive() && left() >= 100), left()) : m.Commit();
                         // A commit counts only when its result is quiet, reports state quiesced,
                         // and the member now reads as retired.
                         if (!DesktopSessionFiles.Quiet(c) || DesktopSessionFiles.Text(c, "state") != "quiesced" || !m.Retired) throw new IOException("Owned backend EOF/exit0 was not confirmed.");

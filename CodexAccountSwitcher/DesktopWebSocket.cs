@@ -244,17 +244,17 @@ namespace CodexAccountSwitcher {
                         if(client.Client.Poll(100000,SelectMode.SelectRead))
                           break;
                       }
-                      byte[] received1=
+                      byte[] networkBytes=
                         new byte[Math.Min((int)buffers[0].Length,65536)];
-                      int ok=client.Client.Receive(received1,0,
-                        received1.Length,SocketFlags.None);
+                      int read=client.Client.Receive(networkBytes,0,
+                        networkBytes.Length,SocketFlags.None);
                       // A zero-byte read means the TCP stream ended.
-                      if(ok==0)throw new IOException(
+                      if(read==0)throw new IOException(
                         "Desktop integration transport ended without a close frame.");
-                      receiveProgress.Observe(received1,ok,
+                      receiveProgress.Observe(networkBytes,read,
                         receiveClock.ElapsedMilliseconds);
-                      Marshal.Copy(received1,0,buffers[0].Data,ok);
-                      completed=(uint)ok;
+                      Marshal.Copy(networkBytes,0,buffers[0].Data,read);
+                      completed=(uint)read;
                     }else if(action==1){
                       // Action 1 during a receive means the native layer has bytes of its own to
                       // send, written out here under wireGate.
@@ -289,10 +289,10 @@ namespace CodexAccountSwitcher {
                       if(bytes.Length+buffers[0].Length>MaxMessageBytes)
                         throw new IOException(
                           "Desktop integration message exceeded its limit.");
-                        byte[] received2=new byte[(int)buffers[0].Length];
-                      if(received2.Length>0)Marshal.Copy(buffers[0].Data,
-                        received2,0,received2.Length);
-                      bytes.Write(received2,0,received2.Length);
+                        byte[] fragment=new byte[(int)buffers[0].Length];
+                      if(fragment.Length>0)Marshal.Copy(buffers[0].Data,
+                        fragment,0,fragment.Length);
+                      bytes.Write(fragment,0,fragment.Length);
                       // Only the final text type ends the message; a fragment leaves the inner
                       // loop to request more. Decoding throws on invalid UTF-8.
                       if(type==DesktopWebSocketNative.TextType)
@@ -343,12 +343,12 @@ namespace CodexAccountSwitcher {
         CancellationToken cancellation){
       const int ReplyChunkCharacters=16*1024;
       var encoding=new UTF8Encoding(false,true);
-      object kind;
-      bool terminal;
-      if(text==null||text.Length>134217728||
-          encoding.GetByteCount(text)>134217728||
-          !DesktopHistoryReply.TryReadEnvelope(text,out kind,
-            out terminal)||!terminal)
+      object id;
+      bool isResult;
+      if(text==null||text.Length>DesktopHistoryReply.MaximumBytes||
+          encoding.GetByteCount(text)>DesktopHistoryReply.MaximumBytes||
+          !DesktopHistoryReply.TryReadEnvelope(text,out id,
+            out isResult)||!isResult)
         throw new IOException("Invalid managed desktop history reply.");
       Encoder encoder=encoding.GetEncoder();
       var characters=new char[ReplyChunkCharacters];
@@ -364,7 +364,7 @@ namespace CodexAccountSwitcher {
           int count=encoder.GetBytes(characters,0,size,bytes,0,complete);
           // Every chunk but the last goes as a text fragment, the last as final text. Example:
           // 40,000 characters go as 16,384, 16,384, then 7,232.
-          Send(bytes,complete?(uint)0x80000000:(uint)0x80000001,0,cancellation,
+          Send(bytes,complete?DesktopWebSocketNative.TextType:DesktopWebSocketNative.TextFragment,0,cancellation,
             count);
         }
       }
@@ -400,9 +400,9 @@ namespace CodexAccountSwitcher {
                 "Desktop integration send timed out.");
               var buffers=new DesktopWebSocketNative.Buffer[8];
                 uint count;
-                uint type2;
+                uint actionBufferType;
               IntPtr context;
-                uint action=Action(1,buffers,out count,out type2,out context);
+                uint action=Action(1,buffers,out count,out actionBufferType,out context);
               if(action==0){nativeChanged.WaitOne(25);continue;}
               uint completed=0;
               try{

@@ -485,7 +485,7 @@ public sealed class ManagedBridge : IDisposable {
                     clientRequests[key]=method; activitySequence++; if(IsReadOnlyFrontendRequest(method,Map(message,"params"))) readOnlyClientRequests.Add(key); else readOnlyClientRequests.Remove(key);
                     // Projection failure stores null. If the reply is authoritative, that removes
                     // any stored context for the resulting thread.
-                    if(method=="thread/start" || method=="thread/resume") { string app=null; try { app=ContinuationAdmission.ProjectFrontendContext(Map(message,"params"),options.VerifyAppCommand); } catch {} frontendContextRequests[key]=app; }
+                    if(method=="thread/start" || method=="thread/resume") { string context=null; try { context=ContinuationAdmission.ProjectFrontendContext(Map(message,"params"),options.VerifyAppCommand); } catch {} frontendContextRequests[key]=context; }
                     if(method=="thread/resume") { string requestedThread=Str(Map(message,"params"),"threadId"); if(!string.IsNullOrEmpty(requestedThread)) frontendResumeRequests[key]=requestedThread; }
                     if(method=="turn/start" && options.Admission!=null) { string operation=Str(Map(message,"params"),"clientUserMessageId"); if(operation==options.Admission.ReservedOperationId) continuationRequests[key]=operation; }
                     // Each spawn must name a fresh handle. A missing handle or a repeat marks the
@@ -545,11 +545,11 @@ public sealed class ManagedBridge : IDisposable {
         // With host control, BackendLineReader allows lines up to 134217728 characters and reports
         // longer ones as oversized. Without it, ReadLine throws past MaxLineChars and the loop
         // ends.
-        try { var reader=options.EnableHostControl ? new BackendLineReader(backend.StandardOutput,134217728) : null; while(true) { bool oversized=false; string line=reader==null?ReadLine(backend.StandardOutput,MaxLineChars):reader.Read(out oversized); if(line==null) break;
+        try { var reader=options.EnableHostControl ? new BackendLineReader(backend.StandardOutput,DesktopHistoryReply.MaximumBytes) : null; while(true) { bool oversized=false; string line=reader==null?ReadLine(backend.StandardOutput,MaxLineChars):reader.Read(out oversized); if(line==null) break;
             // Replies that are oversized, or large by DesktopHistoryReply.IsLarge, are replaced
             // rather than parsed. exceedsLimit is set when the line was cut or its UTF-8 byte
             // count passes the same figure.
-            if(reader!=null && (oversized || DesktopHistoryReply.IsLarge(line))) { HandleLargeDesktopReply(line,oversized || System.Text.Encoding.UTF8.GetByteCount(line)>134217728); continue; }
+            if(reader!=null && (oversized || DesktopHistoryReply.IsLarge(line))) { HandleLargeDesktopReply(line,oversized || System.Text.Encoding.UTF8.GetByteCount(line)>DesktopHistoryReply.MaximumBytes); continue; }
             Dictionary<string,object> message=null; try { message=Parse(line); } catch { MarkUnknown("unrecognizedBackendProtocol"); }
             bool internalReply=false; bool initializeReply=false;
             // Replies to internal ids complete the waiting Rpc and are never forwarded to the
@@ -598,15 +598,15 @@ public sealed class ManagedBridge : IDisposable {
     /// the id.
     /// </summary>
     private void HandleLargeDesktopReply(string line,bool exceedsLimit) {
-        object id; bool ownedId; if(!DesktopHistoryReply.TryReadEnvelope(line,out id,out ownedId)) { MarkUnknown("desktopResponseUnavailable"); return; }
+        object id; bool isResult; if(!DesktopHistoryReply.TryReadEnvelope(line,out id,out isResult)) { MarkUnknown("desktopResponseUnavailable"); return; }
         // The method comes from the client request with that id. It stays null for internal ids
         // and unknown ids.
         string method; lock(stateGate) clientRequests.TryGetValue(Key(id),out method);
-        bool boundedEmpty=method=="thread/read" || method=="thread/resume" || method=="thread/turns/list" || method=="thread/items/list";
+        bool historyMethod=method=="thread/read" || method=="thread/resume" || method=="thread/turns/list" || method=="thread/items/list";
         // The original line reaches the client only for the four history-reading methods, when
-        // TryReadEnvelope reports ownedId and the line is within the limit. Otherwise the client
+        // TryReadEnvelope reports isResult and the line is within the limit. Otherwise the client
         // gets an error reply in its place.
-        bool forwardIdentityReply=boundedEmpty && ownedId && !exceedsLimit;
+        bool forwardIdentityReply=historyMethod && isResult && !exceedsLimit;
         // completed is the substitute message used for bookkeeping and for internal waiters. It
         // has an empty result in the pass-through case and an error otherwise.
         Dictionary<string,object> completed=new Dictionary<string,object>{{"id",id}};
@@ -888,29 +888,29 @@ public sealed class ManagedBridge : IDisposable {
             if(method=="capture") {
                 // Capture needs a known snapshot but not an idle one, because the target turn may
                 // still be running.
-                Snapshot quiet=ReadSnapshot(clock,timeout); if(!quiet.Known) throw new IOException("Continuation work state is unknown.");
+                Snapshot snapshot=ReadSnapshot(clock,timeout); if(!snapshot.Known) throw new IOException("Continuation work state is unknown.");
                 Dictionary<string,Dictionary<string,object>> loadedThreads=new Dictionary<string,Dictionary<string,object>>(); string cursor=null; int pageCount=0;
                 // Reads every loaded thread, up to 21 pages. A non-string or repeated id means the
                 // inventory changed.
                 while(true) { if(pageCount>=20) throw new IOException("Continuation inventory exceeds its bound."); Dictionary<string,object> response=Rpc("thread/loaded/list",new{cursor=cursor,limit=100},clock,timeout); object[] ids=ArrayOf(response,"data"); if(ids==null) throw new IOException("Continuation inventory unavailable."); foreach(object raw in ids) { if(!(raw is string)||loadedThreads.ContainsKey((string)raw)) throw new IOException("Continuation inventory changed."); loadedThreads.Add((string)raw,ContinuationThread((string)raw,clock,timeout)); } cursor=Str(response,"nextCursor"); if(cursor==null) break; pageCount++; }
-                // roots holds every active thread, and rootFamilies those active threads without a
+                // activeThreads holds every active thread, and activeRoots those active threads without a
                 // parent.
-                var roots=loadedThreads.Where(item=>Str(Map(item.Value,"status"),"type")=="active").ToArray(); var rootFamilies=roots.Where(item=>string.IsNullOrEmpty(Str(item.Value,"parentThreadId"))).ToArray();
-                string selected=null; Dictionary<string,object> selectedTurn=null; if(rootFamilies.Length>1) throw new IOException("More than one desktop conversation is active.");
+                var activeThreads=loadedThreads.Where(item=>Str(Map(item.Value,"status"),"type")=="active").ToArray(); var activeRoots=activeThreads.Where(item=>string.IsNullOrEmpty(Str(item.Value,"parentThreadId"))).ToArray();
+                string selected=null; Dictionary<string,object> selectedTurn=null; if(activeRoots.Length>1) throw new IOException("More than one desktop conversation is active.");
                 // Exactly one active top-level thread is selected directly. With none, each
                 // top-level thread's newest turn is checked, and exactly one may have failed on
                 // the usage limit.
-                if(rootFamilies.Length==1) { selected=rootFamilies[0].Key; selectedTurn=ContinuationTurn(selected,clock,timeout); } else foreach(var candidate in loadedThreads.Where(item=>string.IsNullOrEmpty(Str(item.Value,"parentThreadId")))) { Dictionary<string,object> candidateTurn=ContinuationTurn(candidate.Key,clock,timeout); if(QuotaFailedTurn(candidateTurn)) { if(selected!=null) throw new IOException("More than one quota-failed conversation is loaded."); selected=candidate.Key; selectedTurn=candidateTurn; } }
+                if(activeRoots.Length==1) { selected=activeRoots[0].Key; selectedTurn=ContinuationTurn(selected,clock,timeout); } else foreach(var candidate in loadedThreads.Where(item=>string.IsNullOrEmpty(Str(item.Value,"parentThreadId")))) { Dictionary<string,object> candidateTurn=ContinuationTurn(candidate.Key,clock,timeout); if(QuotaFailedTurn(candidateTurn)) { if(selected!=null) throw new IOException("More than one quota-failed conversation is loaded."); selected=candidate.Key; selectedTurn=candidateTurn; } }
                 // With nothing selected, capture reports captured false, but only when no thread
                 // is active at all.
-                if(selected==null) { if(roots.Length!=0) throw new IOException("Active conversation root is unavailable."); return new Dictionary<string,object>{{"captured",false}}; }
+                if(selected==null) { if(activeThreads.Length!=0) throw new IOException("Active conversation root is unavailable."); return new Dictionary<string,object>{{"captured",false}}; }
                 // Every active thread must reach the selected one by following parent ids through
                 // loaded threads. Example: C with parent B with parent S passes, while a cycle, a
                 // missing parent or a chain ending elsewhere throws.
-                foreach(var root in roots) { string ancestor=root.Key; var path=new HashSet<string>(); while(ancestor!=selected) { if(!path.Add(ancestor) || !loadedThreads.TryGetValue(ancestor,out var parent)) throw new IOException("Unrelated active conversation blocks continuation."); ancestor=Str(parent,"parentThreadId"); if(string.IsNullOrEmpty(ancestor)) throw new IOException("Unrelated active conversation blocks continuation."); } }
+                foreach(var root in activeThreads) { string ancestor=root.Key; var path=new HashSet<string>(); while(ancestor!=selected) { if(!path.Add(ancestor) || !loadedThreads.TryGetValue(ancestor,out var parent)) throw new IOException("Unrelated active conversation blocks continuation."); ancestor=Str(parent,"parentThreadId"); if(string.IsNullOrEmpty(ancestor)) throw new IOException("Unrelated active conversation blocks continuation."); } }
                 CheckContinuationLocal(loadedThreads[selected],false);
                 // The target's newest turn must still be in progress or failed on the usage limit.
-                var turn=selectedTurn; if(turn==null || (Str(turn,"status")!="inProgress" && !QuotaFailedTurn(turn))) throw new IOException("Continuation target no longer needs interruption.");
+                if(selectedTurn==null || (Str(selectedTurn,"status")!="inProgress" && !QuotaFailedTurn(selectedTurn))) throw new IOException("Continuation target no longer needs interruption.");
                 Dictionary<string,object> backendAccount=Map(Rpc("account/read",new{refreshToken=false},clock,timeout),"account");
                 // The backend's logged-in account must be of the expected type, and its email must
                 // equal expectedEmail ignoring case.
@@ -922,8 +922,8 @@ public sealed class ManagedBridge : IDisposable {
                 // The newest turn is read again after all the other queries. A changed id or
                 // status means the target moved during capture.
                 Dictionary<string,object> afterTurn=ContinuationTurn(selected,clock,timeout);
-                if(Str(afterTurn,"id")!=Str(turn,"id") || Str(afterTurn,"status")!=Str(turn,"status")) throw new IOException("Continuation target changed while capturing.");
-                result["captured"]=true; result["turnId"]=Str(turn,"id"); result["originalTurnStatus"]=Str(turn,"status"); return result;
+                if(Str(afterTurn,"id")!=Str(selectedTurn,"id") || Str(afterTurn,"status")!=Str(selectedTurn,"status")) throw new IOException("Continuation target changed while capturing.");
+                result["captured"]=true; result["turnId"]=Str(selectedTurn,"id"); result["originalTurnStatus"]=Str(selectedTurn,"status"); return result;
             }
             // stopped and prepare both name the thread and turn that capture returned.
             string conversation=Str(parameters,"threadId"),requestedTurn=Str(parameters,"turnId");
@@ -935,7 +935,7 @@ public sealed class ManagedBridge : IDisposable {
             if(method=="stopped") {
                 // Reports without changing anything. stopped is true only when the turn is
                 // resumable and the runtime is known idle.
-                Snapshot model=ReadSnapshot(clock,timeout); return new Dictionary<string,object>{{"stopped",resumable && model.Known && model.Idle},{"turnStatus",status},{"known",model.Known},{"activeTurns",model.Active},{"pendingRequests",model.Pending},{"backgroundTerminals",model.Background}};
+                Snapshot snapshot=ReadSnapshot(clock,timeout); return new Dictionary<string,object>{{"stopped",resumable && snapshot.Known && snapshot.Idle},{"turnStatus",status},{"known",snapshot.Known},{"activeTurns",snapshot.Active},{"pendingRequests",snapshot.Pending},{"backgroundTerminals",snapshot.Background}};
             }
             // Prepare needs a resumable turn on a thread that is not active. Unsupported method
             // names also end here.

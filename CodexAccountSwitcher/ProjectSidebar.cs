@@ -71,10 +71,10 @@ internal sealed class ProjectSidebar {
     /// Malformed input throws InvalidState; clashing projects throw Conflict.
     /// </summary>
     internal static ProjectSidebar Prepare(string home, string oldAuth, string targetAuth, string sqliteHome = null) {
-        string fileName = Path.Combine(home, FileName);
+        string statePath = Path.Combine(home, FileName);
         if (oldAuth == null) return null;
         try {
-            byte[] original = Read(fileName);
+            byte[] original = Read(statePath);
             if (original == null) return null;
             JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = MaxFileBytes };
             // The byte-order mark is trimmed because the file is decoded directly as UTF-8 and the
@@ -125,7 +125,7 @@ internal sealed class ProjectSidebar {
             // through the references the state still holds.
             byte[] updated = Encoding.UTF8.GetBytes(serializer.Serialize(state));
             if (updated.Length > MaxFileBytes) throw InvalidState();
-            return new ProjectSidebar(fileName, original, updated);
+            return new ProjectSidebar(statePath, original, updated);
         } catch (ArgumentException) { throw InvalidState(); }
         catch (InvalidOperationException) { throw InvalidState(); }
         catch (DllNotFoundException) { throw InvalidState(); }
@@ -243,11 +243,11 @@ internal sealed class ProjectSidebar {
         // absent, on both sides. A thread that fails the database check is skipped instead of
         // aborting.
         Dictionary<string, object> assignments = Map(target, Assignments), hosts = Map(target, Hosts), sourceHosts = Map(source, Hosts);
-        var archived = new HashSet<string>(Strings(target, Projectless), StringComparer.Ordinal);
+        var projectless = new HashSet<string>(Strings(target, Projectless), StringComparer.Ordinal);
         foreach (var item in Map(source, Assignments)) {
             var assignment = item.Value as Dictionary<string, object>;
             string projectId = Json.Str(assignment, "projectId");
-            if (Json.Str(assignment, "projectKind") != "local" || !sourceProjects.ContainsKey(projectId) || archived.Contains(item.Key)
+            if (Json.Str(assignment, "projectKind") != "local" || !sourceProjects.ContainsKey(projectId) || projectless.Contains(item.Key)
                     || assignments.ContainsKey(item.Key) || (sourceHosts.ContainsKey(item.Key) && Json.Str(sourceHosts, item.Key) != "local")
                     || (hosts.ContainsKey(item.Key) && Json.Str(hosts, item.Key) != "local")) continue;
             if (!db.MatchesThread(item.Key, Json.Str(sourceMap, projectId), home)) continue;
