@@ -310,15 +310,15 @@ namespace CodexAccountSwitcher {
             await host.WaitForRuntimeExit(token).ConfigureAwait(false);
             token.ThrowIfCancellationRequested();
 
-            Action rollback = null;
+            Action commit = null;
             // When the candidate is the source itself (recovery), there is no credential to
-            // prepare and rollback stays null.
+            // prepare and commit stays null.
             if (selected.Id != attempt.SourceId) {
                 if (!StillCurrent(attempt.SourceId) || !SameCandidates(ordered, ReadAccounts(), attempt.SourceId)) return "登入或候選帳號已變更，未套用候選帳號。";
                 SetState(AutoSwitchState.BackingUp, "正在備份本機對話與記憶…", attempt.SourceId, selected.Id);
                 // Only prepares here. The returned Action is invoked later under the gate as the
                 // commit step.
-                rollback = await host.PrepareApply(selected, attempt.SourceId, token).ConfigureAwait(false);
+                commit = await host.PrepareApply(selected, attempt.SourceId, token).ConfigureAwait(false);
                 token.ThrowIfCancellationRequested();
             }
             current = ReadCurrent();
@@ -342,7 +342,6 @@ namespace CodexAccountSwitcher {
             if (!StillCurrent(current.Id) || !SameCandidates(ordered, ReadAccounts(), current.Id)) return "登入或候選帳號已變更，未套用候選帳號。";
             if (!UsableSource(current.Id, currentUsage, attempt.QuotaRecovery) || Paused(selected.Id) || Availability(selectedUsage) != UsageAvailability.Available) return "額度資料已過期或已到重設時間，未變更登入。";
             SetState(AutoSwitchState.Switching, selected.Id == current.Id ? "目前帳號已恢復額度，正在重開原對話…" : "正在套用候選帳號並恢復相關程式…", current.Id, selected.Id);
-            bool applyApproved = false;
             // Holding gate here makes the final checks and the commit atomic with respect to
             // StopAsync clearing enabled.
             lock (gate) {
@@ -353,7 +352,7 @@ namespace CodexAccountSwitcher {
                 if (!StillCurrent(current.Id) || !SameCandidates(ordered, ReadAccounts(), current.Id)) return "登入或候選帳號已變更，未套用候選帳號。";
                 if (!UsableSource(current.Id, currentUsage, attempt.QuotaRecovery) || Paused(selected.Id) || Availability(selectedUsage) != UsageAvailability.Available) return "額度資料已過期或已到重設時間，未變更登入。";
                 if (selected.Id == attempt.SourceId) host.RetainCurrentAccount(selected);
-                else rollback();
+                else commit();
                 attempt.Committed = true;
             }
             // After the commit, any failure in Launch or the continuation is reported as a fault

@@ -25,13 +25,13 @@ namespace CodexAccountSwitcher
         /// <summary>
         /// The secret file handed to the roster's reset script with -Secret.
         /// </summary>
-        internal static string Path { get { return System.IO.Path.Combine(Folder, "secret"); } }
+        internal static string SecretPath { get { return System.IO.Path.Combine(Folder, "secret"); } }
 
         /// <summary>
         /// Set while the last bridge read was cut short; the quota page then does not force a
         /// second full read the same day.
         /// </summary>
-        internal static bool ProtonInterrupted { get; set; }
+        internal static bool BridgeReadInterrupted { get; set; }
 
         /// <summary>
         /// The body saved under key, or an empty array when none is saved. With today set, a body
@@ -71,7 +71,7 @@ namespace CodexAccountSwitcher
         /// The login in home's auth.json; an account without an Id when there is none or it
         /// cannot be read, so callers compare against a null Id.
         /// </summary>
-        internal static Account CurrentAccountId(string home)
+        internal static Account CurrentAccount(string home)
         {
             try { return Account.Parse(Files.ReadAuth(System.IO.Path.Combine(home, "auth.json"))); }
             catch (Exception) { return new Account(); }

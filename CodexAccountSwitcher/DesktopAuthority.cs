@@ -35,12 +35,12 @@ namespace CodexAccountSwitcher {
             /// <summary>
             /// The process holding the lease.
             /// </summary>
-            internal DesktopProcessIdentity Kernel;
+            internal DesktopProcessIdentity Holder;
             /// <summary>
             /// Throws once the lease file is closed or the holder is no longer the process it was.
             /// </summary>
             internal void EnsureAlive() {
-                if (File == null || !File.CanWrite || !DesktopNative.Same(Kernel)) throw new UserError("桌面控制權已失效，已停止變更 Codex 桌面。");
+                if (File == null || !File.CanWrite || !DesktopNative.Same(Holder)) throw new UserError("桌面控制權已失效，已停止變更 Codex 桌面。");
             }
         }
 
@@ -72,10 +72,10 @@ namespace CodexAccountSwitcher {
                 }
                 DesktopMutationLease lease = new DesktopMutationLease { File = file };
                 try {
-                    using (Process current = Process.GetCurrentProcess()) lease.Kernel = DesktopNative.Identity(current.Id);
-                    if (lease.Kernel == null || !isSelf(lease.Kernel)) throw new UserError(CN.switchSaveAndLoginBelongToDifferentCodexRosterInstances);
+                    using (Process current = Process.GetCurrentProcess()) lease.Holder = DesktopNative.Identity(current.Id);
+                    if (lease.Holder == null || !isSelf(lease.Holder)) throw new UserError(CN.switchSaveAndLoginBelongToDifferentCodexRosterInstances);
                     if (recordHolder) {
-                        byte[] holder = new UTF8Encoding(false).GetBytes(Json.Encode(new { owner = ownerTag, executable = selfExecutable, started = selfStart, pid = lease.Kernel.Pid, desktop = desktopExecutable }));
+                        byte[] holder = new UTF8Encoding(false).GetBytes(Json.Encode(new { owner = ownerTag, executable = selfExecutable, started = selfStart, pid = lease.Holder.Pid, desktop = desktopExecutable }));
                         file.SetLength(0); file.Write(holder, 0, holder.Length); file.Flush(true);
                     }
                     T result = action(lease);
@@ -83,7 +83,7 @@ namespace CodexAccountSwitcher {
                     return result;
                 } finally {
                     file.Dispose();
-                    if (lease.Kernel != null) ProcessInspector.DisposeIdentity(lease.Kernel);
+                    if (lease.Holder != null) ProcessInspector.DisposeIdentity(lease.Holder);
                 }
             }
         }

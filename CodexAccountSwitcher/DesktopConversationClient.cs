@@ -108,8 +108,7 @@ namespace CodexAccountSwitcher
             // The transport is reused across calls; if connect throws, it stays null and the next
             // OpenAsync tries again.
             if (transport == null) {
-                var client = this;
-                transport = await client.connect(cancellation).ConfigureAwait(false);
+                transport = await connect(cancellation).ConfigureAwait(false);
             }
             var loaded = Stopwatch.StartNew();
             owner = null;
@@ -118,7 +117,7 @@ namespace CodexAccountSwitcher
             while (loaded.Elapsed < TimeSpan.FromSeconds(30)) {
                 cancellation.ThrowIfCancellationRequested();
                 Check(checkpoint);
-                var response = await transport.RequestAsync("thread-owner-discovery", 1,
+                var response = await transport.RequestAsync("thread-owner-discovery", DesktopContinuationCompatibility.OwnerVersion,
                     new Dictionary<string, object> {
                         { "hostId", "local" },
                         { "conversationId", checkpoint.ThreadId }
@@ -150,7 +149,7 @@ namespace CodexAccountSwitcher
             // interrupt on this instance.
             if (Interlocked.CompareExchange(ref interruptAttempted, 1, 0) != 0)
                 throw new UserError("此回合的中止要求已送出，請先確認原對話狀態。");
-            var response = await transport.RequestAsync("thread-follower-interrupt-turn", 4,
+            var response = await transport.RequestAsync("thread-follower-interrupt-turn", DesktopContinuationCompatibility.InterruptVersion,
                 new Dictionary<string, object> {
                     { "hostId", "local" },
                     { "conversationId", checkpoint.ThreadId },
@@ -182,7 +181,7 @@ namespace CodexAccountSwitcher
             if (Interlocked.CompareExchange(ref startAttempted, 1, 0) != 0)
                 throw new UserError("此續聊要求已嘗試送出，已停止重送，請查看原對話。");
             var turnStart = CreateTurnRequest(checkpoint, messageId);
-            var response = await transport.RequestAsync("thread-follower-start-turn", 2,
+            var response = await transport.RequestAsync("thread-follower-start-turn", DesktopContinuationCompatibility.StartVersion,
                 new Dictionary<string, object> {
                     { "hostId", "local" },
                     { "conversationId", checkpoint.ThreadId },

@@ -72,7 +72,7 @@ namespace CodexAccountSwitcher
                 QuotaLine line = lines.FirstOrDefault(l => l.Pool == pool);
                 return new BridgeQuotaData { Pool = pool, Remaining = line?.Remaining, ReportedResetAt = line?.ReportedReset };
             }).ToArray();
-            Cache.Write("bridge-quota", Encoding.UTF8.GetBytes(Json.Encode(new BridgeQuotaBody { Account = ConnectionState.CurrentAccountId(home).Id, Pools = pools })));
+            Cache.Write("bridge-quota", Encoding.UTF8.GetBytes(Json.Encode(new BridgeQuotaBody { Account = ConnectionState.CurrentAccount(home).Id, Pools = pools })));
             Cache.Write("account-quota-cache-day-timestamp", Encoding.UTF8.GetBytes(DateTime.UtcNow.ToString("u").Substring(0, 10)));
             return pools;
         }
@@ -89,7 +89,7 @@ namespace CodexAccountSwitcher
         /// The cached bridge reading when it was taken for accountId, otherwise none (an empty
         /// body).
         /// </summary>
-        internal static byte[] LimitProtonBody(byte[] body, string accountId)
+        internal static byte[] LimitBridgeQuotaBody(byte[] body, string accountId)
         {
             return body.Length > 0 && Json.Decode<BridgeQuotaBody>(Encoding.UTF8.GetString(body)).Account == accountId ? body : new byte[0];
         }

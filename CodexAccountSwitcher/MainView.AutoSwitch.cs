@@ -200,9 +200,8 @@ namespace CodexAccountSwitcher
             {
                 // The compatibility probe runs on the thread pool to keep the UI thread free. Any
                 // exception it throws is recorded as Unverified.
-                var result = await Task.Run(delegate {
+                continuationSupport = await Task.Run(delegate {
                     return DesktopContinuationCompatibility.CheckTarget(DesktopPackageTarget.Resolve(app)); });
-                continuationSupport = result;
             }
             catch
             {
@@ -559,10 +558,9 @@ namespace CodexAccountSwitcher
             {
                 await SetDesktopControlRequested(controlSwitch.IsChecked == true);
             };
-            Action refreshState = Refresh;
             controlSwitch.Click += clickHandler;
             // Paints the state once immediately, so the dialog has content before Loaded fires.
-            refreshState();
+            Refresh();
             RoutedEventHandler loadedHandler = delegate
             {
                 // On Loaded, the lifecycle presentation is refreshed before repainting. The

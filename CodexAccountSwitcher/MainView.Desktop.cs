@@ -19,7 +19,7 @@ namespace CodexAccountSwitcher {
         /// The "結束舊版後端" button: ends the single leftover backend whose desktop window has
         /// already exited, after the user says Yes.
         /// </summary>
-        Task RetireCurrentBackend() { return RunManual(WaitForOldBackendExitContinue, true); }
+        Task RetireCurrentBackend() { return RunManual(TerminateOldBackendAsync, true); }
         /// <summary>
         /// The continuation button only flips the saved preference; nothing is sent.
         /// </summary>

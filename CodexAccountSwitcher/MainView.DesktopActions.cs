@@ -301,10 +301,10 @@ namespace CodexAccountSwitcher
         /// confirms. The token comes from desktopStartupLifetime, so both the inspection and the
         /// termination stop when that lifetime is cancelled.
         /// </summary>
-        private async Task WaitForOldBackendExitContinue()
+        private async Task TerminateOldBackendAsync()
         {
-            CancellationToken cancellation = desktopStartupLifetime.Token;
-            List<DesktopSessionState> sessions = await runtimes.Desktop.InspectAsync(cancellation);
+            CancellationToken lifetime = desktopStartupLifetime.Token;
+            List<DesktopSessionState> sessions = await runtimes.Desktop.InspectAsync(lifetime);
             // Exactly one session is needed: zero sessions, or two or more, raise the same
             // UserError, as does a single session that cannot recover from its owner's exit, so
             // the app never guesses which backend to end.
@@ -324,7 +324,7 @@ namespace CodexAccountSwitcher
             {
                 return;
             }
-            await runtimes.Desktop.TerminateRetiringBackendsAsync(sessions[0], cancellation, null);
+            await runtimes.Desktop.TerminateRetiringBackendsAsync(sessions[0], lifetime, null);
             Status("舊 Codex 後端已退出。可重試切換帳號或開啟 Codex。");
         }
 

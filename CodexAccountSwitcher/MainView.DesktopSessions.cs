@@ -195,9 +195,9 @@ namespace CodexAccountSwitcher
                 return Desktop.DesktopAuthority.Use(Installation.DesktopExe(), Desktop.DesktopAuthority.DefaultPath, TimeSpan.FromSeconds(15), delegate(Desktop.DesktopMutationLease lease)
                 {
                     lease.EnsureAlive();
-                    // The lease kernel must be this very process, matched by pid and identity, or
+                    // The lease holder must be this very process, matched by pid and identity, or
                     // the action is refused.
-                    if (self == null || lease.Kernel.Pid != self.Pid || !DesktopNative.Equal(self, lease.Kernel)) throw new InvalidOperationException(CN.switchSaveAndLoginBelongToDifferentCodexRosterInstances);
+                    if (self == null || lease.Holder.Pid != self.Pid || !DesktopNative.Equal(self, lease.Holder)) throw new InvalidOperationException(CN.switchSaveAndLoginBelongToDifferentCodexRosterInstances);
                     token.ThrowIfCancellationRequested();
                     // The target is resolved again under the lease, and the action is cancelled
                     // only when both the CLI path and the package version (its full name) differ
@@ -206,7 +206,7 @@ namespace CodexAccountSwitcher
                     if (!string.Equals(target.CliExecutable, current.CliExecutable, StringComparison.OrdinalIgnoreCase) && !string.Equals(target.PackageFullName, current.PackageFullName, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidOperationException(CN.codexDesktopChangedDuringTransitionForceSwitchCanceled);
                     // The action's result is returned through the lease and the outer task.
-                    return action(lease.Kernel);
+                    return action(lease.Holder);
                 }, Installation.DesktopExe(), authorized, id => DesktopNative.Equal(id, self), "ROSTER", self.ExecutablePath, self.StartedUtc, null, null, true, rememberStartupOwner ? (owner => Desktop.RememberStartupOwnerLaunch(owner)) : (Action<CodexShutdownOwnership>)null);
             }, token);
     }

@@ -23,7 +23,7 @@ using System.Windows.Markup;
 namespace CodexAccountSwitcher {
 public sealed partial class MainView {
   async Task AddFlow() {
-    bool ok = false; LoginSession session = null; string id; if (busy || vault == null) return;
+    bool ok = false; LoginSession session = null; string auth; if (busy || vault == null) return;
     // The ten-minute token caps the whole browser login; on expiry it surfaces as
     // OperationCanceledException and nothing is saved.
     busy = true; cancellation = new CancellationTokenSource(TimeSpan.FromMinutes(10)); loginUrl = null; Element<Button>("BrowserButton").Visibility = Visibility.Collapsed; UpdateButtons(); Status("正在開啟官方登入… 請在瀏覽器選擇要新增的帳號。");
@@ -31,10 +31,10 @@ public sealed partial class MainView {
       using (session = new LoginSession()) {
       // The URL callback goes through the dispatcher before it touches controls, storing the URL
       // and revealing the browser button.
-      id = await session.Login(Installation.CliExe(), storage, u => Window.Dispatcher.BeginInvoke(new Action(() => { loginUrl = u; Element<Button>("BrowserButton").Visibility = Visibility.Visible; Status("正在等待官方登入回呼。請在瀏覽器完成要新增的帳號登入。");})), cancellation.Token);
+      auth = await session.Login(Installation.CliExe(), storage, u => Window.Dispatcher.BeginInvoke(new Action(() => { loginUrl = u; Element<Button>("BrowserButton").Visibility = Visibility.Visible; Status("正在等待官方登入回呼。請在瀏覽器完成要新增的帳號登入。");})), cancellation.Token);
       // The token is checked again after login returns, so a late cancel does not still save the
       // account, which is stored with PendingLogin set and then selected.
-      cancellation.Token.ThrowIfCancellationRequested(); var a = vault.Upsert(id, null); a.PendingLogin = true; vault.Save(); Refresh(); ok = true; List.SelectedItem = List.Items.Cast<AccountRow>().FirstOrDefault(r => r.Account.Id == a.Id); Status("已儲存「" + a.DisplayName + "」。選取後按「切換並開啟 Codex」。");
+      cancellation.Token.ThrowIfCancellationRequested(); var a = vault.Upsert(auth, null); a.PendingLogin = true; vault.Save(); Refresh(); ok = true; List.SelectedItem = List.Items.Cast<AccountRow>().FirstOrDefault(r => r.Account.Id == a.Id); Status("已儲存「" + a.DisplayName + "」。選取後按「切換並開啟 Codex」。");
       }
     } catch (OperationCanceledException) { Status("登入已取消或逾時。目前 Codex 帳號不變。"); }
     catch (Exception ex) { ShowError(ex, "AddAccount"); }
@@ -80,7 +80,7 @@ public sealed partial class MainView {
     if (manual && !handoff) { try { await runtimes.RestoreAfterAbortedSwitchAsync(desktop, restoreDesktop); } catch { manualFailed = true; Status("程式恢復未完成，請檢查桌面整合或手動重新載入 VS Code。"); } }
     finishingSwitch = false; busy = false; cancellation.Dispose(); cancellation = null; UpdateButtons();
   }
-  async void VendBudget(object s, RoutedEventArgs e) { await AllowBudget(); }
+  async void AllowBudgetClick(object s, RoutedEventArgs e) { await AllowBudget(); }
   async void ResetClockTick(object s, EventArgs e) {
     SetResetSnapshot(resetSnapshot); ShowQuotaCards(quotaCards);
     // A manual reset time that has passed triggers an immediate refresh instead of waiting for the
@@ -100,11 +100,11 @@ public sealed partial class MainView {
     try {
       string response = await BridgeQuotaReader.RoutingAsync(command, null, budgetLifetime.Token);
       if (budgetLifetime.IsCancellationRequested || revision != weeklyEditRevision) return;
-      BudgetResponse current = string.IsNullOrEmpty(response) ? null : Json.Decode<BudgetResponse>(response);
+      BudgetResponse budget = string.IsNullOrEmpty(response) ? null : Json.Decode<BudgetResponse>(response);
       // A missing response, an error, or no day or accounts counts as a failed refresh.
-      if (current == null || !string.IsNullOrEmpty(current.Error) || string.IsNullOrEmpty(current.Day) || current.Accounts == null) { BudgetRefreshFailed(); return; }
-      budgetActiveDay = current.Day;
-      budgetAccounts = current.Accounts.Where(IsBudgetAccountListed).ToArray(); PresentBudget();
+      if (budget == null || !string.IsNullOrEmpty(budget.Error) || string.IsNullOrEmpty(budget.Day) || budget.Accounts == null) { BudgetRefreshFailed(); return; }
+      budgetActiveDay = budget.Day;
+      budgetAccounts = budget.Accounts.Where(IsBudgetAccountListed).ToArray(); PresentBudget();
     } catch (OperationCanceledException) { }
     catch (Exception) { if (!budgetLifetime.IsCancellationRequested) BudgetRefreshFailed(); }
     finally { budgetBusy = false; DrainBudgetWake(); }

@@ -56,7 +56,7 @@ namespace CodexAccountSwitcher
         /// Writes the roster's accounts in list order (id and name) to account-catalog.json in the
         /// program's data folder and returns its path for the script's -AccountCatalog.
         /// </summary>
-        private string CatalogScript()
+        private string WriteAccountCatalog()
         {
             string path = Path.Combine(storage, "account-catalog.json");
             File.WriteAllText(path, Json.Encode(List.Items.Cast<AccountRow>().Select(r => new { r.Account.Id, Name = r.Account.DisplayName })));
@@ -84,7 +84,7 @@ namespace CodexAccountSwitcher
         /// Caption of a cached bridge body: null without one, so the card names the fetch age
         /// instead; otherwise it says the figures are the cache of the given account.
         /// </summary>
-        private string TimeBucket(byte[] body, string accountId)
+        private string CachedBridgeCaption(byte[] body, string accountId)
         {
             if (body.Length == 0) return null;
             AccountRow row = List.Items.Cast<AccountRow>().FirstOrDefault(r => r.Account != null && r.Account.Id == accountId);
@@ -114,7 +114,7 @@ namespace CodexAccountSwitcher
         /// Adds an account card to the quota page. The "current" card, read again from auth.json,
         /// is marked as the signed-in login.
         /// </summary>
-        private static void AddLine(List<QuotaCard> items, QuotaCard card, string text)
+        private static void AddCard(List<QuotaCard> items, QuotaCard card, string text)
         {
             card.IsCurrent = text == "current";
             items.Add(card);
@@ -204,7 +204,7 @@ namespace CodexAccountSwitcher
         /// Makes the main window opaque again if it was left transparent, so that the budget alert
         /// it owns is seen.
         /// </summary>
-        private void ResumeTransparent()
+        private void RestoreOpacity()
         {
             if (Window.Opacity < 1) Window.Opacity = 1;
         }

@@ -199,8 +199,8 @@ namespace CodexAccountSwitcher
             if (File.Exists(state))
             {
                 object root = serializer.DeserializeObject(File.ReadAllText(state));
-                Dictionary<string, object> map = root is Dictionary<string, object> radar && radar.ContainsKey("accounts") ?
-                    radar["accounts"] as Dictionary<string, object> : root as Dictionary<string, object>;
+                Dictionary<string, object> map = root is Dictionary<string, object> wrapper && wrapper.ContainsKey("accounts") ?
+                    wrapper["accounts"] as Dictionary<string, object> : root as Dictionary<string, object>;
                 if (map != null) foreach (KeyValuePair<string, object> pair in map)
                 {
                     var row = pair.Value as Dictionary<string, object>;
@@ -417,7 +417,7 @@ namespace CodexAccountSwitcher
                 string project = ProjectRoot();
                 string script = Path.Combine(project, "scripts", "codex-auth-reset-roster.ps1");
                 string active_path = Path.Combine(home, "auth.json");
-                string paths = " -Active \"" + active_path + "\" -Secret \"" + Cache.Path + "\"";
+                string paths = " -Active \"" + active_path + "\" -Secret \"" + Cache.SecretPath + "\"";
                 string profile = Environment.GetFolderPath(Environment.SpecialFolder.Personal)
                     + @"\WindowsPowerShell\Microsoft.PowerShell_profile.ps1";
                 string argument = File.Exists(profile) ? "" : "-NoProfile ";
@@ -502,13 +502,13 @@ namespace CodexAccountSwitcher
         private async Task AllowBudget()
         {
             string project = ProjectRoot();
-            string code = CatalogScript();
+            string catalog = WriteAccountCatalog();
             string script = Path.Combine(project, "scripts", "codex-auth-multi-account.ps1");
             string profile = Environment.GetFolderPath(Environment.SpecialFolder.Personal)
                 + @"\WindowsPowerShell\Microsoft.PowerShell_profile.ps1";
             string argument = File.Exists(profile) ? "" : "-NoProfile ";
             argument += "-ExecutionPolicy Bypass -File \"" + script
-                + "\" -CodexHome \"" + home + "\" -AccountCatalog \"" + code + "\" budget-allow";
+                + "\" -CodexHome \"" + home + "\" -AccountCatalog \"" + catalog + "\" budget-allow";
             await ProcessHost.RunAsync(@"C:\Windows\System32\WindowsPowerShell\v1.0\powerShell.exe",
                 argument, project, 30000);
             await RefreshBudget();
@@ -619,9 +619,9 @@ namespace CodexAccountSwitcher
             // date. These are compared with the stored cache-day stamp.
             bool cacheFresh = TimeZoneInfo.ConvertTimeToUtc(now.LocalDateTime).ToString("u").Substring(0, 10)
                 == Files.ReadTimestamp(home, "account-quota-cache-day-timestamp");
-            byte[] xbody = force ? new byte[0] : Files.LimitProtonBody(Cache.Read(BridgeQuotaCacheKey,
-                cacheFresh), ConnectionState.CurrentAccountId(home).Id);
-            Task<BridgeQuotaData[]> bridgeData = xbody.Length > 0 ? Task.FromResult(Files.ParseBridgeQuota(xbody)) : Task.Run(() => Files.ReadBridgeQuota(ProjectRoot(), home));
+            byte[] cachedBridgeBody = force ? new byte[0] : Files.LimitBridgeQuotaBody(Cache.Read(BridgeQuotaCacheKey,
+                cacheFresh), ConnectionState.CurrentAccount(home).Id);
+            Task<BridgeQuotaData[]> bridgeData = cachedBridgeBody.Length > 0 ? Task.FromResult(Files.ParseBridgeQuota(cachedBridgeBody)) : Task.Run(() => Files.ReadBridgeQuota(ProjectRoot(), home));
             // The first two bridge entries are taken by position as the gemini and claude_gpt
             // pools. Missing ones become empty entries with those pool names. Each pool yields a
             // five-hour and a weekly line from the same values.
@@ -629,8 +629,8 @@ namespace CodexAccountSwitcher
             {
                 BridgeQuotaData[] data = await bridgeData;
                 string bridgeFetch = ConnectionState.CacheAge(now - Files.ReadTimestampAt(home, BridgeQuotaCacheKey));
-                string bridgeBucket = TimeBucket(Cache.Read(BridgeQuotaCacheKey, false), ConnectionState.CurrentAccountId(home).Id),
-                    bridgeSource = bridgeBucket ?? bridgeFetch;
+                string bridgeCacheCaption = CachedBridgeCaption(Cache.Read(BridgeQuotaCacheKey, false), ConnectionState.CurrentAccount(home).Id),
+                    bridgeSource = bridgeCacheCaption ?? bridgeFetch;
                 BridgeQuotaData gemini = data.Length > 0 ? data[0] : new BridgeQuotaData { Pool = "gemini" },
                     claude = data.Length > 1 ? data[1] : new BridgeQuotaData { Pool = "claude_gpt" };
                 return new[] {
@@ -645,12 +645,12 @@ namespace CodexAccountSwitcher
                 };
             }
             Task<QuotaCard[]> bridge = BridgeCards();
-            Task<QuotaCard> current = null;
+            Task<QuotaCard> currentCard = null;
             // Without a cached body, the account currently in auth.json is read as an extra card
             // in parallel. A parse failure just skips that card.
-            if (xbody.Length == 0 && rows.Any(row => !row.Account.PendingLogin && row.Account.Id == this.current?.Id))
+            if (cachedBridgeBody.Length == 0 && rows.Any(row => !row.Account.PendingLogin && row.Account.Id == this.current?.Id))
                 try { Account expected = Account.Parse(Files.ReadAuth(Path.Combine(home, "auth.json")));
-                    current = Task.Run(async () => await ReadRosterCard(new AccountRow { Account = expected }, force, token.Token), token.Token); }
+                    currentCard = Task.Run(async () => await ReadRosterCard(new AccountRow { Account = expected }, force, token.Token), token.Token); }
                 catch { }
             Task<QuotaCard>[] accountCards = rows.Select(row => ReadRosterCard(row, force, token.Token)).ToArray();
             // If any account card faults, WhenAll rethrows and this refresh ends before showing
@@ -658,9 +658,9 @@ namespace CodexAccountSwitcher
             List<QuotaCard> items = new List<QuotaCard>();
             try {
             await Task.WhenAll(accountCards);
-            if (current != null)
-            { try { AddLine(items, await current, "current"); } catch (OperationCanceledException) { throw; } catch { } }
-            foreach (Task<QuotaCard> task in accountCards) AddLine(items, task.Result, "accounts");
+            if (currentCard != null)
+            { try { AddCard(items, await currentCard, "current"); } catch (OperationCanceledException) { throw; } catch { } }
+            foreach (Task<QuotaCard> task in accountCards) AddCard(items, task.Result, "accounts");
             await AppendBridgeCards(bridge, items, token.Token);
             } catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
             cards = items.ToArray(); }
@@ -672,7 +672,7 @@ namespace CodexAccountSwitcher
             // If the cache day stamp still differs from today's UTC date, one forced refresh
             // follows. That call cancels this token and replaces quotaRequest, so this call
             // returns without clearing it.
-            if (!demo && !Cache.ProtonInterrupted && TimeZoneInfo.ConvertTimeToUtc(now.LocalDateTime).ToString("u").Substring(0, 10)
+            if (!demo && !Cache.BridgeReadInterrupted && TimeZoneInfo.ConvertTimeToUtc(now.LocalDateTime).ToString("u").Substring(0, 10)
                 != Files.ReadTimestamp(home, "account-quota-cache-day-timestamp"))
             { if (!token.IsCancellationRequested && quotaRequest == token) { await UpdateQuotaPage(true); return; } }
             // Budget status is redrawn after the cards so the editors and warnings reflect the

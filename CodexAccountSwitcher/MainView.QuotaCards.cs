@@ -36,15 +36,14 @@ namespace CodexAccountSwitcher
                 return QuotaCard.FromAccount(account, row.Status, cached, row.UsageNote);
             try
             {
-                var current = await Task.Run(async () =>
+                AccountUsage usage = await Task.Run(async () =>
                 {
                     using (var session = new UsageSession())
                         return await session.ReadAsync(Installation.CliExe(), storage, account, token).ConfigureAwait(false);
                 }, token);
-                AccountUsage next = current;
                 // Stops a cancelled refresh from returning a card after the read completes.
                 token.ThrowIfCancellationRequested();
-                return QuotaCard.FromAccount(account, row.Status, next, "");
+                return QuotaCard.FromAccount(account, row.Status, usage, "");
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
@@ -70,7 +69,7 @@ namespace CodexAccountSwitcher
                 await PollResetsSafe(token);
                 token.ThrowIfCancellationRequested();
                 var rows = List.Items.Cast<AccountRow>().ToList();
-                var active = current; Account observedActive = active;
+                Account observedActive = current;
                 if (!demo)
                 {
                     // A missing or unreadable auth file leaves observedActive null, so no card is
@@ -81,7 +80,7 @@ namespace CodexAccountSwitcher
                 // A row that is not pending and has the same Id but different Auth is replaced by
                 // the file's account, which keeps the row's label. With no matching row the
                 // account is inserted first: rows A, B with C in auth.json give C, A, B.
-                if (!demo) { var ex = observedActive == null ? null : rows.FirstOrDefault((AccountRow r) => r.Account.Id == observedActive.Id && !r.Account.PendingLogin); if (ex != null && ex.Account.Auth != observedActive.Auth) { observedActive.Label = ex.Account.Label; rows[rows.IndexOf(ex)] = new AccountRow { Account = observedActive, Status = "目前登入" }; } else if (observedActive != null && ex == null) rows.Insert(0, new AccountRow { Account = observedActive, Status = "目前登入" }); }
+                if (!demo) { var existing = observedActive == null ? null : rows.FirstOrDefault((AccountRow r) => r.Account.Id == observedActive.Id && !r.Account.PendingLogin); if (existing != null && existing.Account.Auth != observedActive.Auth) { observedActive.Label = existing.Account.Label; rows[rows.IndexOf(existing)] = new AccountRow { Account = observedActive, Status = "目前登入" }; } else if (observedActive != null && existing == null) rows.Insert(0, new AccountRow { Account = observedActive, Status = "目前登入" }); }
                 var items = rows.Select(r => QuotaCard.FromAccount(r.Account, r.Status, r.Usage, "查詢中…")).ToList();
                 var read = demo ? Task.FromResult(ExampleBridgeCards()) : BridgeQuotaReader.ReadAsync(token);
                 ShowQuotaCards(items);

@@ -133,8 +133,8 @@ namespace CodexAccountSwitcher
                 try
                 {
                     // The target is sent in UTC round-trip form, so 14:30 local at UTC+8 is sent
-                    // as 06:30 UTC. A null cycle marks a clear.
-                    string cycle = sender == clear ? null : target.UtcDateTime.ToString("o", CultureInfo.InvariantCulture);
+                    // as 06:30 UTC. A null resetAt marks a clear.
+                    string resetAt = sender == clear ? null : target.UtcDateTime.ToString("o", CultureInfo.InvariantCulture);
                     if (demo)
                     {
                         // In demo mode the pool's existing entry is always removed first, so a set
@@ -142,7 +142,7 @@ namespace CodexAccountSwitcher
                         // out.
                         List<ManualReset> updated = resetSnapshot.Resets
                             .Where(r => !r.Matches(line)).ToList();
-                        if (cycle != null) updated.Add(new ManualReset { Owner = line.Owner, Pool = line.Pool, Window = line.Window, ResetAt = cycle });
+                        if (resetAt != null) updated.Add(new ManualReset { Owner = line.Owner, Pool = line.Pool, Window = line.Window, ResetAt = resetAt });
                         resetSnapshot.Resets = updated.ToArray();
                         SetResetSnapshot(resetSnapshot);
                     }
@@ -154,7 +154,7 @@ namespace CodexAccountSwitcher
                         string raw = await BridgeQuotaReader.RoutingAsync("quota-reset", Json.Encode(new
                         {
                             line.Owner, line.Pool, line.Window, Agent = line.Agent ?? "",
-                            snapshot.Day, Role = expectedRole, ResetAt = cycle
+                            snapshot.Day, Role = expectedRole, ResetAt = resetAt
                         }), budgetLifetime.Token);
                         ResetSnapshot response = string.IsNullOrEmpty(raw) ? null : Json.Decode<ResetSnapshot>(raw);
                         if (response == null || !response.Ok || response.Resets == null)
@@ -211,7 +211,7 @@ namespace CodexAccountSwitcher
         // Budget alert for one account; acknowledging it is stored through the bridge.
         void BudgetModal(BudgetAccount account, string reason)
         {
-            ResumeTransparent();
+            RestoreOpacity();
             Window dialog = new Window
             {
                 Title = Text("多帳號額度提示", "Multi-account budget alert"),
@@ -279,11 +279,11 @@ namespace CodexAccountSwitcher
                 }
             }
             confirm.Click += Acknowledge;
-            DockPanel disableRow = new DockPanel { LastChildFill = false };
-            buttons.Children.Add(confirm); disableRow.Children.Add(detail); DockPanel.SetDock(buttons, Dock.Right); disableRow.Children.Add(buttons);
+            DockPanel footer = new DockPanel { LastChildFill = false };
+            buttons.Children.Add(confirm); footer.Children.Add(detail); DockPanel.SetDock(buttons, Dock.Right); footer.Children.Add(buttons);
             // Shown without blocking, unlike the reset dialog, so the main window stays usable
             // while the alert is open.
-            stack.Children.Add(disableRow); b.Child = stack; dialog.Content = b; dialog.Show();
+            stack.Children.Add(footer); b.Child = stack; dialog.Content = b; dialog.Show();
         }
 
         // Stores the allow marker for the first account at risk, then refreshes the budget.

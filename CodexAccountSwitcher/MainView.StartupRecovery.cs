@@ -18,7 +18,7 @@ namespace CodexAccountSwitcher {
             /// Returns default(T) both when no executable is installed and when no app is found, so
             /// callers cannot tell these apart; action runs before the snapshot is disposed.
             /// </summary>
-            private async Task<T> FindManagedAppAsync<T>(CancellationToken token, Func<DesktopProcessIdentity, T> action, bool rememberStartupOwner) {
+            private async Task<T> FindUnmanagedAppAsync<T>(CancellationToken token, Func<DesktopProcessIdentity, T> action, bool rememberStartupOwner) {
                 token.ThrowIfCancellationRequested();
                 string exe = Installation.DesktopExe();
                 if (string.IsNullOrEmpty(exe)) return default(T);
@@ -54,7 +54,7 @@ namespace CodexAccountSwitcher {
             /// TerminateRetiringBackendsAsync or verified as terminated; every bail-out returns
             /// false.
             /// </summary>
-            private async Task<bool> TryEnableInAppLoginNoOpAsync(CancellationToken token) {
+            private async Task<bool> TryRetireStartupBackendAsync(CancellationToken token) {
                 if (!runtimes.Desktop.ControlRequested) return false;
                 var blockers = ProcessInspector.Inspect();
                 // Zero blockers means there is nothing to recover, and more than two are left

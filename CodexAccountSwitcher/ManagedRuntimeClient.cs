@@ -202,7 +202,7 @@ namespace CodexAccountSwitcher {
         public Task WaitForManualExitAsync(Action<string> status, CancellationToken cancellation) { return WaitForExitAsync(false, status, cancellation); }
         /// <summary>
         /// Proceeds only when no unmanaged blocker exists and every managed runtime is Known with
-        /// ControlEnabled. Any pass that still has to act sets consent false, so a fresh inspection
+        /// ControlEnabled. Any pass that still has to act sets allPaused false, so a fresh inspection
         /// must find everything paused before ConfirmQuietAsync runs. Gives up after 5 minutes.
         /// </summary>
         public async Task WaitForExitAsync(bool allowInterrupt, Action<string> status, CancellationToken cancellation) {
@@ -215,10 +215,10 @@ namespace CodexAccountSwitcher {
                 if (inspection.Unmanaged.Any(item => item.Kind == "Desktop")) DesktopWasRunning = true;
                 if (status != null) status(inspection.Describe());
                 if (inspection.Unmanaged.Count == 0 && inspection.Managed.All(runtime => runtime.Known && runtime.ControlEnabled)) {
-                    bool consent = true;
+                    bool allPaused = true;
                     foreach (RuntimeState runtime in inspection.Managed) {
                         if (paused.Any(record => record.Generation == runtime.Record.Generation)) continue;
-                        consent = false;
+                        allPaused = false;
                         // The interrupted set sends "interrupt" at most once per generation, even
                         // across passes.
                         if (!runtime.Idle && allowInterrupt && runtime.ActiveTurns > 0 && interrupted.Add(runtime.Record.Generation)) await Request(runtime.Record, "interrupt", cancellation).ConfigureAwait(false);
@@ -226,7 +226,7 @@ namespace CodexAccountSwitcher {
                         // refused quiesce still gets a resume attempt from RestoreAsync.
                         if (runtime.Idle) { paused.Add(runtime.Record); RuntimeState quiesced = await Request(runtime.Record, "quiesce", cancellation).ConfigureAwait(false); if (!quiesced.Known || !quiesced.Idle || quiesced.State != "quiesced") throw new UserError("VS Code 尚未確認正常暫停，已停止切換。" ); }
                     }
-                    if (consent) {
+                    if (allPaused) {
                         await ConfirmQuietAsync(cancellation).ConfigureAwait(false);
                         return;
                     }

@@ -127,7 +127,7 @@ namespace CodexAccountSwitcher
             zip.Position = 0; EnsureDirectory(root);
             string versions = Path.Combine(root, "versions"); EnsureDirectory(versions);
             string guid = Guid.NewGuid().ToString("N");
-            string old = Path.Combine(versions, "." + guid), destination = Path.Combine(versions, Target.ToString());
+            string staging = Path.Combine(versions, "." + guid), destination = Path.Combine(versions, Target.ToString());
             string pointer = Path.Combine(root, "current.txt"), pending = Path.Combine(root, guid + ".tmp");
             // Holding update.lock with no sharing makes a second concurrent Install fail to open
             // it, so installs are serialized.
@@ -136,19 +136,19 @@ namespace CodexAccountSwitcher
                 // Checked under the lock, so a version already written by another install is not
                 // repeated or downgraded.
                 if (File.Exists(pointer) && ReadVersion(pointer) >= Target) throw new InvalidDataException("Already installed");
-                EnsureDirectory(old);
+                EnsureDirectory(staging);
                 try
                 {
                     // The package is fully extracted under the hidden name before Directory.Move
                     // publishes it, and Directory.Move fails if the version folder already exists.
-                    Extract(zip, old); File.WriteAllText(pending, Target.ToString()); Directory.Move(old, destination);
+                    Extract(zip, staging); File.WriteAllText(pending, Target.ToString()); Directory.Move(staging, destination);
                     // MoveFileEx flags 1 and 8 replace current.txt and write through, so the
                     // pointer switches in one step; on failure the folder is moved back to the
                     // staging name so the finally block removes it.
                     try { if (!MoveFileEx(pending, pointer, 1 | 8)) throw new Win32Exception(Marshal.GetLastWin32Error()); }
-                    catch { Directory.Move(destination, old); throw; }
+                    catch { Directory.Move(destination, staging); throw; }
                 }
-                finally { if (Directory.Exists(old)) Directory.Delete(old, true); File.Delete(pending); }
+                finally { if (Directory.Exists(staging)) Directory.Delete(staging, true); File.Delete(pending); }
             }
         }
         /// <summary>

@@ -282,13 +282,13 @@ namespace CodexAccountSwitcher
         /// </summary>
         internal static object CreateSwitchDiagnostic(string phase, RuntimeInspection inspection, IList<DesktopSessionState> desktops) {
             string[] phases = { "waiting", "shutdown", "quiesced", "restoring", "restored", "failed", "cancelled" };
-            string[] blockers = { "initializing", "runtimeQueryUnavailable", "runtimeChangedDuringQuery", "desktopConversationLoading", "desktopResponseUnavailable", "desktopTransportDisconnected", "previousInstallationStillRunning", "desktopMetadataUnavailable", "localWorkPolicyChanged", "desktopStatusTimeout", "desktopStatusRejected", "desktopStatusUnavailable", "desktopQuiescenceProofLost", "backendExitedUnexpectedly", "ownerExitedWithUnconfirmedNormalBackendExit" };
+            string[] reasons = { "initializing", "runtimeQueryUnavailable", "runtimeChangedDuringQuery", "desktopConversationLoading", "desktopResponseUnavailable", "desktopTransportDisconnected", "previousInstallationStillRunning", "desktopMetadataUnavailable", "localWorkPolicyChanged", "desktopStatusTimeout", "desktopStatusRejected", "desktopStatusUnavailable", "desktopQuiescenceProofLost", "backendExitedUnexpectedly", "ownerExitedWithUnconfirmedNormalBackendExit" };
             string[] states = { "running", "starting", "unknown", "orphaned", "prepared", "preparing", "quiesced", "committing", "closingApp", "recoveryRequired", "ownerExitCleanup", "exited" };
             string[] kinds = { "Desktop", "VSCode", "OtherIde", "CLI", "Unknown", "Integration" };
             return new {
                 phase = phases.Contains(phase) ? phase : "other",
                 unmanaged = inspection == null ? null : inspection.Unmanaged.GroupBy(p => kinds.Contains(p.Kind) ? p.Kind : "Unknown").Select(g => new { kind = g.Key, count = g.Count() }).ToArray(),
-                desktops = desktops == null ? null : desktops.Take(64).Select(s => new { state = states.Contains(s.State) ? s.State : "other", s.Generation, s.Known, s.Idle, s.ControlEnabled, s.TransportReady, s.ActiveTurns, s.PendingRequests, s.BackgroundTerminals, reason = s.Reason == null ? null : (blockers.Contains(s.Reason) ? s.Reason : "other") }).ToArray(),
+                desktops = desktops == null ? null : desktops.Take(64).Select(s => new { state = states.Contains(s.State) ? s.State : "other", s.Generation, s.Known, s.Idle, s.ControlEnabled, s.TransportReady, s.ActiveTurns, s.PendingRequests, s.BackgroundTerminals, reason = s.Reason == null ? null : (reasons.Contains(s.Reason) ? s.Reason : "other") }).ToArray(),
                 vscode = inspection == null ? null : inspection.Managed.Take(64).Select(s => new { s.Known, s.Idle, s.ControlEnabled, s.ActiveTurns, s.PendingRequests, s.BackgroundTerminals }).ToArray()
             };
         }

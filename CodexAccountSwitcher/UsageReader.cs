@@ -109,7 +109,7 @@ namespace CodexAccountSwitcher
                     // then judged against a one-minute freshness window.
                     var usage = session.ReadAsync(Installation.CliExe(), data, account, CancellationToken.None).GetAwaiter().GetResult();
                     var availability = usage.GetAvailability(
-                        DateTimeOffset.UtcNow, TimeSpan.FromMinutes(1));
+                        DateTimeOffset.UtcNow, AccountRow.UsageMaxAge);
                     // In plain mode, unavailable usage ends with exit 1. In budget mode output
                     // still goes out, with an empty windows map.
                     if (!includeBudget && availability == UsageAvailability.Unknown) return 1;
@@ -128,7 +128,7 @@ namespace CodexAccountSwitcher
                     // Re-reads auth.json after the usage read, so an account switch during the
                     // read discards the sample.
                     var activeAfter = Account.Parse(Files.ReadAuth(Path.Combine(Installation.CodexHome, "auth.json")));
-                    object current = null;
+                    object sample = null;
                     var weekly = usage.Weekly;
                     // The sample needs the same account and a set fetch time that is not in the
                     // future and at most one minute old. It also needs a weekly window with a
@@ -136,7 +136,7 @@ namespace CodexAccountSwitcher
                     // while windows is still printed.
                     if (activeAfter.Id == account.Id && usage.FetchedAt != default(DateTimeOffset)
                         && usage.FetchedAt <= DateTimeOffset.UtcNow
-                        && DateTimeOffset.UtcNow - usage.FetchedAt <= TimeSpan.FromMinutes(1)
+                        && DateTimeOffset.UtcNow - usage.FetchedAt <= AccountRow.UsageMaxAge
                         && weekly != null && !weekly.InvalidPercentage
                         && weekly.RemainingPercent.HasValue
                         && !double.IsNaN(weekly.RemainingPercent.Value)
@@ -146,7 +146,7 @@ namespace CodexAccountSwitcher
                     {
                         // reset_at is written with a numeric UTC offset and the invariant culture,
                         // so output does not depend on the user's locale.
-                        current = new
+                        sample = new
                         {
                             remaining = weekly.RemainingPercent.Value,
                             reset_at = weekly.ResetsAt == null ? null
@@ -156,7 +156,7 @@ namespace CodexAccountSwitcher
                             has_five_hour = usage.HasFiveHourWindow,
                         };
                     }
-                    Console.WriteLine(Json.Encode(new { windows = remaining, sample = current }));
+                    Console.WriteLine(Json.Encode(new { windows = remaining, sample = sample }));
                     return 0;
                 }
             }

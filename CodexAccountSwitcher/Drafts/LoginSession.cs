@@ -49,9 +49,9 @@ namespace CodexAccountSwitcher {
             LocalCodexSnapshot.IsolateHelper(info, this.folder);
             // These variables are removed from the start info so the helper does not inherit them
             // from this process.
-            string[] linked = { "OPENAI_API_KEY", "CODEX_API_KEY", "CODEX_ACCESS_TOKEN",
+            string[] credentialVariables = { "OPENAI_API_KEY", "CODEX_API_KEY", "CODEX_ACCESS_TOKEN",
                 "OPENAI_IDENTITY_TOKEN_FILE", "OPENAI_FEDERATION_RULE_ID" };
-            foreach (string name in linked) {
+            foreach (string name in credentialVariables) {
                 info.EnvironmentVariables.Remove(name);
             }
             try {

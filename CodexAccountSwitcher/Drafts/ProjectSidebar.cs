@@ -190,10 +190,10 @@ namespace CodexAccountSwitcher {
    }
    var assignments = Map(target, Assignments); var hosts = Map(target, Hosts); var sourceHosts = Map(source, Hosts);
    // Threads the target lists as projectless are never assigned.
-   var connected = new HashSet<string>(Strings(target, Projectless), StringComparer.Ordinal);
+   var projectless = new HashSet<string>(Strings(target, Projectless), StringComparer.Ordinal);
    foreach (var item in Map(source, Assignments)) {
     var entry = item.Value as Dictionary<string, object>; var projectId = Json.Str(entry, "projectId");
-    if (Json.Str(entry, "projectKind") != "local" || !sourceProjects.ContainsKey(projectId) || connected.Contains(item.Key) || assignments.ContainsKey(item.Key)) continue;
+    if (Json.Str(entry, "projectKind") != "local" || !sourceProjects.ContainsKey(projectId) || projectless.Contains(item.Key) || assignments.ContainsKey(item.Key)) continue;
     if (sourceHosts.ContainsKey(item.Key) && Json.Str(sourceHosts, item.Key) != "local") continue;
     if (hosts.ContainsKey(item.Key) && Json.Str(hosts, item.Key) != "local") continue;
     // A thread the database does not confirm is skipped silently instead of stopping the switch.
