@@ -235,9 +235,7 @@ namespace CodexAccountSwitcher {
             // sets current's reset one minute ahead, and because current is queried before next,
             // the next lookup then moves the clock past that reset.
             foreach (var capturedCase in new[] { "reset", "unknown", "priority", "candidate", "stale", "reset-during-candidate" }) {
-                // Each registered lambda closes over its own case value.
-                var captured = capturedCase;
-                test("Automatic quota handoff revalidates " + captured + " after waiting and before any interrupt", () => {
+                test("Automatic quota handoff revalidates " + capturedCase + " after waiting and before any interrupt", () => {
                     Run(async () => {
                         var f = new Fixture();
                         var waited = false;
@@ -246,14 +244,14 @@ namespace CodexAccountSwitcher {
                         f.Host.QueryUsage = (account, token) => {
                             f.Queries.Add(account.Id);
                             token.ThrowIfCancellationRequested();
-                            if (waited && account.Id == "current" && captured == "unknown") return Task.FromResult<AccountUsage>(null);
+                            if (waited && account.Id == "current" && capturedCase == "unknown") return Task.FromResult<AccountUsage>(null);
                             if (waited && account.Id == "next") {
-                                if (captured == "stale" || captured == "reset-during-candidate") f.Now = f.Now.AddMinutes(2);
+                                if (capturedCase == "stale" || capturedCase == "reset-during-candidate") f.Now = f.Now.AddMinutes(2);
                             }
                             var usage = f.Usage(account.Id == "current"
-                                ? (waited && captured == "reset" ? 50 : 0)
-                                : (waited && captured == "candidate" ? 0 : 75));
-                            if (waited && account.Id == "current" && captured == "reset-during-candidate") usage.Weekly.ResetsAt = f.Now.AddMinutes(1);
+                                ? (waited && capturedCase == "reset" ? 50 : 0)
+                                : (waited && capturedCase == "candidate" ? 0 : 75));
+                            if (waited && account.Id == "current" && capturedCase == "reset-during-candidate") usage.Weekly.ResetsAt = f.Now.AddMinutes(1);
                             return Task.FromResult(usage);
                         };
                         f.Host.PrepareContinuation = async (source, target, revalidate, token) => {
@@ -263,7 +261,7 @@ namespace CodexAccountSwitcher {
                             // before the hook are already three minutes old when the controller
                             // rechecks.
                             f.Now = f.Now.AddMinutes(3);
-                            if (captured == "priority") f.Accounts.Reverse();
+                            if (capturedCase == "priority") f.Accounts.Reverse();
                             await revalidate(token);
                             // interrupts only increases if revalidate returns normally. Every
                             // variant expects revalidate to throw, so the count must stay zero.

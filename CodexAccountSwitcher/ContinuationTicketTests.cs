@@ -252,14 +252,14 @@ namespace CodexAccountSwitcher {
                     // same stamp and must refuse a second send.
                     now = instant.AddHours(-1);
                     ContinuationTicketStore reopened = new ContinuationTicketStore(fixture.Root, fixture.Home, () => now);
-                    ContinuationTicket planned = reopened.Read(ticket.OperationId);
-                    Check(!reopened.TryBeginSend(planned) && planned.State == "Sending" && planned.UpdatedUtc == claimed,
+                    ContinuationTicket reread = reopened.Read(ticket.OperationId);
+                    Check(!reopened.TryBeginSend(reread) && reread.State == "Sending" && reread.UpdatedUtc == claimed,
                         "A reopened ticket changed its durable Sending claim after the clock moved backwards.");
-                    reopened.MarkNeedsAttention(planned);
+                    reopened.MarkNeedsAttention(reread);
                     // MarkNeedsAttention under the early clock keeps the claim stamp, the original
                     // store's in-memory ticket reports NeedsAttention after its refused send, and
                     // CreatedUtc on disk is unchanged.
-                    Check(planned.UpdatedUtc == claimed && !store.TryBeginSend(ticket) && ticket.State == "NeedsAttention"
+                    Check(reread.UpdatedUtc == claimed && !store.TryBeginSend(ticket) && ticket.State == "NeedsAttention"
                             && reopened.Read(ticket.OperationId).CreatedUtc == created,
                         "A lost acknowledgement or clock correction reset the operation's identity or eligibility.");
                 }
@@ -379,20 +379,20 @@ namespace CodexAccountSwitcher {
                     // Each name selects one malformed roots value built below; every one must be
                     // refused at Create.
                     foreach (string invalid in new[] { "null", "relative", "drive-relative", "missing-drive", "duplicate", "too-many", "control" }) {
-                        DesktopContinuationCheckpoint checkpoint2 = fixture.Checkpoint();
-                        if (invalid == "null") checkpoint2.RuntimeWorkspaceRoots = null;
-                        if (invalid == "relative") checkpoint2.RuntimeWorkspaceRoots = new[] { "relative-root" };
-                        if (invalid == "drive-relative") checkpoint2.RuntimeWorkspaceRoots = new[] { @"C:relative-root" };
-                        if (invalid == "missing-drive") checkpoint2.RuntimeWorkspaceRoots = new[] { @"\relative-root" };
+                        DesktopContinuationCheckpoint invalidCheckpoint = fixture.Checkpoint();
+                        if (invalid == "null") invalidCheckpoint.RuntimeWorkspaceRoots = null;
+                        if (invalid == "relative") invalidCheckpoint.RuntimeWorkspaceRoots = new[] { "relative-root" };
+                        if (invalid == "drive-relative") invalidCheckpoint.RuntimeWorkspaceRoots = new[] { @"C:relative-root" };
+                        if (invalid == "missing-drive") invalidCheckpoint.RuntimeWorkspaceRoots = new[] { @"\relative-root" };
                         // The duplicate differs from the first entry only by letter case, so roots
                         // that differ only in case count as duplicates.
-                        if (invalid == "duplicate") checkpoint2.RuntimeWorkspaceRoots = new[] { fixture.Home, fixture.Home.ToUpperInvariant() };
+                        if (invalid == "duplicate") invalidCheckpoint.RuntimeWorkspaceRoots = new[] { fixture.Home, fixture.Home.ToUpperInvariant() };
                         // Sixty-five absolute roots are refused while the two-entry list above is
                         // accepted.
-                        if (invalid == "too-many") checkpoint2.RuntimeWorkspaceRoots = Enumerable.Range(0, 65)
+                        if (invalid == "too-many") invalidCheckpoint.RuntimeWorkspaceRoots = Enumerable.Range(0, 65)
                             .Select(index => Path.Combine(fixture.Home, "root-" + index)).ToArray();
-                        if (invalid == "control") checkpoint2.RuntimeWorkspaceRoots = new[] { fixture.Home + "\nunsafe" };
-                        Check(Reject(() => fixture.Store.Create("source", "target", checkpoint2)), "Invalid " + invalid + " runtime roots were accepted.");
+                        if (invalid == "control") invalidCheckpoint.RuntimeWorkspaceRoots = new[] { fixture.Home + "\nunsafe" };
+                        Check(Reject(() => fixture.Store.Create("source", "target", invalidCheckpoint)), "Invalid " + invalid + " runtime roots were accepted.");
                     }
                     // None of the rejected root lists may leave a ticket file behind.
                     Check(Directory.GetFiles(fixture.Directory, "*.dpapi").Length == 1, "Invalid roots wrote another durable ticket.");

@@ -383,9 +383,9 @@ namespace CodexAccountSwitcher {
                         DesktopAutoStartDecision.WaitingForExit,
                         "A retained old-version actor allowed another launch.");
                 }
-                var next = Actor(51034);
-                var newHost = Actor(51035);
-                var newSession = Session(next, newHost);
+                var newHost = Actor(51034);
+                var newApp = Actor(51035);
+                var newSession = Session(newHost, newApp);
                 // A healthy new session listed alongside the old one must not cover for the old
                 // one's live actors.
                 Check(DesktopAutoStart.Decide(true, new[] { newSession, orphanedByOldCode },
@@ -397,7 +397,6 @@ namespace CodexAccountSwitcher {
             // Quitting an older idle install needs two fresh records of the same session and
             // generation, plus pid, creation-time and parent checks on every blocker.
             test("Desktop upgrade requests normal quit only after fresh idle records and verified process ownership", delegate {
-                var now = default(DateTime);
                 var appPath = Path.GetFullPath("fixture\\ChatGPT.exe");
                 // The current host lives in a different release folder from the old host, which is
                 // what marks the old host as a previous install.
@@ -425,7 +424,7 @@ namespace CodexAccountSwitcher {
                     ParentPid = app.Pid,
                     ExecutablePath = Path.GetFullPath("fixture\\resources\\codex.exe")
                 };
-                now = new DateTime(2026, 1, 1, 0, 1, 0, DateTimeKind.Utc);
+                var now = new DateTime(2026, 1, 1, 0, 1, 0, DateTimeKind.Utc);
                 // One session id shared by every observation, so only the write time or generation
                 // tells them apart.
                 string session = Guid.NewGuid().ToString("N");

@@ -184,7 +184,7 @@ namespace CodexAccountSwitcher {
                             // The restore may be bound only after the prerequisite hook and the
                             // revalidation callback have both run. The ticket must still read
                             // "Captured" at that point.
-                            Check(prerequisites && !revalidated == false && fixture.Store.Read(operation).State == "Captured",
+                            Check(prerequisites && revalidated && fixture.Store.Read(operation).State == "Captured",
                                 "Restore preceded the durable claim or fresh quota.");
                             return Task.FromResult(0);
                         };
@@ -377,7 +377,7 @@ namespace CodexAccountSwitcher {
                     } catch (UserError) { refused = true; }
                     // Refusal must leave the original turn running: no interrupt, no bound
                     // restore, and Current still on Source.
-                    Check(refused && checkedQuota != false && !bound &&
+                    Check(refused && checkedQuota && !bound &&
                         fixture.Interrupts == 0 && fixture.Starts == 0 && fixture.Current == fixture.Source.Id,
                         "A changed quota still interrupted the original turn or bound a restore.");
                 }

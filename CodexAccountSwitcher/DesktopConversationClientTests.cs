@@ -40,13 +40,12 @@ namespace CodexAccountSwitcher {
         /// profile test shows that leaving the key out is refused.
         /// </summary>
         static DesktopContinuationCheckpoint Checkpoint(DesktopSessionState state){
-            var checkpoint=new DesktopContinuationCheckpoint{
+            return new DesktopContinuationCheckpoint{
                 SessionId=state.SessionId,Generation=state.Generation,Home=state.Home,
                 ThreadId=Guid.NewGuid().ToString("D"),TurnId="original-turn",
                 Cwd=Path.GetTempPath(),Model="synthetic-model",ModelProvider="synthetic-provider",
                 Effort="medium",PermissionsJson=Json.Encode(new{approvalPolicy="never",approvalsReviewer="user",sandbox=new{type="readOnly"},permissions=(object)null})
             };
-            return checkpoint;
         }
         /// <summary>
         /// A fresh session with generation 3 and the temp directory as home. The random session id
@@ -461,12 +460,10 @@ namespace CodexAccountSwitcher {
                     new byte[]{5,0,0,0,123},new byte[]{2,0,0,0,195,40},
                     new byte[]{1,0,0,0,123},new byte[]{2,0,0,0,91,93}};
                 foreach(var frame in frames){
-                    Action read=null;
                     // The read runs inside the using block, so the stream is still open and any
                     // rejection comes from the reader, not from disposal.
                     using(var stream=new MemoryStream(frame)){
-                        read=()=>DesktopConversationPipe.ReadFrameAsync(stream,CancellationToken.None).GetAwaiter().GetResult();
-                        Check(Rejected(read),"An unsafe IPC frame was accepted.");
+                        Check(Rejected(()=>DesktopConversationPipe.ReadFrameAsync(stream,CancellationToken.None).GetAwaiter().GetResult()),"An unsafe IPC frame was accepted.");
                     }
                 }
             });

@@ -77,8 +77,8 @@ namespace CodexAccountSwitcher
                 // The identity points at DesktopRuntimeHost.exe in the test's own base directory.
                 // It is used both as the record's owner and as the only entry in the fixture's
                 // identity list.
-                DesktopProcessIdentity executable = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
-                using (RecordFixture f = new RecordFixture(executable, new[] { executable }))
+                DesktopProcessIdentity catalogIdentity = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
+                using (RecordFixture f = new RecordFixture(catalogIdentity, new[] { catalogIdentity }))
                 {
                     // The check below expects the fixture's configuration to be enabled already,
                     // with generation "private-fixture" and home equal to f.Root. Setting the
@@ -101,8 +101,8 @@ namespace CodexAccountSwitcher
 
             test("Desktop local Work configuration accepts a legacy omission and rejects malformed booleans", delegate
             {
-                DesktopProcessIdentity executable = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
-                using (RecordFixture f = new RecordFixture(executable, new[] { executable }))
+                DesktopProcessIdentity catalogIdentity = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
+                using (RecordFixture f = new RecordFixture(catalogIdentity, new[] { catalogIdentity }))
                 {
                     // The file is parsed into a raw dictionary so that individual keys can be
                     // removed or replaced with values the typed reader would never produce.
@@ -138,8 +138,8 @@ namespace CodexAccountSwitcher
 
             test("Desktop local Work preference cannot rewrite another home's configuration", delegate
             {
-                DesktopProcessIdentity executable = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
-                using (RecordFixture f = new RecordFixture(executable, new[] { executable }))
+                DesktopProcessIdentity catalogIdentity = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
+                using (RecordFixture f = new RecordFixture(catalogIdentity, new[] { catalogIdentity }))
                 {
                     var value = ManagedBridge.Parse(DesktopSessionFiles.ReadPrivateText(f.Configuration));
                     // The stored home now names a subfolder of the root instead of the root the
@@ -157,8 +157,8 @@ namespace CodexAccountSwitcher
 
             test("Desktop launch local Work policy is legacy compatible and type checked", delegate
             {
-                DesktopProcessIdentity executable = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
-                using (RecordFixture f = new RecordFixture(executable, new[] { executable }))
+                DesktopProcessIdentity catalogIdentity = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
+                using (RecordFixture f = new RecordFixture(catalogIdentity, new[] { catalogIdentity }))
                 {
                     // launch.json lives in the fixture's session directory. This test writes it by
                     // hand, and the managed-open tests later require that it is never created.
@@ -311,8 +311,8 @@ namespace CodexAccountSwitcher
 
             test("Explicit managed open retries backend recovery during its queued wait", delegate
             {
-                DesktopProcessIdentity stalePid = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
-                using (RecordFixture f = new RecordFixture(stalePid, new[] { stalePid }))
+                DesktopProcessIdentity catalogIdentity = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
+                using (RecordFixture f = new RecordFixture(catalogIdentity, new[] { catalogIdentity }))
                 using (System.Threading.CancellationTokenSource cancellation = new System.Threading.CancellationTokenSource())
                 {
                     // Control is requested before the configuration is captured, so the later
@@ -381,8 +381,8 @@ namespace CodexAccountSwitcher
 
             test("Explicit managed open preserves a saved off preference before inspecting or validating launch", delegate
             {
-                DesktopProcessIdentity stalePid = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
-                using (RecordFixture f = new RecordFixture(stalePid, new[] { stalePid }))
+                DesktopProcessIdentity catalogIdentity = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
+                using (RecordFixture f = new RecordFixture(catalogIdentity, new[] { catalogIdentity }))
                 {
                     // The saved preference is off. An explicit open must respect it rather than
                     // switch control back on.
@@ -414,8 +414,8 @@ namespace CodexAccountSwitcher
 
             test("Ordinary enabled launch still rejects an unmanaged desktop instead of changing to queued first enable", delegate
             {
-                DesktopProcessIdentity stalePid = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
-                using (RecordFixture f = new RecordFixture(stalePid, new[] { stalePid }))
+                DesktopProcessIdentity catalogIdentity = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
+                using (RecordFixture f = new RecordFixture(catalogIdentity, new[] { catalogIdentity }))
                 {
                     f.Client.SetControlRequested(true);
                     string configurationBefore = DesktopSessionFiles.ReadPrivateText(f.Configuration);
@@ -448,8 +448,8 @@ namespace CodexAccountSwitcher
 
             test("Explicit enabled managed open waits for ordinary desktop Quit and cancellation cannot create authority or a session", delegate
             {
-                DesktopProcessIdentity stalePid = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
-                using (RecordFixture f = new RecordFixture(stalePid, new[] { stalePid }))
+                DesktopProcessIdentity catalogIdentity = DeadCatalogIdentity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DesktopRuntimeHost.exe"));
+                using (RecordFixture f = new RecordFixture(catalogIdentity, new[] { catalogIdentity }))
                 using (System.Threading.CancellationTokenSource cancellation = new System.Threading.CancellationTokenSource())
                 {
                     f.Client.SetControlRequested(true);

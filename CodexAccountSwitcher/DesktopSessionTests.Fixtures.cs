@@ -760,10 +760,10 @@ namespace CodexAccountSwitcher
                         AuthorizationGeneration = "private-fixture",
                         ControllerExecutable = fakeApp
                     };
-                    string correlation = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
+                    string credential = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
                     // The server accepts only peers whose executable path equals the fake app,
                     // compared case-insensitively as Windows paths are.
-                    Server = new DesktopWebSocketServer(correlation,
+                    Server = new DesktopWebSocketServer(credential,
                         delegate (DesktopWebSocketPeer peer)
                         {
                             return string.Equals(peer.ExecutablePath, fakeApp,

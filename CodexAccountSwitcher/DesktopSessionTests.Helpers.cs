@@ -26,11 +26,11 @@ namespace CodexAccountSwitcher
         private static void OwnerRetirementDoesNotInferExitFromUnavailableHandle(string app, string backend) => Scenario(app, backend).UnavailableHandle();
 
         // Runs the fake App "<directory> <mode>" against a desktop WebSocket whose member drives FakeManagedBackend.
-        private static ProcessGuard StartFixture(string executable, string directory, string mode, string secondDirectory)
+        private static ProcessGuard StartFixture(string executable, string directory, string mode, string hostDirectory)
         {
-            string authorization = Path.Combine(secondDirectory, "authorization.json");
+            string authorization = Path.Combine(hostDirectory, "authorization.json");
             DesktopSessionFiles.Write(authorization, new { Enabled = true, AuthorizationGeneration = "private-fixture" });
-            DesktopHostSpecification spec = new DesktopHostSpecification { Directory = secondDirectory, ConfigurationPath = authorization, AuthorizationGeneration = "private-fixture", ControllerExecutable = executable };
+            DesktopHostSpecification spec = new DesktopHostSpecification { Directory = hostDirectory, ConfigurationPath = authorization, AuthorizationGeneration = "private-fixture", ControllerExecutable = executable };
             DesktopPackageTarget target = new DesktopPackageTarget { CliExecutable = Path.Combine(Path.GetDirectoryName(executable), "FakeManagedBackend.exe") };
             ProcessGuard guard = new ProcessGuard();
             guard.Server = new DesktopWebSocketServer(Guid.NewGuid().ToString("N"),
@@ -81,10 +81,10 @@ namespace CodexAccountSwitcher
             {
                 internal static ProtocolClient Connect(string path)
                 {
-                    string port = System.IO.Path.Combine(path, "fake-app.port");
+                    string portFile = System.IO.Path.Combine(path, "fake-app.port");
                     Stopwatch wait = Stopwatch.StartNew();
-                    while (!File.Exists(port)) { Check(wait.ElapsedMilliseconds < 10000, "Fake App did not open its integration relay."); Thread.Sleep(20); }
-                    return new ProtocolClient(new TcpClient("127.0.0.1", int.Parse(File.ReadAllText(port))));
+                    while (!File.Exists(portFile)) { Check(wait.ElapsedMilliseconds < 10000, "Fake App did not open its integration relay."); Thread.Sleep(20); }
+                    return new ProtocolClient(new TcpClient("127.0.0.1", int.Parse(File.ReadAllText(portFile))));
                 }
             }
 

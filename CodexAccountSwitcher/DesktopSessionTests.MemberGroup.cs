@@ -53,14 +53,12 @@ namespace CodexAccountSwitcher {
                         var request = new Dictionary<string, object> {
                 {"id", "ordinary-read"}, {"method", "config/read"}
             };
-                        bool rejected;
                         // Rejection runs on its own task so the bounded Wait can detect blocking.
                         // If RejectFrozenFrontend waited on Admission, the one-second wait would
                         // time out because the owner keeps the lock until the finally block.
                         var waiter = System.Threading.Tasks.Task.Run<bool>(delegate() {
-                            rejected = DesktopRuntimeHost.RejectFrozenFrontend(transaction, request,
+                            return DesktopRuntimeHost.RejectFrozenFrontend(transaction, request,
                                 delegate(object ignoredId) { System.Threading.Interlocked.Increment(ref replies); });
-                            return rejected;
                         });
                         // A request carrying an id must be refused and answered exactly once, so
                         // the counter moves from 0 to 1.
@@ -736,15 +734,13 @@ namespace CodexAccountSwitcher {
                       "Positive backend exit0 overrode cancellation and closed its App.");
             });
 
-            // Each blocking state registers a separate test. The value is copied to a local so
-            // each delegate, run later, sees its own state.
+            // Each blocking state registers a separate test.
             foreach (string blockingState in new[] { "unknown", "pending", "background", "active" }) {
-                var captured = blockingState;
-                test("Desktop member group blocks " + captured + " account helper before any backend EOF", delegate() {
+                test("Desktop member group blocks " + blockingState + " account helper before any backend EOF", delegate() {
                     var safe = new Member(); var busy = new Member();
-                    if (captured == "unknown") busy.Known = false;
-                    else if (captured == "pending") busy.Pending = 1;
-                    else if (captured == "background") busy.Background = 1;
+                    if (blockingState == "unknown") busy.Known = false;
+                    else if (blockingState == "pending") busy.Pending = 1;
+                    else if (blockingState == "background") busy.Background = 1;
                     else busy.Turns = 1;
                     // The idle member comes first, so the test proves the check covers every
                     // member before any EOF. Neither member may be committed or closed.

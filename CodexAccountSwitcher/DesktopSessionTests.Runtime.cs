@@ -499,10 +499,10 @@ namespace CodexAccountSwitcher
             {
                 // The identity is built by DeadCatalogIdentity for the host executable path beside
                 // the test binaries. It is used as both host and owned actor.
-                DesktopProcessIdentity utility = DeadCatalogIdentity(
+                DesktopProcessIdentity catalogIdentity = DeadCatalogIdentity(
                     Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
                         "DesktopRuntimeHost.exe"));
-                using (RecordFixture fixture = new RecordFixture(utility, new[] { utility }))
+                using (RecordFixture fixture = new RecordFixture(catalogIdentity, new[] { catalogIdentity }))
                 {
                     fixture.Record.State = "quiesced";
                     fixture.Record.AllBackendsExited = fixture.Record.AppExitConfirmed = true;
@@ -543,12 +543,12 @@ namespace CodexAccountSwitcher
             });
             test("Desktop snapshot reads tolerate atomic replacement without blocking the writer", delegate()
             {
-                DesktopProcessIdentity utility = DeadCatalogIdentity(
+                DesktopProcessIdentity catalogIdentity = DeadCatalogIdentity(
                     Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
                         "DesktopRuntimeHost.exe"));
                 // The start event holds every task until all of them exist, so the writer and both
                 // readers begin together and overlap as much as possible.
-                using (RecordFixture fixture = new RecordFixture(utility, new[] { utility }))
+                using (RecordFixture fixture = new RecordFixture(catalogIdentity, new[] { catalogIdentity }))
                 using (ManualResetEventSlim start = new ManualResetEventSlim(false))
                 {
                     string path = Path.Combine(fixture.Directory, "session.json");
@@ -623,10 +623,10 @@ namespace CodexAccountSwitcher
             });
             test("Desktop retained-handle reads still reject broad ACLs oversize and malformed UTF8", delegate()
             {
-                DesktopProcessIdentity utility = DeadCatalogIdentity(
+                DesktopProcessIdentity catalogIdentity = DeadCatalogIdentity(
                     Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
                         "DesktopRuntimeHost.exe"));
-                using (RecordFixture fixture = new RecordFixture(utility, new[] { utility }))
+                using (RecordFixture fixture = new RecordFixture(catalogIdentity, new[] { catalogIdentity }))
                 {
                     string path = Path.Combine(fixture.Directory, "session.json");
                     // The original security descriptor is read before the change. The finally

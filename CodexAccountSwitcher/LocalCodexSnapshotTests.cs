@@ -188,13 +188,13 @@ namespace CodexAccountSwitcher {
                 var partsDirectory = Path.Combine(fixture.Backups, "parts");
                 // Throws on any progress report, so the second save over unchanged data must
                 // finish without reporting progress.
-                var throttledProgress = new SnapshotProgress(_ => throw new Exception("Unchanged data was copied."));
+                var progressForbidden = new SnapshotProgress(_ => throw new Exception("Unchanged data was copied."));
                 LocalCodexSnapshot.Save(fixture.Home, fixture.Sqlite, fixture.Storage, () => {
                 }, CancellationToken.None, null);
                 var manifest = Directory.GetFiles(fixture.Backups, "*.snapshot.json").Single();
                 Check(Directory.GetFiles(partsDirectory).Length == 3);
                 LocalCodexSnapshot.Save(fixture.Home, fixture.Sqlite, fixture.Storage, () => {
-                }, CancellationToken.None, throttledProgress);
+                }, CancellationToken.None, progressForbidden);
                 // The same single manifest shows that unchanged data reused the earlier snapshot
                 // instead of writing a new one.
                 Check(Directory.GetFiles(fixture.Backups, "*.snapshot.json").Single() == manifest);

@@ -92,14 +92,12 @@ namespace CodexAccountSwitcher
                         // part of the signed text.
                         Reject(() => RosterUpdate.Verify(json.Replace("1.10.0", "1.11.0"), key, current));
                         Reject(() => RosterUpdate.Verify(json.Replace("\"size\":" + file.Length, "\"size\":134217729"), key, current));
-                        Action invalidZip = null;
                         using (MemoryStream broken = new MemoryStream(file.ToArray()))
                         {
                             // One trailing byte makes the stream differ from the signed hash and
                             // size; the check below confirms the refusal created nothing.
                             broken.WriteByte(0);
-                            invalidZip = () => update.Install(broken, dir);
-                            Reject(invalidZip);
+                            Reject(() => update.Install(broken, dir));
                         }
                         Assert(!Directory.Exists(dir));
                         update.Install(file, dir);

@@ -580,9 +580,6 @@ namespace CodexAccountSwitcher
             // once through stdin for the editor path.
             foreach (bool desktop in new bool[] { false, true })
             {
-                // The delegate runs later, when the registrar invokes it, and reads this
-                // per-iteration copy.
-                bool capturedDesktop = desktop;
                 test("Managed bridge preserves UTF8 non-ASCII JSON through "
                     + (desktop ? "Desktop host forwarding" : "editor stdio forwarding"), delegate()
                 {
@@ -594,7 +591,7 @@ namespace CodexAccountSwitcher
                         // through the console code page would damage the marker. The original
                         // encoding is restored only if the change succeeded.
                         changed = TrySetConsoleInputEncoding(Encoding.ASCII);
-                        using (Fixture fixture = new Fixture(fake, "idle", capturedDesktop))
+                        using (Fixture fixture = new Fixture(fake, "idle", desktop))
                         {
                             // The marker mixes CJK text, an emoji that needs a surrogate pair, and
                             // accented Latin letters, so both multi-byte UTF-8 sequences and
@@ -606,7 +603,7 @@ namespace CodexAccountSwitcher
                                 method = "test/echo",
                                 @params = new { marker = marker }
                             };
-                            if (capturedDesktop)
+                            if (desktop)
                             {
                                 fixture.Bridge.HostForward(ManagedBridge.Encode(request));
                             }
@@ -703,12 +700,10 @@ namespace CodexAccountSwitcher
                     using (NamedPipeClientStream external = new NamedPipeClientStream(".", fixture.Bridge.PipeName,
                         PipeDirection.InOut))
                     {
-                        // Here connected is set when Connect times out, which is the expected
-                        // outcome, so a true value means no pipe answered within 100 ms.
-                        bool connected = false;
+                        bool timedOut = false;
                         try { external.Connect(100); }
-                        catch (TimeoutException) { connected = true; }
-                        Check(connected, "Desktop member exposed an unnecessary external control pipe.");
+                        catch (TimeoutException) { timedOut = true; }
+                        Check(timedOut, "Desktop member exposed an unnecessary external control pipe.");
                     }
 
                     // A request sent while prepared must receive an error reply, showing the

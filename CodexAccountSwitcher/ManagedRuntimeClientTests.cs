@@ -70,8 +70,8 @@ namespace CodexAccountSwitcher
         /// </summary>
         private static Task<RuntimeState> Request(ManagedRuntimeClient client, ManagedRuntimeRecord record, string method, CancellationToken token)
         {
-            var method_info = typeof(ManagedRuntimeClient).GetMethod("Request", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            return (Task<RuntimeState>)method_info.Invoke(client, new object[] { record, method, token });
+            var requestMethod = typeof(ManagedRuntimeClient).GetMethod("Request", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            return (Task<RuntimeState>)requestMethod.Invoke(client, new object[] { record, method, token });
         }
         /// <summary>
         /// Returns the client's own list, not a copy. Checks use it both to see which records the
@@ -295,12 +295,10 @@ namespace CodexAccountSwitcher
             test("Managed pipe rejects mismatched generation and backend identity", delegate {
                 Run(async delegate {
                     using (var f = new Fixture()) {
-                        string hostile = "";
                         // Each reply gets one identity field wrong: generation and
                         // backendStartedUtc receive a foreign string, and backendPid becomes the
                         // wrapper's PID.
                         foreach (string name in new[] { "generation", "backendPid", "backendStartedUtc" }) {
-                            hostile = name;
                             var data = f.Data();
                             if (name == "backendPid") data[name] = f.Record.WrapperPid; else data[name] = "synthetic-mismatch";
                             var server = f.Serve(f.Pipe(), data, null);
@@ -312,7 +310,7 @@ namespace CodexAccountSwitcher
                                 rejected = !state.Known;
                             } catch { rejected = true; }
                             await Finish(server);
-                            Check(rejected, "Mismatched runtime identity was accepted: " + hostile);
+                            Check(rejected, "Mismatched runtime identity was accepted: " + name);
                         }
                     }
                 });
@@ -411,7 +409,6 @@ namespace CodexAccountSwitcher
             test("Managed restoration retains ownership until resume is explicitly confirmed", delegate {
                 Run(async delegate {
                     using (var f = new Fixture()) {
-                        string hostile = "";
                         // With the child stopped, Data reports quiesced and requiresReload true
                         // unless a field is overridden.
                         f.StopChild();
@@ -420,7 +417,6 @@ namespace CodexAccountSwitcher
                         // with the record still in paused. Only the last reply, with all three
                         // true, clears ownership.
                         foreach (string name in new[] { "resumeRequested", "requiresReload", "controlEnabled" }) {
-                            hostile = name;
                             var data = f.Data();
                             data["resumeRequested"] = true;
                             // For resumeRequested this overwrites the line above, so that case
@@ -430,7 +426,7 @@ namespace CodexAccountSwitcher
                             bool rejected = false;
                             try { await f.Client.RestoreAsync(); } catch { rejected = true; }
                             await Finish(server);
-                            Check(rejected && Paused(f.Client).Count == 1, "Unconfirmed resume discarded ownership of the paused runtime: " + hostile);
+                            Check(rejected && Paused(f.Client).Count == 1, "Unconfirmed resume discarded ownership of the paused runtime: " + name);
                         }
                         var resumed = f.Data();
                         resumed["resumeRequested"] = true;

@@ -134,16 +134,15 @@ namespace CodexAccountSwitcher {
             test("IDE parents and extension paths take precedence over downloaded desktop CLI paths", () => {
                 const string downloaded = @"fixture\profile\OpenAI\Codex\bin\synthetic-version\codex.exe";
                 // Both children share the downloaded path. The Code.exe parent (60) must yield
-                // VSCode, and the Cursor.exe parent (62) must yield OtherIde, whatever the
-                // variable names say.
-                ProcessSnapshot vscode = Snapshot(61, "codex.exe", downloaded, null, 1);
-                vscode.ParentPid = 60;
-                ProcessSnapshot vscodeInsiders = Snapshot(63, "codex.exe", downloaded, null, 1);
-                vscodeInsiders.ParentPid = 62;
+                // VSCode, and the Cursor.exe parent (62) must yield OtherIde.
+                ProcessSnapshot codeChild = Snapshot(61, "codex.exe", downloaded, null, 1);
+                codeChild.ParentPid = 60;
+                ProcessSnapshot cursorChild = Snapshot(63, "codex.exe", downloaded, null, 1);
+                cursorChild.ParentPid = 62;
 
                 List<ProcessBlocker> blockers = ProcessInspector.FromSnapshots(new ProcessSnapshot[] {
-                    Snapshot(60, "Code.exe", null, null, 1), vscode,
-                    Snapshot(62, "Cursor.exe", null, null, 1), vscodeInsiders,
+                    Snapshot(60, "Code.exe", null, null, 1), codeChild,
+                    Snapshot(62, "Cursor.exe", null, null, 1), cursorChild,
                     Snapshot(64, "codex.exe", @"fixture\profile\.vscode\extensions\synthetic\OpenAI\Codex\bin\codex.exe", null, 1),
                     Snapshot(65, "codex.exe", @"fixture\profile\.windsurf\extensions\synthetic\OpenAI\Codex\bin\codex.exe", null, 1)
                 }, 1);

@@ -230,16 +230,16 @@ namespace CodexAccountSwitcher {
             // equal to Now) and the suffix picks its account. Source faults hit "current" and
             // target faults hit "higher", which is set to 70; for example, "stale-target" ages
             // only the sample for higher.
-            foreach(string mode in new[]{"unknown-source","stale-source","reset-source","unknown-target","stale-target","reset-target"}){string m=mode;
-                test("Quota reset requires fresh allowance: "+m,delegate{Run(async delegate{
+            foreach(string mode in new[]{"unknown-source","stale-source","reset-source","unknown-target","stale-target","reset-target"}){
+                test("Quota reset requires fresh allowance: "+mode,delegate{Run(async delegate{
                     var f=new Fixture();await f.EstablishWait();f.Remaining["higher"]=70;
                     f.Host.QueryUsage=delegate(Account account,CancellationToken token) {
                         token.ThrowIfCancellationRequested();
-                        bool source=m.EndsWith("source",StringComparison.Ordinal)?account.Id=="current":account.Id=="higher";
-                        if(source&&m.StartsWith("unknown",StringComparison.Ordinal)){return Task.FromResult((AccountUsage)null);}
+                        bool source=mode.EndsWith("source",StringComparison.Ordinal)?account.Id=="current":account.Id=="higher";
+                        if(source&&mode.StartsWith("unknown",StringComparison.Ordinal)){return Task.FromResult((AccountUsage)null);}
                         AccountUsage usage=f.Usage(f.Remaining[account.Id]);
-                        if(source&&m.StartsWith("stale",StringComparison.Ordinal)){usage.FetchedAt=f.Now.AddMinutes(-2);}
-                        if(source&&m.StartsWith("reset",StringComparison.Ordinal)){usage.Weekly.ResetsAt=f.Now;}
+                        if(source&&mode.StartsWith("stale",StringComparison.Ordinal)){usage.FetchedAt=f.Now.AddMinutes(-2);}
+                        if(source&&mode.StartsWith("reset",StringComparison.Ordinal)){usage.Weekly.ResetsAt=f.Now;}
                         return Task.FromResult(usage);};
                     await Finish(f.Controller.TickAsync());f.CheckNoCommit();Check(f.Preparations==0&&f.Waits==0,"Unconfirmed reset data reached continuation preparation.");});});}
             // Stopping without preserve must cancel the wait, so re-enabling with 90 percent back
@@ -266,7 +266,7 @@ namespace CodexAccountSwitcher {
             // Before claim, the block sits in preparation while PendingSource is still set. After
             // claim, the default preparation has cleared it and the block sits in runtime
             // shutdown, which is why only that variant expects one restore.
-            foreach(bool after in new[]{false,true}){bool afterClaim=after;
+            foreach(bool afterClaim in new[]{false,true}){
                 test("Closing during quota preparation cancels an owned continuation "+(afterClaim?"after claim":"before claim"),delegate{Run(async delegate{
                     var f=new Fixture();await f.EstablishWait();f.Remaining["current"]=70;var entered=Signal();
                     Task tick;
@@ -316,16 +316,16 @@ namespace CodexAccountSwitcher {
                 await Finish(f.Controller.TickAsync());f.CheckNoCommit();Check(f.Waits==0,"A depleted reset reached shutdown.");});});
             // Each mode corrupts the state after shutdown has begun, so the final commit must
             // refuse it and restore runtimes exactly once.
-            foreach(string mode in new[]{"depleted","priority","identity","stale"}){string m=mode;
-                test("Quota reset final commit rejects "+m+" after shutdown",delegate{Run(async delegate{
+            foreach(string mode in new[]{"depleted","priority","identity","stale"}){
+                test("Quota reset final commit rejects "+mode+" after shutdown",delegate{Run(async delegate{
                     var f=new Fixture();await f.EstablishWait();
                     var originalWait=f.Host.WaitForRuntimeExit;
                     f.Remaining["higher"]=90;
                     f.Host.WaitForRuntimeExit=async delegate(CancellationToken token){await originalWait(token);
-                        if(m=="depleted"){f.Remaining["higher"]=0;}else if(m=="priority"){f.Accounts.Reverse();}else if(m=="identity"){f.Current=f.Accounts[0];}};
+                        if(mode=="depleted"){f.Remaining["higher"]=0;}else if(mode=="priority"){f.Accounts.Reverse();}else if(mode=="identity"){f.Current=f.Accounts[0];}};
                     // Advancing the clock two minutes during the quiet check makes every sample
                     // fetched earlier two minutes old at the final commit.
-                    if(m=="stale"){f.Host.ConfirmRuntimeQuiet=delegate(CancellationToken token){f.QuietChecks++;f.Now=f.Now.AddMinutes(2);return Task.FromResult(0);};}
+                    if(mode=="stale"){f.Host.ConfirmRuntimeQuiet=delegate(CancellationToken token){f.QuietChecks++;f.Now=f.Now.AddMinutes(2);return Task.FromResult(0);};}
                     await Finish(f.Controller.TickAsync());f.CheckNoCommit();
                     Check(f.Restores==1,"Aborting after shutdown failed to recover the existing runtime.");});});}
             // A second TickAsync during an active flight must return the same Task instance

@@ -23,32 +23,32 @@ namespace CodexAccountSwitcher {
         /// </summary>
         public static void Register(Action<string, Action> test) {
             test("Desktop continuation may interrupt only its exact captured session while every other runtime is safe", delegate {
-                var first = new DesktopContinuationCheckpoint { SessionId = "fixture-session", Generation = 2 };
-                var session = new DesktopSessionState { SessionId = first.SessionId, Generation = first.Generation, State = "running", Known = true, ControlEnabled = true, TransportReady = true, ActiveTurns = 1 };
+                var checkpoint = new DesktopContinuationCheckpoint { SessionId = "fixture-session", Generation = 2 };
+                var session = new DesktopSessionState { SessionId = checkpoint.SessionId, Generation = checkpoint.Generation, State = "running", Known = true, ControlEnabled = true, TransportReady = true, ActiveTurns = 1 };
                 var inspection = new RuntimeInspection();
                 // With no blockers and a session matching the checkpoint's id and generation,
                 // interruption is allowed even when the final flag is false.
-                Check(RuntimeCoordinator.MayInterruptDesktopForContinuation(inspection, new[] { session }, first, false));
+                Check(RuntimeCoordinator.MayInterruptDesktopForContinuation(inspection, new[] { session }, checkpoint, false));
 
                 inspection.Unmanaged.Add(new ProcessBlocker { Pid = 12, Kind = "VSCode" });
                 // An unmanaged VS Code process blocks continuation even with the final flag set to
                 // true.
-                Check(!RuntimeCoordinator.MayInterruptDesktopForContinuation(inspection, new[] { session }, first, true));
+                Check(!RuntimeCoordinator.MayInterruptDesktopForContinuation(inspection, new[] { session }, checkpoint, true));
 
                 inspection.Unmanaged.Clear();
                 session.PendingRequests = 1;
-                Check(!RuntimeCoordinator.MayInterruptDesktopForContinuation(inspection, new[] { session }, first, true));
+                Check(!RuntimeCoordinator.MayInterruptDesktopForContinuation(inspection, new[] { session }, checkpoint, true));
                 session.PendingRequests = 0;
                 // A checkpoint whose generation no longer matches the live session is rejected;
                 // the generation is restored afterwards so the next case tests only the extra
                 // session.
-                first.Generation += 1;
-                Check(!RuntimeCoordinator.MayInterruptDesktopForContinuation(inspection, new[] { session }, first, true));
-                first.Generation -= 1;
+                checkpoint.Generation += 1;
+                Check(!RuntimeCoordinator.MayInterruptDesktopForContinuation(inspection, new[] { session }, checkpoint, true));
+                checkpoint.Generation -= 1;
                 var other = new DesktopSessionState { SessionId = "another-session", Generation = 1, Known = true, ControlEnabled = true, TransportReady = true, State = "running", ActiveTurns = 1 };
                 // A second running session that the checkpoint did not capture makes interruption
                 // unsafe.
-                Check(!RuntimeCoordinator.MayInterruptDesktopForContinuation(inspection, new[] { session, other }, first, true));
+                Check(!RuntimeCoordinator.MayInterruptDesktopForContinuation(inspection, new[] { session, other }, checkpoint, true));
             });
 
             test("Switch diagnostics retain blocker causes without private accounts paths process IDs or arbitrary messages", delegate {

@@ -110,7 +110,7 @@ namespace CodexAccountSwitcher
         {
             return Fresh(AccountUsage.Parse(Legacy(
                 null,
-                Window(10080, (int)25, null))));
+                Window(10080, 25, null))));
         }
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace CodexAccountSwitcher
                       == UsageAvailability.Available);
 
                 AccountUsage fiveHourOnly = Fresh(AccountUsage.Parse(Legacy(
-                    Window(300, (int)10, null),
+                    Window(300, 10, null),
                     null)));
                 Check(fiveHourOnly.GetAvailability(EvaluationTime, Freshness)
                       == UsageAvailability.Available);
@@ -140,7 +140,7 @@ namespace CodexAccountSwitcher
                 // show that a missing key behaves like an explicit null slot.
                 Dictionary<string, object> omittedPrimary = Limits(
                     null,
-                    Window(10080, (int)25, null));
+                    Window(10080, 25, null));
                 omittedPrimary.Remove("primary");
                 AccountUsage omitted = Fresh(AccountUsage.Parse(new Dictionary<string, object>
                 {
@@ -158,26 +158,26 @@ namespace CodexAccountSwitcher
             {
                 Check(AccountUsage.Parse(Legacy(
                     null,
-                    Window(10080, (int)20, null))).HasFiveHourWindow == false);
+                    Window(10080, 20, null))).HasFiveHourWindow == false);
                 Check(AccountUsage.Parse(Legacy(
-                    Window(300, (int)20, null),
-                    Window(10080, (int)20, null))).HasFiveHourWindow == true);
+                    Window(300, 20, null),
+                    Window(10080, 20, null))).HasFiveHourWindow == true);
                 Check(AccountUsage.Parse(Legacy(
-                    Window(1440, (int)20, null),
-                    Window(10080, (int)20, null))).HasFiveHourWindow == false);
+                    Window(1440, 20, null),
+                    Window(10080, 20, null))).HasFiveHourWindow == false);
 
                 // A bare string in place of a window, a duration sent as the string "300", and a
                 // zero duration all leave the answer unknown rather than false.
                 foreach (object invalidDuration in new object[]
                 {
                     "invalid",
-                    Window("300", (int)20, null),
-                    Window((int)0, (int)20, null)
+                    Window("300", 20, null),
+                    Window(0, 20, null)
                 })
                 {
                     Check(AccountUsage.Parse(Legacy(
                         invalidDuration,
-                        Window(10080, (int)20, null))).HasFiveHourWindow == null);
+                        Window(10080, 20, null))).HasFiveHourWindow == null);
                 }
             });
 
@@ -188,10 +188,10 @@ namespace CodexAccountSwitcher
                 // percentage; the exhausted window alone is enough to return Exhausted.
                 Dictionary<string, object>[] blockingUsage =
                 {
-                    Legacy(Window(300, (int)100, null), Window(10080, (int)10, null)),
-                    Legacy(Window(300, (int)10, null), Window(10080, (int)100, null)),
-                    Legacy(null, Window(10080, (int)100, null)),
-                    Legacy(Window(300, (int)100, null), Window(10080, "invalid", null))
+                    Legacy(Window(300, 100, null), Window(10080, 10, null)),
+                    Legacy(Window(300, 10, null), Window(10080, 100, null)),
+                    Legacy(null, Window(10080, 100, null)),
+                    Legacy(Window(300, 100, null), Window(10080, "invalid", null))
                 };
 
                 foreach (Dictionary<string, object> raw in blockingUsage)
@@ -216,14 +216,14 @@ namespace CodexAccountSwitcher
                     1,
                     new object[0],
                     new Dictionary<string, object>(),
-                    Window("300", (int)10, null),
-                    Window(60, (int)10, null)
+                    Window("300", 10, null),
+                    Window(60, 10, null)
                 };
                 foreach (object invalidDuration in malformedDurations)
                 {
                     AccountUsage malformed = Fresh(AccountUsage.Parse(Legacy(
                         invalidDuration,
-                        Window(10080, (int)10, null))));
+                        Window(10080, 10, null))));
                     // The weekly window is still parsed beside the bad slot: 10 percent used gives
                     // 90 remaining, yet the result is Unknown.
                     Check(malformed.HasMalformedData
@@ -255,7 +255,7 @@ namespace CodexAccountSwitcher
                 {
                     AccountUsage usage = Fresh(AccountUsage.Parse(Legacy(
                         Window(300, invalidPercent, null),
-                        Window(10080, (int)20, null))));
+                        Window(10080, 20, null))));
                     Check(usage.HasMalformedData
                           && usage.GetAvailability(EvaluationTime, Freshness)
                           == UsageAvailability.Unknown);
@@ -264,7 +264,7 @@ namespace CodexAccountSwitcher
                 // The boxed int 101 is clamped so RemainingPercent reads 0, but the original value
                 // was out of range, so availability stays Unknown rather than Exhausted.
                 AccountUsage clampedOvershoot = Fresh(AccountUsage.Parse(Legacy(
-                    Window(300, (int)101, null),
+                    Window(300, 101, null),
                     null)));
                 Check(clampedOvershoot.FiveHour.RemainingPercent == 0.0
                       && clampedOvershoot.GetAvailability(EvaluationTime, Freshness)
@@ -277,7 +277,7 @@ namespace CodexAccountSwitcher
             {
                 AccountUsage invalidReset = Fresh(AccountUsage.Parse(Legacy(
                     null,
-                    Window(10080, (int)25, "invalid-reset"))));
+                    Window(10080, 25, "invalid-reset"))));
                 Check(invalidReset.Weekly.RemainingPercent == 75.0
                       && invalidReset.Weekly.ResetsAt == null);
                 Check(invalidReset.HasMalformedData
@@ -287,8 +287,8 @@ namespace CodexAccountSwitcher
                 // Both slots report 10080 minutes, so neither can be taken as the five-hour window
                 // and the sample is flagged malformed.
                 AccountUsage duplicate = Fresh(AccountUsage.Parse(Legacy(
-                    Window(10080, (int)25, null),
-                    Window(10080, (int)50, null))));
+                    Window(10080, 25, null),
+                    Window(10080, 50, null))));
                 Check(duplicate.HasMalformedData
                       && duplicate.GetAvailability(EvaluationTime, Freshness)
                       == UsageAvailability.Unknown);
@@ -356,7 +356,7 @@ namespace CodexAccountSwitcher
                 List<Account> accounts = new List<Account> { firstAdded, highlyUsed };
                 AccountUsage lowUsage = Fresh(AccountUsage.Parse(Legacy(
                     null,
-                    Window(10080, (int)99, null))));
+                    Window(10080, 99, null))));
                 // Counts calls to usageFor to show that selection stops at the first eligible
                 // account rather than looking up every account.
                 int lookups = 0;
@@ -413,14 +413,14 @@ namespace CodexAccountSwitcher
                 states["missing"] = Fresh(AccountUsage.Parse(Legacy(null, null)));
                 states["malformed"] = Fresh(AccountUsage.Parse(Legacy(
                     "invalid",
-                    Window(10080, (int)10, null))));
+                    Window(10080, 10, null))));
                 states["stale"] = Available();
                 // Two minutes old against a one-minute freshness period, so this otherwise
                 // available sample is stale.
                 states["stale"].FetchedAt = EvaluationTime.AddMinutes(-2);
                 states["exhausted"] = Fresh(AccountUsage.Parse(Legacy(
                     null,
-                    Window(10080, (int)100, null))));
+                    Window(10080, 100, null))));
                 states["ready"] = Available();
                 List<Account> accounts = new List<Account>();
                 string[] ids =
@@ -512,17 +512,17 @@ namespace CodexAccountSwitcher
             test("Usage selects the Codex bucket instead of other model or legacy buckets", () =>
             {
                 Dictionary<string, object> raw = Legacy(
-                    Window(300, (int)99, null),
-                    Window(10080, (int)99, null));
+                    Window(300, 99, null),
+                    Window(10080, 99, null));
                 raw["rateLimitsByLimitId"] = new Dictionary<string, object>
                 {
                     {
                         "codex_other_model",
-                        Limits(Window(300, (int)1, null), Window(10080, (int)2, null))
+                        Limits(Window(300, 1, null), Window(10080, 2, null))
                     },
                     {
                         "codex",
-                        Limits(Window(300, (int)40, null), Window(10080, (int)75, null))
+                        Limits(Window(300, 40, null), Window(10080, 75, null))
                     }
                 };
 
@@ -536,13 +536,13 @@ namespace CodexAccountSwitcher
             test("Usage does not substitute a model bucket when the Codex bucket is absent", () =>
             {
                 Dictionary<string, object> raw = Legacy(
-                    Window(300, (int)20, null),
-                    Window(10080, (int)20, null));
+                    Window(300, 20, null),
+                    Window(10080, 20, null));
                 raw["rateLimitsByLimitId"] = new Dictionary<string, object>
                 {
                     {
                         "codex_other_model",
-                        Limits(Window(300, (int)1, null), Window(10080, (int)2, null))
+                        Limits(Window(300, 1, null), Window(10080, 2, null))
                     }
                 };
 
@@ -578,14 +578,14 @@ namespace CodexAccountSwitcher
             test("Usage identifies windows by duration even when their order is reversed", () =>
             {
                 AccountUsage usage = AccountUsage.Parse(Legacy(
-                    Window(10080, (int)20, null),
-                    Window(300, (int)80, null)));
+                    Window(10080, 20, null),
+                    Window(300, 80, null)));
                 Check(usage.FiveHour.RemainingPercent == 20.0);
                 Check(usage.Weekly.RemainingPercent == 80.0);
 
                 usage = AccountUsage.Parse(Legacy(
-                    Window(60, (int)20, null),
-                    Window(1440, (int)80, null)));
+                    Window(60, 20, null),
+                    Window(1440, 80, null)));
                 Check(usage.FiveHour == null && usage.Weekly == null);
             });
 
@@ -594,8 +594,8 @@ namespace CodexAccountSwitcher
             test("Usage accepts only an unspecified or Codex legacy limit identity", () =>
             {
                 Dictionary<string, object> raw = Legacy(
-                    Window(300, (int)40, null),
-                    Window(10080, (int)75, null));
+                    Window(300, 40, null),
+                    Window(10080, 75, null));
                 Dictionary<string, object> snapshot =
                     (Dictionary<string, object>)raw["rateLimits"];
                 foreach (object limitId in new[] { null, "", "codex" })
@@ -624,13 +624,13 @@ namespace CodexAccountSwitcher
             test("Usage rejects a Codex map entry with a conflicting limit identity", () =>
             {
                 Dictionary<string, object> snapshot = Limits(
-                    Window(300, (int)40, null),
-                    Window(10080, (int)75, null));
+                    Window(300, 40, null),
+                    Window(10080, 75, null));
                 // The legacy windows report 0 used, so a fallback to them would show 100 percent
                 // remaining and could not be mistaken for the map entry's 60 and 25.
                 Dictionary<string, object> raw = Legacy(
-                    Window(300, (int)0, null),
-                    Window(10080, (int)0, null));
+                    Window(300, 0, null),
+                    Window(10080, 0, null));
                 raw["rateLimitsByLimitId"] = new Dictionary<string, object>
                 {
                     { "codex", snapshot }
@@ -659,7 +659,7 @@ namespace CodexAccountSwitcher
                 none = AccountUsage.Parse(Legacy(null, "invalid-window"));
                 Check(none.FiveHour == null && none.Weekly == null);
 
-                Dictionary<string, object> single = Legacy(Window(300, (int)10, null), null);
+                Dictionary<string, object> single = Legacy(Window(300, 10, null), null);
                 AccountUsage usage = AccountUsage.Parse(single);
                 Check(usage.FiveHour.RemainingPercent == 90.0);
                 Check(usage.Weekly == null);
@@ -683,15 +683,15 @@ namespace CodexAccountSwitcher
             test("Usage clamps the remaining allowance between zero and one hundred", () =>
             {
                 Dictionary<string, object> high = Legacy(
-                    Window(300, (int)-20, null),
-                    Window(10080, (int)120, null));
+                    Window(300, -20, null),
+                    Window(10080, 120, null));
                 AccountUsage usage = AccountUsage.Parse(high);
                 Check(usage.FiveHour.RemainingPercent == 100.0);
                 Check(usage.Weekly.RemainingPercent == 0.0);
 
                 Dictionary<string, object> low = Legacy(
-                    Window(300, (int)100, null),
-                    Window(10080, (int)0, null));
+                    Window(300, 100, null),
+                    Window(10080, 0, null));
                 usage = AccountUsage.Parse(low);
                 Check(usage.FiveHour.RemainingPercent == 0.0);
                 Check(usage.Weekly.RemainingPercent == 100.0);
@@ -703,8 +703,8 @@ namespace CodexAccountSwitcher
             {
                 DateTimeOffset start = DateTimeOffset.UtcNow;
                 AccountUsage usage = AccountUsage.Parse(Legacy(
-                    Window(300, (int)0, (long)1704067200),
-                    Window(10080, (int)0, (int)0)));
+                    Window(300, 0, (long)1704067200),
+                    Window(10080, 0, 0)));
                 DateTimeOffset end = DateTimeOffset.UtcNow;
 
                 Check(usage.FiveHour.ResetsAt == new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero));
@@ -742,12 +742,12 @@ namespace CodexAccountSwitcher
                 };
                 foreach (object invalid in invalidResets)
                 {
-                    AccountUsage usage = AccountUsage.Parse(Legacy(Window(300, (int)25, invalid), null));
+                    AccountUsage usage = AccountUsage.Parse(Legacy(Window(300, 25, invalid), null));
                     Check(usage.FiveHour.RemainingPercent == 75.0 && usage.FiveHour.ResetsAt == null);
                 }
 
                 // Removing the resetsAt key entirely must behave like the null value above.
-                Dictionary<string, object> omittedReset = Window(300, (int)25, null);
+                Dictionary<string, object> omittedReset = Window(300, 25, null);
                 omittedReset.Remove("resetsAt");
                 Check(AccountUsage.Parse(Legacy(omittedReset, null)).FiveHour.ResetsAt == null);
             });
@@ -866,11 +866,11 @@ namespace CodexAccountSwitcher
                     null, "300", true, double.NaN, double.PositiveInfinity, 300.5, 0
                 })
                 {
-                    AccountUsage usage = AccountUsage.Parse(Legacy(Window(invalid, (int)25, (int)0), null));
+                    AccountUsage usage = AccountUsage.Parse(Legacy(Window(invalid, 25, 0), null));
                     Check(usage.FiveHour == null && usage.Weekly == null);
                 }
 
-                Dictionary<string, object> raw = Legacy(Window(300, (int)25, (int)0), null);
+                Dictionary<string, object> raw = Legacy(Window(300, 25, 0), null);
                 raw["rateLimitsByLimitId"] = "invalid-map";
                 AccountUsage malformed = AccountUsage.Parse(raw);
                 Check(malformed.FiveHour == null && malformed.Weekly == null);

@@ -21,11 +21,11 @@ using D = System.Collections.Generic.Dictionary<string, object>;
 
 static class Fixtures
 {
-  static readonly Encoding U = new UTF8Encoding(false);
-  static readonly JavaScriptSerializer J = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-  static readonly StreamWriter Out = new StreamWriter(Console.OpenStandardOutput(), U) { AutoFlush = true, NewLine = "\n" };
+  static readonly Encoding Utf8 = new UTF8Encoding(false);
+  static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+  static readonly StreamWriter Out = new StreamWriter(Console.OpenStandardOutput(), Utf8) { AutoFlush = true, NewLine = "\n" };
   static void Line(string text) { lock (Out) Out.WriteLine(text); }
-  static void Send(object value) { Line(J.Serialize(value)); }
+  static void Send(object value) { Line(Serializer.Serialize(value)); }
   static void Fail(object id, int code) { Send(new { id, error = new { code, message = "rawserversecret fake-access" } }); }
   static object Get(D map, string key) { object value; return map != null && map.TryGetValue(key, out value) ? value : null; }
   static string Str(D map, string key) { object value = Get(map, key); return value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture); }
@@ -35,11 +35,11 @@ static class Fixtures
   {
     string role = Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName), line;
     if (role == "FakeDesktopApp") return App(args[0], args.Length > 1 ? args[1] : "");
-    var input = new StreamReader(Console.OpenStandardInput(), U);
+    var input = new StreamReader(Console.OpenStandardInput(), Utf8);
     if (role == "FakeUsageCodex") return Usage(input);
     mode = role == "FakeCodex" ? "login" : args.Length > 0 ? args[0] : "idle";
     Backend();
-    while ((line = input.ReadLine()) != null) Request(J.DeserializeObject(line) as D ?? new D());
+    while ((line = input.ReadLine()) != null) Request(Serializer.DeserializeObject(line) as D ?? new D());
     // Standard input ended (the bridge's EOF); the mode decides how the process ends.
     if (mode == "slow-exit") Thread.Sleep(1000);
     if (mode == "stubborn-owner-exit") Thread.Sleep(Timeout.Infinite);
@@ -51,8 +51,8 @@ static class Fixtures
   {
     Send(new { id, result = new { type = "chatgpt", loginId = "fake-login", authUrl = "https://auth.openai.com/test-only" } });
     var claims = new D { { "email", "test@example.com" }, { "https://api.openai.com/auth", new D { { "chatgpt_user_id", "fake-user" } } } };
-    string payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(J.Serialize(claims))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-    File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("CODEX_HOME") ?? ".", "auth.json"), J.Serialize(new { auth_mode = "chatgpt", tokens = new { id_token = "fake." + payload + ".signature", access_token = "fake-login-access", account_id = "fake-workspace" } }));
+    string payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(Serializer.Serialize(claims))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("CODEX_HOME") ?? ".", "auth.json"), Serializer.Serialize(new { auth_mode = "chatgpt", tokens = new { id_token = "fake." + payload + ".signature", access_token = "fake-login-access", account_id = "fake-workspace" } }));
     Send(new { method = "account/login/completed", @params = new { loginId = "fake-login", success = true } });
   }
 
@@ -66,7 +66,7 @@ static class Fixtures
     if (!string.Equals(home, Environment.CurrentDirectory, StringComparison.OrdinalIgnoreCase) || new[] { "OPENAI_API_KEY", "CODEX_API_KEY", "CODEX_ACCESS_TOKEN", "OPENAI_BASE_URL", "OPENAI_IDENTITY_TOKEN_FILE", "OPENAI_FEDERATION_RULE_ID" }.Any(name => Environment.GetEnvironmentVariable(name) != null)) return 3;
     while ((line = input.ReadLine()) != null)
     {
-      D m = J.DeserializeObject(line) as D, p = Get(m, "params") as D;
+      D m = Serializer.DeserializeObject(line) as D, p = Get(m, "params") as D;
       string method = Str(m, "method");
       object id = Get(m, "id");
       bool limits = method == "account/rateLimits/read";
@@ -160,7 +160,7 @@ static class Fixtures
       case "test/large":
         if (mode == "large-history")
         {
-          lock (Out) { Out.Write("{\"id\":" + J.Serialize(id) + ",\"result\":{\"thread\":{\"id\":\"fake-thread-a\",\"preview\":\""); Out.Write(new string('x', 32 * 1024 * 1024 + 1)); Out.WriteLine("\"}}}"); }
+          lock (Out) { Out.Write("{\"id\":" + Serializer.Serialize(id) + ",\"result\":{\"thread\":{\"id\":\"fake-thread-a\",\"preview\":\""); Out.Write(new string('x', 32 * 1024 * 1024 + 1)); Out.WriteLine("\"}}}"); }
           return;
         }
         if (method == "thread/read") result = new D { { "thread", Describe(Str(p, "threadId"), thread, readPath) } };
@@ -250,20 +250,20 @@ static class Fixtures
       {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        string port = Path.Combine(marker, "fake-app.port");
-        File.WriteAllText(port + ".tmp", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
-        File.Move(port + ".tmp", port);
+        string portFile = Path.Combine(marker, "fake-app.port");
+        File.WriteAllText(portFile + ".tmp", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+        File.Move(portFile + ".tmp", portFile);
         var client = listener.AcceptTcpClient().GetStream();
-        var writer = new StreamWriter(client, U) { AutoFlush = true, NewLine = "\n" };
+        var writer = new StreamWriter(client, Utf8) { AutoFlush = true, NewLine = "\n" };
         new Thread(() => { string frame; while ((frame = Receive()) != null) writer.WriteLine(frame); client.Close(); }) { IsBackground = true }.Start();
-        var reader = new StreamReader(client, U);
+        var reader = new StreamReader(client, Utf8);
         while ((text = reader.ReadLine()) != null) Transmit(text);
         return 0;
       }
-      Transmit(J.Serialize(new { id = 1, method = "initialize", @params = new { clientInfo = new { name = "Codex Desktop", title = (string)null, version = "fixture" }, capabilities = new { experimentalApi = true } } }));
-      while ((text = Receive()) != null && Str(J.DeserializeObject(text) as D, "id") != "1") { }
+      Transmit(Serializer.Serialize(new { id = 1, method = "initialize", @params = new { clientInfo = new { name = "Codex Desktop", title = (string)null, version = "fixture" }, capabilities = new { experimentalApi = true } } }));
+      while ((text = Receive()) != null && Str(Serializer.DeserializeObject(text) as D, "id") != "1") { }
       if (text == null) throw new IOException("No initialize reply.");
-      if (appMode == "pending") Transmit(J.Serialize(new { id = 2, method = "test/hold-request", @params = new { testHoldMarker = marker + ".release" } }));
+      if (appMode == "pending") Transmit(Serializer.Serialize(new { id = 2, method = "test/hold-request", @params = new { testHoldMarker = marker + ".release" } }));
       if (appMode != "desktop-handshake") try { socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(5000); } catch (AggregateException) { }
       File.WriteAllText(marker, appMode);
       while (!File.Exists(marker + ".stop")) Thread.Sleep(20);
