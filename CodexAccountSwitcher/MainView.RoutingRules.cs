@@ -286,11 +286,13 @@ public sealed partial class MainView {
         }
         private async void ResumeClick(object sender, RoutedEventArgs args) {
             // Sends the session id stored in the vault; the status is set only after RefreshAll
-            // finishes and reports the outcome of this call.
-            ResumeResponse response = await Api.Post<ResumeResponse>(
-                "ResumeChat", new { sessionId = vault.Data.CurrentSessionId });
-            await RefreshAll();
-            Status(response.Ok ? "正在以原本的會話與工作目錄打開 Codex。" : "沒有可恢復的會話。");
+            // finishes and reports the outcome of this call. A failure becomes the status message.
+            await Guard(async delegate {
+                ResumeResponse response = await Api.Post<ResumeResponse>(
+                    "ResumeChat", new { sessionId = vault.Data.CurrentSessionId });
+                await RefreshAll();
+                Status(response.Ok ? "正在以原本的會話與工作目錄打開 Codex。" : "沒有可恢復的會話。");
+            });
         }
         /// <summary>
         /// Synchronous work is passed to Guard as an Action, while Task-returning work is awaited.
@@ -345,12 +347,16 @@ public sealed partial class MainView {
             });
         }
         private async void ResetRoutingClick(object sender, RoutedEventArgs args) {
-            // Does nothing when there are no rules or the user cancels the confirmation.
+            // Does nothing when there are no rules or the user cancels the confirmation. The local
+            // rules are cleared only after the server cleared its own; a failure becomes the status
+            // message.
             if (routingRules.Count == 0 || !await Dialog.Confirm(Window, "精細路由",
                 "已按欄位分派的會話將改由預設模型接手。要重設嗎？")) return;
             MarkRoutingChanged();
-            try { await Api.BrowsePost<object>("clear-session-routing", new { all = true }); }
-            finally { expandedRules.Clear(); routingRules.Clear(); RenderRoutingRules(null); }
+            await Guard(async delegate {
+                await Api.BrowsePost<object>("clear-session-routing", new { all = true });
+                expandedRules.Clear(); routingRules.Clear(); RenderRoutingRules(null);
+            });
         }
         private void ApplicationExit(object sender, EventArgs args) {
             // Background jobs stop first, then the server is stopped and waited on, then sign-in
